@@ -1,0 +1,16 @@
+using System.IO;
+
+namespace Dorvetra.IntegrationAgent.Configuration.Actions
+{
+	/// <summary>
+	/// Reports whether a file exists at the given path.
+	/// </summary>
+	public class FileInfoProvider : IFileInfoProvider
+	{
+		public bool ValidFilePath(string filePath)
+		{
+			FileInfo fileInfo = new FileInfo(filePath);
+			return fileInfo.Exists;
+		}
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace Dorvetra.IntegrationAgent.Configuration.Actions {
+    /// <summary>
+    /// A list type and its columns; none of the shown actions use it.
+    /// </summary>
+    public class ListInfo {
+        public string Type { get; set; }
+        public List<Column> Columns { get; set; }
+    }
+
+    public class Column {
+        public int DataIndex { get; set; }
+        public string Name { get; set; }
+        public string Datatype { get; set; }
+        public bool Hidden { get; set; }
+        public string Heading { get; set; }
+    }
+
+}

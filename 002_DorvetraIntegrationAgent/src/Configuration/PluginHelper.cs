@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Dorvetra.IntegrationAgent.Configuration
+{
+	public static class PluginHelper
+	{
+		/// <summary>
+		/// Expects "Type, Assembly", with or without .dll, loaded from the plugins folder under the
+		/// working directory.
+		/// </summary>
+		public static T GetInstance<T>(string typeName) where T : class
+		{
+			T action = null;
+
+			if (typeName.Contains(","))
+			{
+				// The name is lowercased, so the type lookup ignores case. Spaces after the comma
+				// are not trimmed.
+				var info = typeName.ToLower().Split(',');
+				var assembly = info[1].EndsWith(".dll") ? info[1] : string.Format("{0}.dll", info[1]);
+				var type = info[0];
+				var path = Path.Combine("plugins", assembly);
+				action = Activator.CreateInstance(Assembly.LoadFrom(path).GetType(type, false, true)) as T;
+			}
+
+			// A name without a comma always throws here, as does a type that does not implement T.
+			if (action == null)
+			{
+				throw new ApplicationException(string.Format("The plugin \"{0}\" does not implement the \"{1}\" interface.", typeName, typeof(T).Name));
+			}
+
+			return action;
+		}
+	}
+}

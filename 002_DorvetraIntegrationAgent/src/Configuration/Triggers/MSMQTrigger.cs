@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Messaging;
+using System.Runtime.Serialization.Json;
+using System.Security.Policy;
+using System.Text;
+using Dorvetra.IntegrationAgent.Extensibility;
+using Dorvetra.IntegrationAgent.Helpers;
+using Dorvetra.IntegrationAgent.Helpers.Twitter;
+
+
+namespace Dorvetra.IntegrationAgent.Configuration.Triggers
+{
+    /// <summary>
+    /// Reads strings from a local private queue, creating the queue if missing, and fires with
+    /// fields from a JSON status in each message.
+    /// </summary>
+    public class MSMQTrigger : ITriggerInstance
+    {
+        private string _configId;
+        private string _triggerId;
+        private IConfigSettings _config;
+
+        string _queueName;
+        MessageQueue _mq;
+
+        bool _isActive;
+
+
+
+        public void Initialize(string configId, string triggerId, IDictionary<string, string> settings,
+                               IConfigSettings config)
+        {
+            this._configId = configId;
+            this._triggerId = triggerId;
+            this._config = config;
+
+            this._queueName = settings["queue-name"];
+
+            string queuePath = string.Format(@".\private$\{0}", _queueName);
+            if (MessageQueue.Exists(queuePath))
+            {
+                this._mq = new MessageQueue(queuePath);
+            }
+            else
+            {
+                this._mq = MessageQueue.Create(queuePath);
+            }
+            this._mq.Formatter = new XmlMessageFormatter(new Type[] { typeof(string) });
+            this._mq.ReceiveCompleted += new ReceiveCompletedEventHandler(QueueMessageReceived);
+            this._isActive = false;
+        }
+
+
+        public event EventHandler<TriggerEventArgs> Fired;
+        
+
+        public bool IsActive { get { return this._isActive; } }
+
+
+        public bool Start()
+        {
+            // Only one receive is pending at a time; the handler starts the next one.
+            this._mq.BeginReceive();
+
+            this._isActive = true;
+            return this._isActive;
+        }
+        
+        
+        public void Pause()
+        {
+            this._isActive = false;
+        }
+        
+        
+        public void Continue()
+        {
+            this._isActive = true;
+        }
+
+
+        /// <summary>
+        /// A failed EndReceive or a message that fails to parse or fire returns without
+        /// BeginReceive, so no further messages are received.
+        /// </summary>
+        private void QueueMessageReceived(Object source, ReceiveCompletedEventArgs args)
+        {
+            MessageQueue queue = (MessageQueue)source;
+
+            System.Messaging.Message message = new System.Messaging.Message();
+            try
+            {
+                message = queue.EndReceive(args.AsyncResult);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            TwitterStatusModel result = new global::Dorvetra.IntegrationAgent.Helpers.Twitter.TwitterStatusModel();
+
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(result.GetType());
+
+            try
+            {
+                // The body is a string through the XmlMessageFormatter set up in Initialize and is
+                // parsed as UTF-8 JSON.
+                MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(message.Body.ToString()));
+                result = serializer.ReadObject(ms) as TwitterStatusModel;
+                
+                var data = new Dictionary<string, string>();
+                data.Add("tweetid", result.id);
+                data.Add("screenname", result.user.screen_name);
+                data.Add("username", result.user.name);
+                data.Add("text", result.text);
+
+                Fire(data);
+            }
+            catch (Exception ex)
+            {
+                _config.Log(ex.Message);
+                return;
+            }
+            
+            this._mq.BeginReceive();
+        }
+        
+        
+        public bool Fire(IDictionary<string, string> data)
+        {
+            if (IsActive && Fired != null)
+            {
+                TriggerEventArgs e = new TriggerEventArgs()
+                {
+                    ConfigId = this._configId,
+                    TriggerId = this._triggerId,
+                    Data = data
+                };
+                Fired(this, e);
+
+                return true;
+            }
+            else return false;
+        }
+        
+        
+        public void Stop()
+        {
+            this._mq.Close();
+
+            this._isActive = false;
+        }
+
+
+
+        
+    }
+}

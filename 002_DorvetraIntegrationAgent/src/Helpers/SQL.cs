@@ -1,0 +1,50 @@
+using System.Data;
+using System.Data.SqlClient;
+using Dorvetra.IntegrationAgent.Extensibility;
+
+namespace Dorvetra.IntegrationAgent.Helpers
+{
+    /// <summary>
+    /// Bulk-loads rows into an existing SQL Server table.
+    /// </summary>
+    public class SQL
+    {
+        public static void FillTable(IConfigSettings config, IDataSource datasource, DataTable dt, string tableName)
+        {
+            // An empty source table skips the query and the connection entirely.
+            if (dt.Rows.Count == 0) { return; }
+
+            // The "where 1=0" query returns no rows, only the target table's columns, so the copy
+            // takes the destination's shape. Closing brackets are doubled so the name stays inside
+            // one bracketed identifier.
+            var creator = datasource.Query(config, "select * from [" + tableName.Replace("]", "]]") + "] where 1=0", null);
+
+            foreach (DataRow dr in dt.Rows)
+            {
+                DataRow newRow = creator.NewRow();
+                foreach (DataColumn col in creator.Columns)
+                {
+                    // Source columns with no match in the target are dropped; target columns with
+                    // no source keep their default.
+                    if (dt.Columns.Contains(col.ColumnName))
+                        newRow[col.ColumnName] = dr[col.ColumnName];
+                }
+                creator.Rows.Add(newRow);
+            }
+
+            using (SqlConnection sourceConnection = new SqlConnection(datasource.Settings["connectionstring"]))
+            {
+                SqlBulkCopy bulk = new SqlBulkCopy(sourceConnection,
+                    SqlBulkCopyOptions.TableLock |
+                    SqlBulkCopyOptions.FireTriggers |
+                    SqlBulkCopyOptions.UseInternalTransaction,
+                    null);
+                bulk.DestinationTableName = tableName;
+                bulk.BatchSize = 10000;
+                sourceConnection.Open();
+                bulk.WriteToServer(creator);
+                sourceConnection.Close();
+            }
+        }
+    }
+}
