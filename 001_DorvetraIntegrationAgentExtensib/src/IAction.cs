@@ -1,6 +1,6 @@
 namespace Dorvetra.IntegrationAgent.Extensibility
 {
-    public interface IAction : IOrderedConfigItem
+    public interface IAction : IOrderedConfigItem, System.Xml.Serialization.IXmlSerializable
     {
         #region Properties
 

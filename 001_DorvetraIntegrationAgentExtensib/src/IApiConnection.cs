@@ -22,7 +22,8 @@ namespace Dorvetra.IntegrationAgent.Extensibility
         /// An explicit ticket can be passed; otherwise it may be null.
         /// </summary>
         string Request(
-           String url, String contentType, String httpMethod, String parameters, Type typeOfAction, string ticket = null);
+           String url, String contentType = "application/x-www-form-urlencoded", String httpMethod = "GET",
+           String parameters = "", Type typeOfAction = null, string ticket = null);
 
         /// <summary>
         /// The path is resolved against the configured API URL, and the body is form-encoded unless

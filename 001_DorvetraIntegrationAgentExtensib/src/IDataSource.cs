@@ -23,7 +23,7 @@ namespace Dorvetra.IntegrationAgent.Extensibility
         /// <summary>
         /// The config is passed in so the adapter can be initialized from it.
         /// </summary>
-        DataTable Query(IConfigSettings config, string queryText, List<string> fields, object[] dbParameters);
+        DataTable Query(IConfigSettings config, string queryText, List<string> fields = null, params object[] dbParameters);
         void ReadXml(XmlReader reader);
         Dictionary<string, string> Settings { get; set; }
         void WriteXml(XmlWriter writer);

@@ -5,7 +5,7 @@ using System.Xml.Schema;
 
 namespace Dorvetra.IntegrationAgent.Extensibility
 {
-    public interface ITask : IOrderedConfigItem
+    public interface ITask : IOrderedConfigItem, System.Xml.Serialization.IXmlSerializable
     {
         #region Properties
 

@@ -156,7 +156,7 @@ namespace Dorvetra.IntegrationAgent {
                     // Triggers that failed to start are skipped; the ContainsKey check guards the
                     // indexer.
                     if (_triggerInstances.ContainsKey(t.Id)) {
-                        _triggerInstances[t.Id].Fire();
+                        _triggerInstances[t.Id].Fire(null);
                     }
                 }
 
@@ -222,7 +222,7 @@ namespace Dorvetra.IntegrationAgent {
                     while (true) {
                         var k = Console.ReadKey(true);
                         if (ko.ContainsKey(k.Key)) {
-                            ko[k.Key].Fire();
+                            ko[k.Key].Fire(null);
                         }
                     }
                 }

@@ -18,6 +18,15 @@ namespace Dorvetra.IntegrationAgent {
         public List<RestOperationResultItem> Items { get; set; }
     }
 
+    public class RestOperationResultItem {
+    }
+
+    public class ObjectEntity {
+        public string Id { get; set; }
+        public string DataId { get; set; }
+        public string ObjectClass { get; set; }
+    }
+
     public class RestInstanceObjectsResult {
         public bool success { get; set; }
         public List<object> createdObjects { get; set; }

@@ -3,7 +3,6 @@ using System;
 using Dorvetra.IntegrationAgent.Configuration.Actions;
 using Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE;
 using Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Pellarel;
-using Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.GALRERA;
 using Dorvetra.IntegrationAgent.Configuration.Actions.PivotDataFormAction;
 using Dorvetra.IntegrationAgent.Configuration.Actions.PivotFormChangesAction;
 
@@ -37,8 +36,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				return typeof(CreateFileAction);
 			case "createmovexxmlfile":
 				return typeof(CreateMovexXmlFileAction);
-			case "createraindancefiles":
-				return typeof(CreateRaindanceFilesAction);
 			case "delay":
 				return typeof(DelayAction);
 			case "directorygroupsync":
@@ -81,8 +78,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				return typeof(QueryAction);
 			case "random":
 				return typeof(RandomAction);
-			case "readraindancefiles":
-				return typeof(ReadRaindanceFilesAction);
 			case "replicatecognosdata":
 				return typeof(ReplicateCognosDataAction);
 			case "replicatedataset":

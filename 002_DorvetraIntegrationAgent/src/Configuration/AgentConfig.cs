@@ -6,9 +6,6 @@ using System.Xml.Serialization;
 using System.Xml.Schema;
 
 
-using Dorvetra.Cryptography;
-using Dorvetra.Helpers;
-using Dorvetra.IntegrationAgent.Agents.Bali;
 using Dorvetra.IntegrationAgent.Extensibility;
 
 namespace Dorvetra.IntegrationAgent.Configuration

@@ -36,7 +36,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
             {
                 switch (this.Adapter.ToLower())
                 {
-                    case "dbadapter": this._adapter = new DbAdapter(); break;
                     case "bali1": this._adapter = new Bali1Adapter(); break;
                     case "mssql": this._adapter = new MsSqlAdapter(); break;
                     case "sqlite": this._adapter = new SQLiteAdapter(); break;
@@ -45,10 +44,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
                     case "excel": this._adapter = new ExcelAdapter(); break;
                     case "rest": this._adapter = new RestAdapter(); break;
                     case "restobjects": this._adapter = new RestObjectsAdapter(); break;
-                    case "one_invoice": this._adapter = new ONE_Invoice_Adapter(); break;
                     case "imap": this._adapter = new ImapAdapter(); break;
                     case "applicationmessage": this._adapter = new ApplicationMessageAdapter(); break;
-                    case "lul_soapmaster": this._adapter = new LUL_SoapMasterAdapter(); break;
                     case "folder": this._adapter = new FolderAdapter(); break;
                     default: this._adapter = PluginHelper.GetInstance<IAdapter>(this.Adapter); break;
                 }

@@ -1,6 +1,6 @@
 using Dorvetra.IntegrationAgent.Configuration.Triggers;
 using Dorvetra.IntegrationAgent.Extensibility;
-using Microsoft.AspNet.SignalR.Client.Hubs;
+using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json;
 using System;

@@ -9,8 +9,6 @@ using Dorvetra.IntegrationAgent.Extensibility;
 using System.Data;
 using Dorvetra.IntegrationAgent.Helpers;
 using Dorvetra.IntegrationAgent.Configuration.Actions;
-using Dorvetra.IntegrationAgent.Extensibility.Exceptions;
-using Dorvetra.IntegrationAgent.Utilities;
 
 
 namespace Dorvetra.IntegrationAgent.Configuration

@@ -317,27 +317,9 @@ namespace Dorvetra.IntegrationAgent.Helpers
                     return;
                 }
 
-                // Default to the bundled e_sqlite3 and only switch to winsqlite3 when it is newer.
-                SQLitePCL.SQLite3Provider_e_sqlite3 bundled = new SQLitePCL.SQLite3Provider_e_sqlite3();
-                int bundledVersion = bundled.sqlite3_libversion_number();
-                SQLitePCL.ISQLite3Provider chosen = bundled;
-                string chosenName = "e_sqlite3";
-
-                try
-                {
-                    SQLitePCL.ISQLite3Provider winsqlite = new SQLitePCL.SQLite3Provider_winsqlite3();
-                    // When winsqlite3 cannot be loaded, this constructor or the version call
-                    // throws, and the catch keeps the bundled provider.
-                    if (PreferWinsqlite(winsqlite.sqlite3_libversion_number(), bundledVersion))
-                    {
-                        chosen = winsqlite;
-                        chosenName = "winsqlite3";
-                    }
-                }
-                catch
-                {
-                    // winsqlite3 missing in this context. Keep the bundled e_sqlite3.
-                }
+                // The system's libsqlite3 is the provider that loads under Mono on Linux.
+                SQLitePCL.ISQLite3Provider chosen = new SQLitePCL.SQLite3Provider_sqlite3();
+                string chosenName = "sqlite3";
 
                 SQLitePCL.raw.SetProvider(chosen);
                 // Freezing stops any later SetProvider call from swapping the native library under

@@ -497,4 +497,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         public string XPath { get; set; }
         public Multiple Multiple { get; set; }
     }
+
+    /// <summary>
+    /// How several nodes matching an output XPath are returned.
+    /// </summary>
+    public enum Multiple
+    {
+        Joined,
+        First,
+        Split
+    }
 }

@@ -44,6 +44,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 Id = reader.GetAttribute("id");
                 ActionType = reader.GetAttribute("type");
+                Enabled = reader.GetAttributeValue("enabled", true);
                 // The element's text content is kept trimmed as the plug-in's raw configuration;
                 // reading it advances the reader past this element.
                 ActionConfig = reader.ReadElementContentAsString().Trim();

@@ -52,10 +52,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             // case-insensitively. Fields is never read here.
             if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == XML_NODE_NAME.ToLower())
             {
-                Id = reader.GetAttributeValue("id", null);
+                Id = reader.GetAttributeValue("id", (string)null);
                 Enabled = reader.GetAttributeValue("enabled", true);
-                QueryId = reader.GetAttributeValue("queryid", null);
-                DataSource = reader.GetAttributeValue("datasource", null);
+                QueryId = reader.GetAttributeValue("queryid", (string)null);
+                DataSource = reader.GetAttributeValue("datasource", (string)null);
             }
         }
         public void WriteXml(XmlWriter writer)

@@ -13,4 +13,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 			return fileInfo.Exists;
 		}
 	}
+
+	public interface IFileInfoProvider
+	{
+		bool ValidFilePath(string filePath);
+	}
 }

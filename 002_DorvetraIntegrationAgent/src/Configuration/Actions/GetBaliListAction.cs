@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Data;
 using Dorvetra.IntegrationAgent.Extensibility;
-using Dorvetra.IntegrationAgent.Configuration.ApiObjects;
 using System.Xml.Schema;
 using Newtonsoft.Json;
 using System.Data.SqlClient;

@@ -1,5 +1,4 @@
 using Dorvetra.IntegrationAgent.Extensibility;
-using Dorvetra.IntegrationAgent.Extensibility.Logging;
 using Dorvetra.IntegrationAgent.Helpers;
 using System;
 using System.IO;

@@ -3,7 +3,7 @@ using System.Data;
 using Dorvetra.IntegrationAgent.Configuration.Exceptions;
 using System.Collections.Generic;
 using System.IO;
-using System.Web.Helpers;
+using Newtonsoft.Json;
 using Dorvetra.IntegrationAgent.Extensibility;
 
 namespace Dorvetra.IntegrationAgent.Configuration.Actions
@@ -94,7 +94,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         private void ValidateResponse(string? responseBodyAsString)
         {
-            dynamic jsonResponseBody = Json.Decode(responseBodyAsString ?? "");
+            dynamic jsonResponseBody = JsonConvert.DeserializeObject<dynamic>(responseBodyAsString ?? "");
 
             var failedToParseApiResponse = jsonResponseBody == null;
             // A body that decodes but has no success member is treated as a success; only an

@@ -4,7 +4,7 @@ using System.Linq;
 using Dorvetra.IntegrationAgent.Extensibility;
 using System.Data;
 using System.IO;
-using Excel;
+using ExcelDataReader;
 using CsvHelper;
 using CsvHelper.Configuration;
 using System.Xml;
@@ -200,8 +200,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                 }
                 // excelReader stays null for any other extension; GetFromExcel only passes the
                 // Excel extensions listed above.
-                excelReader.IsFirstRowAsColumnNames = true;
-                dataSet = excelReader.AsDataSet();
+                dataSet = ReadDataSet(excelReader);
             }
 
             if (!string.IsNullOrEmpty(query))
@@ -225,6 +224,34 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                 resultTable = dataSet.Tables[query];
             }
             return resultTable;
+        }
+
+        /// <summary>
+        /// One table per sheet, named as the sheet, with its first row as the column names.
+        /// </summary>
+        private static DataSet ReadDataSet(IExcelDataReader excelReader)
+        {
+            var dataSet = new DataSet();
+            do
+            {
+                var table = dataSet.Tables.Add(excelReader.Name);
+                if (!excelReader.Read())
+                    continue;
+
+                for (int i = 0; i < excelReader.FieldCount; i++)
+                {
+                    var name = Convert.ToString(excelReader.GetValue(i));
+                    table.Columns.Add(string.IsNullOrEmpty(name) || table.Columns.Contains(name) ? "Column" + (i + 1) : name);
+                }
+                while (excelReader.Read())
+                {
+                    var values = new object[table.Columns.Count];
+                    for (int i = 0; i < values.Length && i < excelReader.FieldCount; i++)
+                        values[i] = excelReader.GetValue(i) ?? DBNull.Value;
+                    table.Rows.Add(values);
+                }
+            } while (excelReader.NextResult());
+            return dataSet;
         }
 
         private DataTable GetCsv(string filepath)

@@ -1,5 +1,4 @@
 using Dorvetra.IntegrationAgent.Configuration.Models.Bali1;
-using Dorvetra.IntegrationAgent.Core.Services;
 using Dorvetra.IntegrationAgent.Extensibility;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -84,7 +84,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
                 dueTime = _paused.Value + _period - current;
 
             _paused = null;
-            if (current + dueTime < current)
+            // Without a period the timer has fired its one time and is not rescheduled.
+            if (_period == TimeSpan.Zero)
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+            else if (current + dueTime < current)
                 _timer.Change(TimeSpan.Zero, _period);
             else
                 _timer.Change(dueTime, _period);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Dorvetra.IntegrationAgent.Extensibility;
-using Dorvetra.IntegrationAgent.Helpers.Database;
 using Dorvetra.IntegrationAgent.Helpers.Twitter;
 using System.Threading;
 

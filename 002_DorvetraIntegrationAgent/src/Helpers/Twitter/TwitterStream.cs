@@ -255,6 +255,29 @@ namespace Dorvetra.IntegrationAgent.Helpers.Twitter
     }
 
     [DataContract]
+    public class TwitterStatusModel
+    {
+        [DataMember]
+        public string id;
+
+        [DataMember]
+        public string text;
+
+        [DataMember]
+        public TwitterUserModel user;
+    }
+
+    [DataContract]
+    public class TwitterUserModel
+    {
+        [DataMember]
+        public string screen_name;
+
+        [DataMember]
+        public string name;
+    }
+
+    [DataContract]
 	public class TwitterGeoModel
 	{
         [DataMember]

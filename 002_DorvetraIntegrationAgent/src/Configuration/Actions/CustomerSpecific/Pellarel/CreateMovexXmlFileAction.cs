@@ -4,7 +4,6 @@ using System.Text;
 
 using Dorvetra.IntegrationAgent.Extensibility;
 using Dorvetra.IntegrationAgent.Helpers;
-using Dorvetra.IntegrationAgent.Data;
 using System.Xml.Serialization;
 using System.Xml;
 

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
+using Dorvetra.IntegrationAgent.Configuration.Models.Bali1;
 using Dorvetra.IntegrationAgent.Extensibility;
 
 namespace Dorvetra.IntegrationAgent.Helpers
@@ -7,8 +8,19 @@ namespace Dorvetra.IntegrationAgent.Helpers
     /// <summary>
     /// Bulk-loads rows into an existing SQL Server table.
     /// </summary>
-    public class SQL
+    public class SQLHelper
     {
+        /// <summary>
+        /// Replaces every row of this instance: rows whose InstanceId matches are deleted first,
+        /// then the whole DataTable is bulk-loaded.
+        /// </summary>
+        public static void SaveDataToTable(IConfigSettings config, IDataSource dataSource, string tableName, DataTable table, InstanceQuery formFieldQuery)
+        {
+            dataSource.Query(config, "DELETE FROM [" + tableName.Replace("]", "]]") + "] WHERE InstanceId = @InstanceId", null,
+                new SqlParameter("@InstanceId", formFieldQuery.InstanceId));
+            FillTable(config, dataSource, table, tableName);
+        }
+
         public static void FillTable(IConfigSettings config, IDataSource datasource, DataTable dt, string tableName)
         {
             // An empty source table skips the query and the connection entirely.

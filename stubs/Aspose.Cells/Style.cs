@@ -1,0 +1,11 @@
+// Stands in for Aspose.Cells.Style from the paid Aspose.Cells library.
+namespace Aspose.Cells
+{
+    public class Style
+    {
+        public Font Font { get; } = new Font();
+
+        /// <summary>Built-in number format index.</summary>
+        public int Number { get; set; }
+    }
+}
