@@ -57,6 +57,8 @@ namespace JalneRex.Tests
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (terminal)
+                info.EnvironmentVariables["TERM"] = "xterm";
             _process = Process.Start(info);
             return _process;
         }

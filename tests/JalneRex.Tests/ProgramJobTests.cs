@@ -49,10 +49,15 @@ namespace JalneRex.Tests
             {
                 var process = run.Start(terminal: true);
                 Assert.True(run.WaitForLog("Running..."), run.Log);
-                Thread.Sleep(1000);
-                process.StandardInput.Write("\u001bOP");
-                process.StandardInput.Flush();
-                Assert.True(run.WaitForLog("fired by operator"), run.Log);
+                // F1 is typed until the agent has read it: keys typed while Mono sets up the
+                // terminal are lost.
+                for (int i = 0; i < 20 && !run.Log.Contains("fired by operator"); i++)
+                {
+                    process.StandardInput.Write("\u001bOP");
+                    process.StandardInput.Flush();
+                    Thread.Sleep(1000);
+                }
+                Assert.Contains("fired by operator", run.Log);
             }
         }
 
