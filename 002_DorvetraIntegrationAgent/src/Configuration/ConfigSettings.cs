@@ -46,7 +46,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 			if (_apiConnection == null)
 			{
 				UserAgentGenerator userAgentGenerator = new UserAgentGenerator();
-				_apiConnection = new ApiConnection.ApiConnection(userAgentGenerator);
+				_apiConnection = new ApiConnection.ApiConnection(userAgentGenerator) { ApiDelay = ApiDelay };
 				_apiConnection.Initialize(ApiUrl, ApiKey, ApiUsername, ApiPassword, Id, ApiArgs, true);
 			}
 			else if (ensureConnection)

@@ -159,8 +159,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
                 if (response == null) { return null; }
                 // The reply is read with the reader's default encoding and is trimmed before it is
                 // returned.
-                string responseFromServer = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                return responseFromServer.Trim();
+                using (response) {
+                    string responseFromServer = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    return responseFromServer.Trim();
+                }
             }
         }
     }

@@ -225,7 +225,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                 string attachmentFilePaths = "";
                                 if (_action.IncludeAttachments && queryResultData.Columns.Contains("attachments"))
                                 {
-                                    attachmentFields = GetAttachmentFields(queryResultData.Rows[index]["attachments"].ToString(), _action.Attachments);
+                                    attachmentFilePaths = queryResultData.Rows[index]["attachments"].ToString();
+                                    attachmentFields = GetAttachmentFields(attachmentFilePaths, _action.Attachments);
                                 }
                                 
                                 string response = connection.MultipartFormRequest($"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.0/apps/{_action.ApplicationId}?message={VariableHelper.ProcessParameter(_action.MessageName, _config.Variables, _taskData.ActionResults)}", 
