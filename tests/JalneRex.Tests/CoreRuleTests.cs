@@ -30,11 +30,18 @@ namespace JalneRex.Tests
   <variables>
     <variable name=""folder"">/data</variable>
   </variables>
+  <datasources>
+    <datasource id=""d"" adapter=""xml"">
+      <empty/>
+      <URI>a.xml</URI>
+    </datasource>
+  </datasources>
   <triggers>
     <trigger id=""t"" type=""timer"">
       <Period>00:00:05</Period>
     </trigger>
     <trigger id=""off"" type=""manual"" enabled=""false"" log=""false"">
+      <empty/>
       <x>1</x>
     </trigger>
   </triggers>
@@ -60,6 +67,8 @@ namespace JalneRex.Tests
             Assert.Equal("00:00:05", config.Triggers["t"].Settings["period"]);
             Assert.False(config.Triggers["off"].Enabled);
             Assert.False(config.Triggers["off"].Log);
+            Assert.Equal("1", config.Triggers["off"].Settings["x"]);
+            Assert.Equal("a.xml", config.ConfigSettings.DataSources["d"].Settings["uri"]);
 
             var tasks = new List<Task>(config.Tasks);
             Assert.Equal(new[] { "a", "b" }, new[] { tasks[0].Id, tasks[1].Id });

@@ -62,7 +62,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
         /// <summary>
         /// Reads the id and adapter attributes, then each non-empty child element as a lowercased
-        /// setting. An empty child element is never read past, so the loop does not end.
+        /// setting; an empty child element is skipped.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
@@ -81,6 +81,10 @@ namespace Dorvetra.IntegrationAgent.Configuration
                     if (!reader.IsEmptyElement)
                     {
                         this.Settings[reader.LocalName.ToLower()] = reader.ReadElementContentAsString().Trim();
+                        reader.Skip();
+                    }
+                    else
+                    {
                         reader.Skip();
                     }
                 }

@@ -172,13 +172,16 @@ namespace Dorvetra.IntegrationAgent.Configuration
                 reader.Read();
 
                 // Each non-empty child element becomes a setting under its lowercased name, and a
-                // later duplicate overwrites an earlier one. An empty child element is never read
-                // past, so the loop does not end.
+                // later duplicate overwrites an earlier one. An empty child element is skipped.
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
                     if (!reader.IsEmptyElement)
                     {
                         this.Settings[reader.LocalName.ToLower()] = reader.ReadElementContentAsString().Trim();
+                        reader.Skip();
+                    }
+                    else
+                    {
                         reader.Skip();
                     }
                 }
