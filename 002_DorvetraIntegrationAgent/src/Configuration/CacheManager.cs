@@ -37,8 +37,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				return null;
 			}
 
-			DataTable cache = new DataTable();
-			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), string.Format("cache\\{0}.sqlite", cacheId));
+			DataTable cache = new DataTable(cacheId);
+			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), "cache", cacheId + ".sqlite");
 
 			// Pooling is off so the file is released on dispose and RemoveCache can delete it.
 			using (SqliteConnection connection = new SqliteConnection("Data Source=" + fileName + ";Pooling=false;"))
@@ -66,7 +66,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				CreateCache(cacheId, data);
 			}
 
-			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), string.Format("cache\\{0}.sqlite", cacheId));
+			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), "cache", cacheId + ".sqlite");
 			string connection = "Data Source=" + fileName + ";Pooling=false;";
 			string columns = string.Empty;
 			string values = string.Empty;
@@ -109,7 +109,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				return false;
 			}
 
-			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), string.Format("cache\\{0}.sqlite", cacheId));
+			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), "cache", cacheId + ".sqlite");
 			string connection = "Data Source=" + fileName + ";Pooling=false;";
 			string whereArguments = string.Empty;
 			var parameters = new List<SqliteParameter>();
@@ -242,7 +242,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 		/// </summary>
 		public static DataTable Filter(DataTable query, DataTable cache, Dictionary<string, string> operators)
 		{
-			if (cache == null || cache.Rows.Count == 0)
+			if (cache == null || cache.Rows.Count == 0 || operators.Count == 0)
 				return query;
 
 			// A null cache is checked first, so a null query is returned as is when the cache is

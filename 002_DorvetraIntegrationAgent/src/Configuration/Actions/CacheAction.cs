@@ -247,9 +247,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     }
 
                     // The column name is the whole value with the pattern replaced by the field
-                    // part, so "id=$q1.Name$" looks up column "id=Name" in row 0; a non-string
-                    // cell gives null.
-                    valuesToCache[name] = actionResult.Rows[0][value.Replace(pattern, parts[1])] as string;
+                    // part, so "id=$q1.Name$" looks up column "id=Name" in row 0.
+                    valuesToCache[name] = actionResult.Rows[0][value.Replace(pattern, parts[1])].ToString();
                 }
 
                 // The whole set of values replaces whatever is cached under this CacheId in one
