@@ -30,8 +30,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         private string _delimiter;
         private bool _hasPrimaryKeys;
         /// <summary>
-        /// These sets are fields, not locals, so keys and rows seen in earlier queries still count
-        /// in later ones.
+        /// Keys and rows seen so far in one query; each query starts them afresh, since the data
+        /// source keeps this adapter for the life of the process.
         /// </summary>
         private HashSet<string> _primaryKeyRows;
         private HashSet<string> _distinctRows;
@@ -85,6 +85,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         public DataTable Query(string query, List<string> fields, object[] dbParameters)
         {
             DataTable resultTable = null;
+            _primaryKeyRows = new HashSet<string>();
+            _distinctRows = new HashSet<string>();
 
             List<FileInfo> files = new List<FileInfo>();
             string filepath = !string.IsNullOrEmpty(_filePath) ? _filePath : string.Empty;
