@@ -1,6 +1,11 @@
 using Dorvetra.IntegrationAgent.Extensibility;
 using System;
 using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using CsvHelper;
+using Newtonsoft.Json;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -223,8 +228,24 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         result.WriteXml(filePath);
                         break;
                     case FileFormat.CSV:
+                        // A header row of column names, then one record per row.
+                        using (var writer = new StreamWriter(filePath, false, Encoding.UTF8))
+                        using (var csvWriter = new CsvWriter(writer, CultureInfo.CurrentCulture))
+                        {
+                            foreach (DataColumn column in result.Columns)
+                                csvWriter.WriteField(column.ColumnName);
+                            csvWriter.NextRecord();
+                            foreach (DataRow row in result.Rows)
+                            {
+                                foreach (var value in row.ItemArray)
+                                    csvWriter.WriteField(value);
+                                csvWriter.NextRecord();
+                            }
+                        }
                         break;
                     case FileFormat.JSON:
+                        // An array with one object per row, keyed by column name.
+                        File.WriteAllText(filePath, JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented));
                         break;
                 }
 
