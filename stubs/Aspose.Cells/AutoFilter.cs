@@ -1,13 +1,15 @@
 // Stands in for Aspose.Cells.AutoFilter from the paid Aspose.Cells library.
-using System;
+using NPOI.SS.Util;
 
 namespace Aspose.Cells
 {
     public class AutoFilter
     {
+        internal CellRangeAddress Range;
+
         public void SetRange(int row, int startColumn, int endColumn)
         {
-            throw new NotImplementedException("[local]");
+            Range = new CellRangeAddress(row, row, startColumn, endColumn);
         }
     }
 }

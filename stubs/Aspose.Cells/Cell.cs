@@ -5,26 +5,34 @@ namespace Aspose.Cells
 {
     public class Cell
     {
-        public string StringValue => throw new NotImplementedException("[local]");
+        /// <summary>The value as imported or put; Workbook.Save writes it by its type.</summary>
+        internal object Value;
+
+        internal Style Style = new Style();
+
+        public string StringValue => Convert.ToString(Value);
 
         public void PutValue(string stringValue)
         {
-            throw new NotImplementedException("[local]");
+            Value = stringValue;
         }
 
+        /// <summary>
+        /// With conversion, text that reads as a number is put as that number.
+        /// </summary>
         public void PutValue(string stringValue, bool isConverted)
         {
-            throw new NotImplementedException("[local]");
+            Value = isConverted && double.TryParse(stringValue, out var number) ? number : (object)stringValue;
         }
 
         public Style GetStyle()
         {
-            throw new NotImplementedException("[local]");
+            return Style.Copy();
         }
 
         public void SetStyle(Style style)
         {
-            throw new NotImplementedException("[local]");
+            Style = style.Copy();
         }
     }
 }

@@ -7,5 +7,10 @@ namespace Aspose.Cells
 
         /// <summary>Built-in number format index.</summary>
         public int Number { get; set; }
+
+        internal Style Copy()
+        {
+            return new Style { Number = Number, Font = { IsBold = Font.IsBold } };
+        }
     }
 }

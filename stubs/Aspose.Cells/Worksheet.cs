@@ -1,27 +1,38 @@
 // Stands in for Aspose.Cells.Worksheet from the paid Aspose.Cells library.
-using System;
-
 namespace Aspose.Cells
 {
     public class Worksheet
     {
-        public Cells Cells => throw new NotImplementedException("[local]");
+        internal readonly string Name;
 
-        public AutoFilter AutoFilter => throw new NotImplementedException("[local]");
+        /// <summary>Row, column, frozen rows and frozen columns, as FreezePanes was given them.</summary>
+        internal int[] Freeze;
+
+        internal bool FitColumns;
+        internal bool FitRows;
+
+        internal Worksheet(string name)
+        {
+            Name = name;
+        }
+
+        public Cells Cells { get; } = new Cells();
+
+        public AutoFilter AutoFilter { get; } = new AutoFilter();
 
         public void FreezePanes(int row, int column, int freezedRows, int freezedColumns)
         {
-            throw new NotImplementedException("[local]");
+            Freeze = new[] { row, column, freezedRows, freezedColumns };
         }
 
         public void AutoFitColumns()
         {
-            throw new NotImplementedException("[local]");
+            FitColumns = true;
         }
 
         public void AutoFitRows()
         {
-            throw new NotImplementedException("[local]");
+            FitRows = true;
         }
     }
 }
