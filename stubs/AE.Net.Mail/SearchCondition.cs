@@ -1,29 +1,32 @@
 // Stands in for AE.Net.Mail.SearchCondition from the unserved AE.Net.Mail library.
-using System.Collections.Generic;
-using System.Linq;
+using MailKit.Search;
 
 namespace AE.Net.Mail
 {
     /// <summary>
-    /// A conjunction of IMAP search keys; built here as plain data so the caller's expressions compile and keep their meaning.
+    /// A conjunction of IMAP search keys, held as the MailKit query that ImapClient hands on.
     /// </summary>
     public class SearchCondition
     {
-        private readonly IReadOnlyList<string> _terms;
+        internal SearchQuery Query { get; }
 
-        private SearchCondition(IEnumerable<string> terms)
+        private SearchCondition(SearchQuery query)
         {
-            _terms = terms.ToList();
+            Query = query;
         }
 
-        public static SearchCondition Undeleted() => new SearchCondition(new[] { "UNDELETED" });
+        public static SearchCondition Undeleted() => new SearchCondition(SearchQuery.NotDeleted);
 
-        public static SearchCondition Unseen() => new SearchCondition(new[] { "UNSEEN" });
+        public static SearchCondition Unseen() => new SearchCondition(SearchQuery.NotSeen);
 
-        public static SearchCondition From(string text) =>
-            new SearchCondition(new[] { "FROM \"" + (text ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" });
+        public static SearchCondition From(string text) => new SearchCondition(SearchQuery.FromContains(text ?? string.Empty));
 
-        public SearchCondition And(params SearchCondition[] other) =>
-            new SearchCondition(_terms.Concat(other.SelectMany(c => c._terms)));
+        public SearchCondition And(params SearchCondition[] other)
+        {
+            var query = Query;
+            foreach (var condition in other)
+                query = query.And(condition.Query);
+            return new SearchCondition(query);
+        }
     }
 }

@@ -225,7 +225,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         private FileInfo GetAllowedFileName(string tempFolder, string fileName, string postFileName)
         {
             FileInfo tempFile = new FileInfo(fileName);
-            string preFileName = tempFile.Name.Substring(0, tempFile.Name.LastIndexOf(tempFile.Extension));
+            string preFileName = tempFile.Name.Substring(0, tempFile.Name.Length - tempFile.Extension.Length);
             // Paths longer than MAX_FILE_PATH_LENGTH are cut from the base name. Example: 270
             // characters plus a 2-character suffix means 12 characters are removed, giving a
             // 260-character path.
