@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -205,7 +206,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 				var doc = new XmlDocument();
 				doc.Load(_action.TemplateFilePath);
 
-				foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+				foreach (XmlNode node in doc.DocumentElement.ChildNodes.Cast<XmlNode>().ToList())
 				{
 					LoopNode(node);
 				}
@@ -232,7 +233,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 						int from = int.Parse(node.Attributes.GetNamedItem("from").Value);
 						int to = int.Parse(node.Attributes.GetNamedItem("to").Value);
 
-						for (int n = from; n < (to - from) + 2; n++)
+						for (int n = from; n <= to; n++)
 						{
 							var clonedNode = node.FirstChild.Clone();
 
@@ -270,7 +271,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 						return;
 					}
 
-					foreach (XmlNode childNode in node.ChildNodes)
+					// The children are listed first: a repeating node removes itself and appends filled
+					// clones, which are not walked again.
+					foreach (XmlNode childNode in node.ChildNodes.Cast<XmlNode>().ToList())
 					{
 						LoopNode(childNode);
 					}

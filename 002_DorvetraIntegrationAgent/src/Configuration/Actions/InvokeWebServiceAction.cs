@@ -412,24 +412,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 WsdlImporter importer = new WsdlImporter(new MetadataSet(sections));
 
-                // This is where you have to import schemas referenced with xs:import
-
-                foreach (object obj in sd.Types.Schemas)
-                {
-                    foreach (XmlSchemaObject xmlSchemaObject in ((XmlSchema)obj).Includes)
-                    {
-                        if (xmlSchemaObject is XmlSchemaImport)
-                        {
-                            Uri baseUri = this.webServiceUri;
-                            if (!string.IsNullOrEmpty(((XmlSchemaExternal)xmlSchemaObject).SchemaLocation))
-                            {
-                                Uri resolvedUri = new Uri(baseUri, ((XmlSchemaExternal)xmlSchemaObject).SchemaLocation);
-                                XmlSchema importedSchema = XmlSchema.Read(GetHttpWebResponse(resolvedUri.ToString()), null);
-                                importer.XmlSchemas.Add(importedSchema);
-                            }
-                        }
-                    }
-                }
+                // Schemas referenced with xs:import are fetched by the importer itself; adding
+                // them here too declares their elements twice and no contract is imported.
 
                 ServiceContractGenerator xscgen = new ServiceContractGenerator();
 
@@ -458,7 +442,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 // Compiles against the listed framework assemblies; the /lib path lets the
                 // compiler find them under Program Files reference assemblies.
                 CodeDomProvider codeDomProvider = CodeDomProvider.CreateProvider("CSharp");
-                string[] assemblies = new[] { "System.Web.Services.dll", "System.Xml.dll", "System.ServiceModel.dll", "System.configuration.dll", "System.Runtime.Serialization.dll" };
+                string[] assemblies = new[] { "System.Web.Services.dll", "System.Xml.dll", "System.ServiceModel.dll", "System.Configuration.dll", "System.Runtime.Serialization.dll", "System.dll" };
                 string frameworkPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 var parameters = new CompilerParameters(assemblies)
                 {
@@ -493,7 +477,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 return CompileAssembly(serviceContractGenerator);
             }
 
-            private StreamReader GetHttpWebResponse(string url)
+            private TextReader GetHttpWebResponse(string url)
             {
                 if (string.IsNullOrEmpty(url))
                 {
@@ -512,11 +496,15 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     httpWebRequest.Credentials = credentials;
                 }
-                HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                // The body is always decoded as code page 1252, regardless of the charset the
-                // server declares.
-                Encoding encoding = Encoding.GetEncoding(1252);
-                return new StreamReader(httpWebResponse.GetResponseStream(), encoding);
+                // The body is read whole and the response disposed, so that the connection is
+                // freed for the next download.
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    // The body is always decoded as code page 1252, regardless of the charset the
+                    // server declares.
+                    Encoding encoding = Encoding.GetEncoding(1252);
+                    return new StringReader(new StreamReader(httpWebResponse.GetResponseStream(), encoding).ReadToEnd());
+                }
             }
         }
         #endregion Helper Classes
