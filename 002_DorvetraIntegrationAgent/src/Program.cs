@@ -27,6 +27,10 @@ namespace Dorvetra.IntegrationAgent
             // Regex calls in this AppDomain with no explicit timeout throw
             // RegexMatchTimeoutException after 5 seconds instead of running unbounded.
             AppDomain.CurrentDomain.SetData("REGEX_DEFAULT_MATCH_TIMEOUT", TimeSpan.FromSeconds(5));
+            // RabbitMQ.Client 6 (rmqsendmessage) sits in the rabbitmq subfolder, so that Mono's
+            // System.Messaging keeps finding its own RabbitMQ.Client 4.0.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => args.Name.StartsWith("RabbitMQ.Client,") && new AssemblyName(args.Name).Version.Major >= 5
+                ? Assembly.LoadFrom(Path.Combine(applicationPath, "rabbitmq", "RabbitMQ.Client.dll")) : null;
             // Switches are found by substring anywhere in the raw command line, and help is
             // checked first, so it wins over every other switch.
             if (Environment.CommandLine.Contains("-?") || Environment.CommandLine.Contains("/?"))

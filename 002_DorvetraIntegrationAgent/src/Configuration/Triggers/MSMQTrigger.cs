@@ -38,7 +38,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 
             this._queueName = settings["queue-name"];
 
-            string queuePath = string.Format(@".\private$\{0}", _queueName);
+            // "queue-host" names the machine that holds the queue; "." (this machine) by default.
+            string queuePath = string.Format(@"{0}\private$\{1}", settings.ContainsKey("queue-host") ? settings["queue-host"] : ".", _queueName);
             if (MessageQueue.Exists(queuePath))
             {
                 this._mq = new MessageQueue(queuePath);
@@ -48,7 +49,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
                 this._mq = MessageQueue.Create(queuePath);
             }
             this._mq.Formatter = new XmlMessageFormatter(new Type[] { typeof(string) });
-            this._mq.ReceiveCompleted += new ReceiveCompletedEventHandler(QueueMessageReceived);
             this._isActive = false;
         }
 
@@ -62,7 +62,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
         public bool Start()
         {
             // Only one receive is pending at a time; the handler starts the next one.
-            this._mq.BeginReceive();
+            this._mq.BeginReceive(MessageQueue.InfiniteTimeout, null, QueueMessageReceived);
 
             this._isActive = true;
             return this._isActive;
@@ -85,14 +85,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
         /// A failed EndReceive or a message that fails to parse or fire returns without
         /// BeginReceive, so no further messages are received.
         /// </summary>
-        private void QueueMessageReceived(Object source, ReceiveCompletedEventArgs args)
+        private void QueueMessageReceived(IAsyncResult asyncResult)
         {
-            MessageQueue queue = (MessageQueue)source;
-
             System.Messaging.Message message = new System.Messaging.Message();
             try
             {
-                message = queue.EndReceive(args.AsyncResult);
+                message = this._mq.EndReceive(asyncResult);
             }
             catch (Exception)
             {
@@ -124,7 +122,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
                 return;
             }
             
-            this._mq.BeginReceive();
+            this._mq.BeginReceive(MessageQueue.InfiniteTimeout, null, QueueMessageReceived);
         }
         
         
