@@ -8,8 +8,8 @@ using System.Threading;
 namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 {
     /// <summary>
-    /// Streams matching tweets on a background thread to a named queue; every setting key is
-    /// required and a missing one throws.
+    /// Streams matching tweets on a background thread to a named queue; every setting key but
+    /// queue-host and stream-url is required and a missing one throws.
     /// </summary>
     public class TwitterTrigger : ITriggerInstance
     {
@@ -23,6 +23,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
         string _customerSecret;
         string _trackKeywords;
         string _queueName;
+        string _queueHost;
+        string _streamUrl;
         Thread _twitterStreamThread;
         string _ignoreScreenName;
        
@@ -48,6 +50,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
             this._customerSecret = settings["customer-secret"];
             this._trackKeywords = settings["track-keywords"];
             this._queueName = settings["queue-name"];
+            // Optional: the machine that holds the queue ("." by default) and the filter stream's URL.
+            this._queueHost = settings.ContainsKey("queue-host") ? settings["queue-host"] : ".";
+            this._streamUrl = settings.ContainsKey("stream-url") ? settings["stream-url"] : null;
             // Stored lowercased so screen names can be compared case-insensitively.
             this._ignoreScreenName = settings["ignore-screen-name"].ToLower();
             this._isActive = false;
@@ -121,7 +126,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 
         void StreamToQueue(string accessToken, string accessTokenSecret, string customerKey, string customerSecret, string trackKeywords, string queueName)
         {
-            TwitterStream twitterStream = new TwitterStream(accessToken, accessTokenSecret, customerKey, customerSecret, trackKeywords, queueName);
+            TwitterStream twitterStream = new TwitterStream(accessToken, accessTokenSecret, customerKey, customerSecret, trackKeywords, queueName, _queueHost, _streamUrl);
             twitterStream.Stream2Queue(this);
         }
     }

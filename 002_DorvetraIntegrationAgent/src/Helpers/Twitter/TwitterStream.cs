@@ -23,9 +23,12 @@ namespace Dorvetra.IntegrationAgent.Helpers.Twitter
         private string _queueName;
         private string _trackKeywords;
         private string _streamUrl = "https://stream.twitter.com/1.1/statuses/filter.json";
+        private string _queueHost;
 
-        public TwitterStream(string accessToken, string accessTokenSecret, string customerKey, string customerSecret, string trackKeywords, string queueName)
+        public TwitterStream(string accessToken, string accessTokenSecret, string customerKey, string customerSecret, string trackKeywords, string queueName, string queueHost = ".", string streamUrl = null)
         {
+            _queueHost = queueHost;
+            _streamUrl = streamUrl ?? _streamUrl;
             _accessToken = accessToken;
             _accessTokenSecret = accessTokenSecret;
             _customerKey = customerKey;
@@ -66,7 +69,7 @@ namespace Dorvetra.IntegrationAgent.Helpers.Twitter
                 {
                     // Local private queue. It is created on first use when missing, and that needs
                     // the account to have rights to create queues.
-                    string _path = String.Format(@".\private$\{0}", _queueName);
+                    string _path = String.Format(@"{0}\private$\{1}", _queueHost, _queueName);
                     if (System.Messaging.MessageQueue.Exists(_path))
                     {
                         queue = new System.Messaging.MessageQueue(_path);
