@@ -1,5 +1,5 @@
 // Stands in for the Live REST API's instances: instances of apps, their objects (forms holding field
-// values, and files), and the messages sent to apps and instances.
+// values, and files), their tasks, and the messages sent to apps and instances.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -16,6 +16,9 @@ namespace LiveApi
             public string Id;
             public string AppId;
             public string Name;
+            public string Status = "Active";
+            public string StartDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            public List<Workitem> Tasks = new List<Workitem>();
             public List<ApiObject> Objects = new List<ApiObject>();
             public List<object> Messages = new List<object>();
         }
@@ -33,6 +36,15 @@ namespace LiveApi
             public Dictionary<string, string> Fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
 
+        class Workitem
+        {
+            public string Id;
+            public string Name;
+            public string Status = "Open";
+            public string CreatedDate = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            public string DeadlineDate;
+        }
+
         static readonly Dictionary<string, Instance> Instances = new Dictionary<string, Instance>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, ApiObject> Objects = new Dictionary<string, ApiObject>(StringComparer.OrdinalIgnoreCase);
 
@@ -41,9 +53,11 @@ namespace LiveApi
             Map("POST", "/instances", CreateInstance);
             Map("GET", "/instances/(?<id>[^/]+)", c => Find(Instances, c["id"]));
             Map("POST", "/instances/(?<id>[^/]+)", SendToInstance);
-            Map("GET", "/instances/(?<id>[^/]+)/objects", c => Page(Find(Instances, c["id"]).Objects.Select(o => new { o.Id, o.DataId, o.ObjectClass }), c));
+            Map("GET", "/instances/(?<id>[^/]+)/objects", c => Page(Find(Instances, c["id"]).Objects.Select(o => new { o.Id, o.DataId, o.ObjectClass, Type = o.Content == null ? "dataform" : "file", Name = o.FileName ?? o.DataId }), c));
             Map("POST", "/instances/(?<id>[^/]+)/objects", AddObjects);
-            Map("GET", "/objects/(?<id>[^/]+)/fields", c => Page(Find(Objects, c["id"]).Fields.Select(f => new { Name = f.Key, f.Value }), c));
+            Map("GET", "/instances/(?<id>[^/]+)/tasks", c => Page(Find(Instances, c["id"]).Tasks, c));
+            Map("POST", "/instances/(?<id>[^/]+)/tasks", AddTask);
+            Map("GET", "/objects/(?<id>[^/]+)/fields", c => Page(Find(Objects, c["id"]).Fields.Select(f => new { Id = f.Key, Name = f.Key, f.Value, FieldType = FieldType(f.Value) }), c));
             Map("POST", "/objects/(?<id>[^/]+)/fields", UpdateFields);
             Map("GET", "/objects/(?<id>[^/]+)/file", GetFile);
             Map("POST", "/apps/(?<app>[^/]+)", SendToApp);
@@ -61,19 +75,19 @@ namespace LiveApi
         static ApiObject AddObject(Instance instance, string dataId, NameValueCollection fields = null, Part file = null)
         {
             var obj = new ApiObject { Id = NewId(), DataId = dataId, ObjectClass = file == null ? "Form" : "File", FileName = file?.FileName, FileType = file?.ContentType, Content = file?.Data };
+            instance.Objects.Add(obj);
+            Objects[obj.Id] = obj;
             if (fields != null)
             {
                 SetFields(obj, fields);
             }
-            instance.Objects.Add(obj);
-            Objects[obj.Id] = obj;
             return obj;
         }
 
         static int SetFields(ApiObject obj, NameValueCollection fields)
         {
             var keys = fields.AllKeys.Where(k => !k.Equals("dataid", StringComparison.OrdinalIgnoreCase)).ToList();
-            keys.ForEach(k => obj.Fields[k] = fields[k]);
+            keys.ForEach(k => RecordChange(obj, k, obj.Fields[k] = fields[k]));
             return keys.Count;
         }
 
@@ -115,6 +129,26 @@ namespace LiveApi
                 items.Add(AddObject(instance, form["dataid"], form));
             }
             return new { success = items.Count > 0, InstanceId = instance.Id, Items = items };
+        }
+
+        /// <summary>
+        /// A value ending in "_" and the id of a file object names that file: a file upload field.
+        /// </summary>
+        static string FieldType(string value)
+        {
+            return value != null && value.Length >= 37 && Objects.TryGetValue(value.Substring(value.Length - 36), out var file) && file.Content != null ? "fileuploadfield" : "textfield";
+        }
+
+        /// <summary>
+        /// Form fields name and deadline make an open task of the instance.
+        /// </summary>
+        static object AddTask(Call call)
+        {
+            var instance = Find(Instances, call["id"]);
+            var form = call.Form();
+            var task = new Workitem { Id = NewId(), Name = form["name"], DeadlineDate = form["deadline"] };
+            instance.Tasks.Add(task);
+            return new { success = true, InstanceId = instance.Id, TaskId = task.Id };
         }
 
         static object UpdateFields(Call call)

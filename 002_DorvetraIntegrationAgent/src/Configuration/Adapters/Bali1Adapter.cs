@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Dorvetra.IntegrationAgent.Configuration.Services;
 using Dorvetra.IntegrationAgent.Extensibility;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 
 namespace Dorvetra.IntegrationAgent.Configuration.Adapters
 {
@@ -17,9 +20,26 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             _config = config;
         }
 
+        /// <summary>
+        /// Type picks the service (formfielddata, instancedata, workitemdata or formfieldchanges,
+        /// in any case), which stores its rows in the datasource the query names and returns them.
+        /// </summary>
         public DataTable Query(string queryExpression, List<string> fields, object[] dbParameters)
         {
-            throw new NotImplementedException("[formdata]");
+            var query = JsonConvert.DeserializeObject<Configuration.Models.Bali1.Bali1Query>(queryExpression);
+            var connection = _config.GetAPIConnection(true);
+            // The services add paths such as /api/v1.0/instances to the API address's scheme and authority.
+            var baseurl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority);
+            var services = ServiceProviderFactory.ServiceProvider;
+
+            switch (query.Type?.ToLower())
+            {
+                case "formfielddata": return services.GetService<IFormFieldDataService>().GetFormFieldDataAndStore(query, _config, connection, baseurl);
+                case "instancedata": return services.GetService<IInstanceDataService>().GetInstanceDataAndStore(query, _config, connection, baseurl);
+                case "workitemdata": return services.GetService<IWorkItemDataService>().GetWorkitemDataAndStore(query, _config, connection, baseurl);
+                case "formfieldchanges": return services.GetService<IFormFieldChangesService>().GetFormFieldChangesAndStore(query, _config, connection, baseurl);
+                default: throw new ArgumentException("Unknown bali1 query type: " + query.Type);
+            }
         }
     }
 }
