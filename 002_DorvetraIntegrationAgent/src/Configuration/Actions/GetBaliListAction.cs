@@ -6,7 +6,7 @@ using System.Data;
 using Dorvetra.IntegrationAgent.Extensibility;
 using System.Xml.Schema;
 using Newtonsoft.Json;
-using System.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using System.Web;
 
 namespace Dorvetra.IntegrationAgent.Configuration.Actions
@@ -124,21 +124,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 Query("create table if not exists List (listId text primary key, lastRun text)");
                 _key = _listInfo.Type == "Workitems" ? "Workitem_ObjectID" : "Instance_ObjectID";
-                var (query, sqlParameters) = BuildQueryWithParameters($"List_{_action.ListId}");
-                Query(query, sqlParameters);
-                (query, sqlParameters) = BuildQueryWithParameters($"List_{_action.ListId}_Dump");
-                Query(query, sqlParameters);
-            }
-
-            private (string query, SqlParameter[] sqlParameters) BuildQueryWithParameters(string tableName)
-            {
-                string[] cols = _listInfo.Columns.Where(a => a.Hidden != true).OrderBy(a => a.DataIndex).Select(a => $"{QuoteIdentifier(a.Heading)} Text").ToArray();
-                string query = $"create table if not exists [{tableName}] (@key text primary key, @cols)";
-                SqlParameter[] sqlParameters = {
-                                new SqlParameter("@key", _key),
-                                new SqlParameter("@cols", string.Join(", ", cols))
-                            };
-                return (query, sqlParameters);
+                Query(GetTableDef($"List_{_action.ListId}"));
+                Query(GetTableDef($"List_{_action.ListId}_Dump"));
             }
 
             private string GetTableDef(string tableName)
@@ -167,9 +154,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private void CompleteRerun()
             {
                 _rowsFetched = 0;
-                string query = "Delete from [List] where listId = '@listId'";
-                SqlParameter[] sqlParameters = {
-                                new SqlParameter("@listId", _action.ListId)
+                string query = "Delete from [List] where listId = @listId";
+                SqliteParameter[] sqlParameters = {
+                                new SqliteParameter("@listId", _action.ListId)
                             };
                 Query(query, sqlParameters);
                 InsertListDataToTable();
@@ -200,19 +187,19 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 TransferDataToProdTable();
 
-                string query = "insert or replace into List(listId, lastRun) values ('@listId', '@toDate')";
-                SqlParameter[] sqlParameters = {
-                                    new SqlParameter("@listId", _action.ListId),
-                                    new SqlParameter("@toDate", _toDate)
+                string query = "insert or replace into List(listId, lastRun) values (@listId, @toDate)";
+                SqliteParameter[] sqlParameters = {
+                                    new SqliteParameter("@listId", _action.ListId),
+                                    new SqliteParameter("@toDate", _toDate)
                                 };
                 Query(query, sqlParameters);
             }
 
             private string GetLastRun()
             {
-                string query = "select lastRun from List where listId = '@listId'";
-                SqlParameter[] sqlParameters = {
-                                    new SqlParameter("@listId", _action.ListId)
+                string query = "select lastRun from List where listId = @listId";
+                SqliteParameter[] sqlParameters = {
+                                    new SqliteParameter("@listId", _action.ListId)
                                 };
                 var queryResult = Query(query, sqlParameters);
                 if (queryResult.Rows.Count != 1)
@@ -281,36 +268,32 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     return;
                 }
                 string[] cols = _listInfo.Columns.Where(a => a.Hidden != true).OrderBy(a => a.DataIndex).Select(a => QuoteIdentifier(a.Heading)).ToArray();
-                string query = $"insert into [List_{_action.ListId}_Dump] (@key, @cols) values ";
-                SqlParameter[] sqlParameters = {
-                                    new SqlParameter("@key", _key),
-                                    new SqlParameter("@cols", string.Join(", ", cols))
-                                };
+                string query = $"insert into [List_{_action.ListId}_Dump] ({_key}, {string.Join(", ", cols)}) values ";
+                SqliteParameter[] sqlParameters = { };
                 List<string> rowsData = new List<string>();
                 int rowIdx = 0;
                 foreach (var row in listData)
                 {
                     List<string> insertData = new List<string>();
-                    insertData.Add(QuoteLiteral((string)row[_key].ToString()));
+                    insertData.Add((string)row[_key].ToString());
                     foreach (var col in _listInfo.Columns.Where(a => a.Hidden != true).OrderBy(a => a.DataIndex))
                     {
                         if (col.Datatype == "complex" && col.Name == "Instance_CombinedStatus")
                         {
-                            insertData.Add(QuoteLiteral((string)row[col.Name].StatusWord.ToString()));
+                            insertData.Add((string)row[col.Name].StatusWord.ToString());
                         }
                         else
                         {
-                            insertData.Add(QuoteLiteral((string)row[col.Name].ToString()));
+                            insertData.Add((string)row[col.Name].ToString());
                         }
                     }
 
-                    string rowData = $"rowData{rowIdx}";
-                    rowsData.Add($"(@{rowData})");
-                    sqlParameters = sqlParameters.Append(new SqlParameter($"@{rowData}", string.Join(", ", insertData))).ToArray();
+                    // Each value is a parameter of its own, @r<row>c<column>.
+                    rowsData.Add("(" + string.Join(", ", insertData.Select((value, i) => $"@r{rowIdx}c{i}")) + ")");
+                    sqlParameters = sqlParameters.Concat(insertData.Select((value, i) => new SqliteParameter($"@r{rowIdx}c{i}", value))).ToArray();
                     rowIdx++;
                 }
-                query += "@rowsData";
-                sqlParameters = sqlParameters.Append(new SqlParameter("@rowsData", string.Join(", ", rowsData))).ToArray();
+                query += string.Join(", ", rowsData);
                 Query(query, sqlParameters);
             }
 
@@ -327,21 +310,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private void InsertAndUpdate()
             {
                 string cols = string.Join(", ", _listInfo.Columns.Where(a => a.Hidden != true).OrderBy(a => a.DataIndex).Select(a => QuoteIdentifier(a.Heading)).ToArray());
-                string query = $"insert or replace into [List_{_action.ListId}] (@key, @cols) select @key, @cols from [List_{_action.ListId}_Dump]";
-                SqlParameter[] sqlParameters = {
-                                    new SqlParameter("@key", _key),
-                                    new SqlParameter("@cols", string.Join(", ", cols))
-                                };
-                Query(query, sqlParameters);
+                string query = $"insert or replace into [List_{_action.ListId}] ({_key}, {cols}) select {_key}, {cols} from [List_{_action.ListId}_Dump]";
+                Query(query);
             }
 
             private void DeleteRemovedRows()
             {
-                string query = $"delete from [List_{_action.ListId}] where [@key] in (select p.[@key] from [List_{_action.ListId}] p left outer join [List_{_action.ListId}_Dump] d on p.[@key] = d.[@key] where d.[@key] is null)";
-                SqlParameter[] sqlParameters = {
-                                    new SqlParameter("@key", _key)
-                                };
-                Query(query, sqlParameters);
+                string query = $"delete from [List_{_action.ListId}] where [{_key}] in (select p.[{_key}] from [List_{_action.ListId}] p left outer join [List_{_action.ListId}_Dump] d on p.[{_key}] = d.[{_key}] where d.[{_key}] is null)";
+                Query(query);
             }
 
             private void ClearDumpTable()
@@ -364,7 +340,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
             }
 
-            private DataTable Query(string query, SqlParameter[] sqlParameters = null)
+            private DataTable Query(string query, SqliteParameter[] sqlParameters = null)
             {
                 return _config.DataSources[_action.SqliteDatasource].Query(_config, query, null, sqlParameters);
             }
