@@ -20,7 +20,6 @@ namespace LiveApi
             public string DataFormFieldName;
             public string Value;
             public string DisplayValue;
-            public bool IsRedacted;
         }
 
         static readonly List<FormChange> FormChanges = new List<FormChange>();
