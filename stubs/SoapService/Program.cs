@@ -1,5 +1,6 @@
 // Stands in for a SOAP 1.1 web service (document/literal) for the callws and invokewebservice actions.
-// Usage: SoapService.exe PORT. Listens on http://127.0.0.1:PORT/ only; any path is the service.
+// Also stands in for the customer's invoice web service of the createesabinvoice action at POST /invoices.
+// Usage: SoapService.exe PORT. Listens on http://127.0.0.1:PORT/ only; any other path is the SOAP service.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -39,6 +40,8 @@ namespace SoapService
                         body = Wsdl(url);
                     else if (request.HttpMethod == "GET" && request.Url.Query.StartsWith("?xsd", StringComparison.OrdinalIgnoreCase))
                         body = Schema();
+                    else if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/invoices")
+                        body = Invoice(XDocument.Load(request.InputStream));
                     else
                         body = Answer(request.Headers["SOAPAction"], XDocument.Load(request.InputStream));
                 }
@@ -68,6 +71,24 @@ namespace SoapService
                 : operation == "Add" ? new[] { values.Sum(v => decimal.Parse(v, CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture) }
                 : throw new ArgumentException("Unknown operation '" + operation + "'.");
             return Envelope(new XElement(Ns + (operation + "Response"), results.Select(r => new XElement(Ns + (operation + "Result"), r))));
+        }
+
+        private static int _orders;
+
+        /// <summary>
+        /// Stands in for the customer's invoice web service: reads the posted Invoice and answers an
+        /// Invoice holding a new OrderNumber (a running number, the business id and the line count),
+        /// the number of lines and their total. An invoice without lines is refused.
+        /// </summary>
+        private static string Invoice(XDocument invoice)
+        {
+            var lines = invoice.Root.Name.LocalName != "Invoice" ? null : invoice.Root.Element("InvoiceLines")?.Elements("InvoiceLine").ToList();
+            if (lines == null || lines.Count == 0)
+                throw new ArgumentException("The invoice has no lines.");
+            Func<XElement, string, decimal> number = (line, name) => decimal.Parse((string)line.Element(name), CultureInfo.InvariantCulture);
+            var total = lines.Sum(l => number(l, "Quantity") * number(l, "Price"));
+            return new XElement("Invoice", new XElement("OrderNumber", $"{++_orders}-{(string)invoice.Root.Element("BusinessId")}-{lines.Count}"),
+                new XElement("Lines", lines.Count), new XElement("Total", total.ToString(CultureInfo.InvariantCulture))).ToString();
         }
 
         private static string Envelope(XElement content) =>

@@ -336,13 +336,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE
                     stream.Write(data, 0, data.Length);
                 }
 
-                // GetResponse throws a WebException on an error status. The response and its
-                // stream are not disposed here.
-                var response = (HttpWebResponse)request.GetResponse();
+                // GetResponse throws a WebException on an error status. The response is disposed,
+                // or later requests to the same host wait for a free connection.
+                using (var response = (HttpWebResponse)request.GetResponse())
+                {
+                    var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
-                var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
-
-                return responseString.Trim();
+                    return responseString.Trim();
+                }
             }
 
             /// <summary>
