@@ -110,9 +110,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
 
             using (SearchResultCollection src = dsrch.FindAll())
             {
-                // Columns come from PropertiesLoaded, so a property that a result has but is not
-                // among them would have no column when the row is filled.
-                foreach (string name in src.PropertiesLoaded)
+                // Columns come from the requested fields, so they exist even when no result has
+                // a value; a property a result brings beyond them gets its column when met.
+                foreach (string name in (fields ?? new List<string>()).Where(f => !newTable.Columns.Contains(f)))
                 {
                     newTable.Columns.Add(name);
                 }
@@ -122,6 +122,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                     DataRow row = newTable.NewRow();
                     foreach (string propertyName in result.Properties.PropertyNames)
                     {
+                        if (!newTable.Columns.Contains(propertyName))
+                        {
+                            newTable.Columns.Add(propertyName);
+                        }
                         // Values are read again through GetDirectoryEntry, one bind per result,
                         // rather than from the search result itself.
                         PropertyValueCollection pvc = result.GetDirectoryEntry().Properties[propertyName];
