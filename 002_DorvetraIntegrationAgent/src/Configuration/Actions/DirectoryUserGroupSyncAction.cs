@@ -188,9 +188,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     var users = GetSpaceUsersPaged(apiConnection, skip, take);
 
-                    // The loop stops at the first page that comes back null or empty after
-                    // filtering by origin, key and disabled state.
-                    if (users == null || users.Count == 0)
+                    // The loop stops at the first page that comes back empty. A page left empty by
+                    // filtering on origin, key and disabled state gives an empty dictionary.
+                    if (users == null)
                         break;
 
                     if (spaceUsers.Count == 0)
@@ -223,7 +223,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 // Only enabled users from UserOrigin that have a non-empty OriginKey are kept.
                 // ToDictionary throws if two of them on the same page share an OriginKey.
-                if (spaceUsers.TotalCount > 0)
+                if (spaceUsers.TotalCount > 0 && spaceUsers.Data.Count > 0)
                     users = spaceUsers.Data.Where(u => u.Origin == _action.UserOrigin && !string.IsNullOrEmpty(u.OriginKey) && !u.Disabled).ToDictionary(u => u.OriginKey, u => u);
 
                 return users;

@@ -239,15 +239,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 while (true)
                 {
                     var u = GetSpaceUsersPaged(skip, take);
-                    // A null result means either TotalCount was 0 or no user on the page matched
-                    // this origin. Both end paging, so a page made up only of users from other
-                    // origins stops the scan early.
-                    if (u == null || u.Count == 0)
+                    // A null result means the page was empty. A page without users of this origin
+                    // gives an empty dictionary and paging goes on.
+                    if (u == null)
                     {
                         break;
                     }
-                    // The first non-empty page is adopted as the result dictionary, and later
-                    // pages are merged into it.
+                    // The first page with users of this origin is adopted as the result
+                    // dictionary, and later pages are merged into it.
                     if (spaceUsers.Count == 0)
                     {
                         spaceUsers = u;
@@ -262,8 +261,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         }
                     }
                     // Skip advances by whole pages: with take 1000, the second call skips 1000 and
-                    // the third skips 2000. The loop ends only when a page yields no matching
-                    // users.
+                    // the third skips 2000. The loop ends only when a page comes back empty.
                     skip = take * loopCount;
                     loopCount++;
                 }
@@ -280,7 +278,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 string responseStr = _apiConnection.Request(url, "text/xml", "GET", "", _action.GetType(), _apiConnection.Ticket);
 
                 var response = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(responseStr);
-                if (response.TotalCount > 0)
+                if (response.TotalCount > 0 && response.Data.Count > 0)
                 {
                     // Only users created by this origin with a non-empty key are kept, so users
                     // from other origins are never updated or disabled. Keys are lowercased here.

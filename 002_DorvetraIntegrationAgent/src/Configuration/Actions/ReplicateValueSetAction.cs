@@ -247,13 +247,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 foreach(var instance in instances)
                 {
                     // Batches hold at most 100 values; the counter starts at 1, so the 101st value
-                    // first sends the full batch and then starts a new one.
+                    // first sends the full batch and then starts a new one, in which it is the
+                    // first and the next value the second.
                     if(count++ > BATCH_SIZE)
                     {
                         Api_DeleteValues(apiConnection, deleteValues);
                         deleteValues = new TypeInstancesPostRequest();
                         deleteValues.Namespace = _action.TypeNamespace;
-                        count = 1;
+                        count = 2;
                     }
 
                     deleteValues.Values.Add(new TypeInstancesPostRequest.TypeInstance()
@@ -292,7 +293,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         Api_AddUpdateValues(apiConnection, newValues);
                         newValues = new TypeInstancesPostRequest();
                         newValues.Namespace = _action.TypeNamespace;
-                        count = 1;
+                        count = 2;
                     }
 
                     newValues.Values.Add(new TypeInstancesPostRequest.TypeInstance()
