@@ -14,21 +14,21 @@ namespace LiveApi
     {
         class DomainUser
         {
-            public string Domain;
-            public int UserId;
-            public string Origin;
-            public string OriginKey;
-            public string FirstName;
-            public string LastName;
-            public string Email;
-            public string LocalizationCode;
-            public string Title;
-            public string Department;
-            public string Country;
-            public string Telephone;
-            public bool Disabled;
-            public JToken SpacePermissions;
-            public List<int> GroupIds = new List<int>();
+            public string Domain { get; set; }
+            public int UserId { get; set; }
+            public string Origin { get; set; }
+            public string OriginKey { get; set; }
+            public string FirstName { get; set; }
+            public string LastName { get; set; }
+            public string Email { get; set; }
+            public string LocalizationCode { get; set; }
+            public string Title { get; set; }
+            public string Department { get; set; }
+            public string Country { get; set; }
+            public string Telephone { get; set; }
+            public bool Disabled { get; set; }
+            public JToken SpacePermissions { get; set; }
+            public List<int> GroupIds { get; set; } = new List<int>();
         }
 
         class DomainGroup
