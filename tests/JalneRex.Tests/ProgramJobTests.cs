@@ -145,14 +145,14 @@ namespace JalneRex.Tests
         public void DelayAndSleepPauseTheTask()
         {
             var config = AgentRun.Config(OnceTask(
-                "<log>before</log><delay delaytimeseconds=\"1\">x</delay><sleep timeout=\"1000\">x</sleep><log>after</log>"));
+                "<log>before</log><delay delaytimeseconds=\"2\">x</delay><sleep timeout=\"2000\">x</sleep><log>after</log>"));
             using (var run = new AgentRun(config))
             {
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 run.RunToExit();
                 Assert.Contains("after", run.Log);
                 Assert.Contains("completed successfully", run.Log);
-                Assert.True(watch.ElapsedMilliseconds >= 2000);
+                Assert.True(watch.ElapsedMilliseconds >= 4000);
             }
         }
 
