@@ -5,8 +5,9 @@ using System.IO;
 namespace Dorvetra.IntegrationAgent
 {
     /// <summary>
-    /// Hands out file paths for generated files; those placed in the temp folder are deleted by
-    /// Cleanup when the task's actions have run. Files in a given output folder are kept.
+    /// Hands out file paths for generated files; those placed in the temp folder are deleted, with
+    /// their folder, by Cleanup when the task's actions have run. Files in a given output folder
+    /// are kept.
     /// </summary>
     public class TempFileManager
     {
@@ -33,6 +34,7 @@ namespace Dorvetra.IntegrationAgent
                     try
                     {
                         File.Delete(file);
+                        Directory.Delete(Path.GetDirectoryName(file));
                     }
                     catch (Exception)
                     {

@@ -26,7 +26,6 @@ namespace LiveApi
             Map("POST", "/applicationmessages", FetchMessages);
             Map("GET", "/applicationmessages", FetchMessages);
             Map("POST", "/applicationmessages/(?<queue>[^/]+)", PostMessages);
-            Map("GET", "/applicationmessages/(?<queue>[^/]+)", c => Page(InQueue(c["queue"]), c));
         }
 
         static IEnumerable<ApplicationMessage> InQueue(string queue)

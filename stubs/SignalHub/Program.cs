@@ -1,7 +1,7 @@
 // Stands in for the maker's signal hub, a SignalR 2 server that no package serves. It speaks SignalR 2 long polling
 // under http://127.0.0.1:PORT/signalr/ with one hub, "SignalHub": the agent invokes SubscribeToQueues, Ping, Ack,
 // DelayMessage, SendMessage and SendReply, and the hub calls Signal, RequestReply and Error on the client.
-// Usage: SignalHub.exe PORT [REDELIVERY_SECONDS]
+// Usage: SignalHub.exe PORT
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,15 +37,13 @@ namespace SignalHub
         static readonly Dictionary<string, Queue> Queues = new Dictionary<string, Queue>();
         // Client calls waiting for each connection's next poll.
         static readonly Dictionary<string, List<JObject>> Outboxes = new Dictionary<string, List<JObject>>();
-        static TimeSpan Redelivery = TimeSpan.FromSeconds(10);
+        static readonly TimeSpan Redelivery = TimeSpan.FromSeconds(10);
         static long LastTag, Cursor;
 
         static void Main(string[] args)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", int.Parse(args[0])));
-            if (args.Length > 1)
-                Redelivery = TimeSpan.FromSeconds(int.Parse(args[1]));
             listener.Start();
             Console.WriteLine("Signal hub listening on http://127.0.0.1:{0}/signalr", args[0]);
             new Thread(Deliver) { IsBackground = true }.Start();
@@ -93,9 +91,6 @@ namespace SignalHub
                         break;
                     case "abort":
                         Disconnect(token);
-                        break;
-                    case "ping":
-                        reply = "{\"Response\":\"pong\"}";
                         break;
                     default:
                         throw new KeyNotFoundException("No such resource");

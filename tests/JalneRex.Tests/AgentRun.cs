@@ -101,10 +101,19 @@ namespace JalneRex.Tests
 
         public void Dispose()
         {
-            // The agent may run under script, so every process started from this folder is ended.
-            try { Process.Start("pkill", "-9 -f \"" + Folder + "\"").WaitForExit(); } catch (Exception) { }
-            try { if (_process != null && !_process.HasExited) _process.Kill(); } catch (Exception) { }
+            // The agent may run under script, so the processes it started are ended first, by PID.
+            if (_process != null)
+                Kill(_process.Id);
             try { Directory.Delete(Folder, true); } catch (Exception) { }
+        }
+
+        private static void Kill(int pid)
+        {
+            var children = string.Format("/proc/{0}/task/{0}/children", pid);
+            if (File.Exists(children))
+                foreach (var child in File.ReadAllText(children).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    Kill(int.Parse(child));
+            try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
         }
 
         /// <summary>

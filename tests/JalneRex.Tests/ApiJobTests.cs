@@ -9,8 +9,8 @@ namespace JalneRex.Tests
     /// </summary>
     public class ApiJobTests
     {
-        private static string Config(LiveApiServer api, string datasources, string actions, string apiKey = LiveApiServer.ApiKey) =>
-            AgentRun.Config(api.ConfigElements(apiKey) +
+        private static string Config(LiveApiServer api, string datasources, string actions) =>
+            AgentRun.Config(api.ConfigElements() +
                 (datasources == "" ? "" : "<datasources>" + datasources + "</datasources>") +
                 "<triggers><trigger id=\"start\" type=\"once\"></trigger></triggers>" +
                 "<tasks><task id=\"job\" trigger=\"start\">" + actions + "</task></tasks>" +
@@ -37,7 +37,7 @@ namespace JalneRex.Tests
         [Fact]
         public void UnreachableApiRunsTheConfigErrorActionsWithTheErrorText()
         {
-            var config = AgentRun.Config("<apiurl>http://127.0.0.1:" + LiveApiServer.FreePort() + "/api</apiurl>" +
+            var config = AgentRun.Config("<apiurl>http://127.0.0.1:" + Servers.FreePort() + "/api</apiurl>" +
                 "<triggers><trigger id=\"start\" type=\"once\"></trigger></triggers>" +
                 "<tasks><task trigger=\"start\"><log>should not run</log></task></tasks>" +
                 "<on event=\"error\"><log>on error: $failedActionText$</log></on>", "");

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 
 namespace JalneRex.Tests
 {
@@ -24,7 +23,7 @@ namespace JalneRex.Tests
 
         public LiveApiServer()
         {
-            Port = FreePort();
+            Port = Servers.FreePort();
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveApi.exe") + "\" " +
                 Port + " " + ApiKey + " " + User + " " + Password)
             {
@@ -42,8 +41,8 @@ namespace JalneRex.Tests
         /// <summary>
         /// The agent.xml elements that point a config at this server.
         /// </summary>
-        public string ConfigElements(string apiKey = ApiKey) =>
-            "<apiurl>" + Url + "</apiurl><apikey>" + apiKey + "</apikey><apiusername>" + User +
+        public string ConfigElements() =>
+            "<apiurl>" + Url + "</apiurl><apikey>" + ApiKey + "</apikey><apiusername>" + User +
             "</apiusername><apipassword>" + Password + "</apipassword>";
 
         /// <summary>
@@ -66,15 +65,6 @@ namespace JalneRex.Tests
                 client.Headers[HttpRequestHeader.ContentType] = contentType;
                 return client.UploadString(Root + path, method, body ?? "");
             }
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()

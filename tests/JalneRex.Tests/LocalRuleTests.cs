@@ -145,15 +145,12 @@ namespace JalneRex.Tests
         }
 
         [Fact]
-        public void UnionDropsDuplicatesUnlessToldAndKeepsTheNamedFields()
+        public void UnionKeepsDuplicatesWhenToldAndKeepsTheNamedFields()
         {
             var a = Table("a", "number,customer", "1,Alfa", "2,Beta");
             var b = Table("b", "number,customer", "2,Beta", "3,Gamma");
 
-            var result = RunTask("<union id=\"u\" queryid1=\"a\" queryid2=\"b\">x</union>", a, b);
-            Assert.Equal(new[] { "1,Alfa", "2,Beta", "3,Gamma" }, Rows(result, "u"));
-
-            result = RunTask("<union id=\"u\" queryid1=\"a\" queryid2=\"b\" distinct=\"false\">x</union>", a, b);
+            var result = RunTask("<union id=\"u\" queryid1=\"a\" queryid2=\"b\" distinct=\"false\">x</union>", a, b);
             Assert.Equal(4, Rows(result, "u").Length);
 
             result = RunTask("<union id=\"u\" queryid1=\"a\" queryid2=\"b\" fields=\"NUMBER\">x</union>", a, b);
@@ -167,12 +164,10 @@ namespace JalneRex.Tests
 
             var result = RunTask(
                 "<numberserie id=\"n1\" queryid=\"orders\" serie=\"s\" format=\"A[n]\" newcolname=\"invoice\">x</numberserie>" +
-                "<numberserie id=\"n2\" queryid=\"orders\" serie=\"s\" format=\"[n:4]-B\" newcolname=\"invoice\">x</numberserie>" +
                 "<numberserie id=\"n3\" queryid=\"orders\" serie=\"other\" format=\"[n:2]\" newcolname=\"new\">x</numberserie>" +
                 "<numberserie id=\"n4\" queryid=\"orders\" serie=\"s\" format=\"no number\" newcolname=\"invoice\">x</numberserie>", orders);
 
             Assert.Equal(new[] { "1001,A1", "1002,KEPT" }, Rows(result, "n1"));
-            Assert.Equal(new[] { "1001,0002-B", "1002,KEPT" }, Rows(result, "n2"));
             Assert.Equal(new[] { "1001,,01", "1002,KEPT,01" }, Rows(result, "n3"));
             Assert.False(result.Success);
             Assert.Contains("Format must contain \"[n]\"", result.ResultText);

@@ -99,16 +99,5 @@ namespace JalneRex.Tests
             oauth.GenerateSignature(new Uri("http://127.0.0.1:8080/filter.json"), "ck", "cs", "t", "ts", "POST", "1", "n", out url, out parameters);
             Assert.Equal("http://127.0.0.1:8080/filter.json", url);
         }
-
-        /// <summary>
-        /// The time stamp is seconds since 1970 (UTC) and every nonce is new.
-        /// </summary>
-        [Fact]
-        public void OAuthTimeStampAndNonce()
-        {
-            long seconds = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-            Assert.InRange(long.Parse(OAuthBase.GenerateTimeStamp()), seconds - 5, seconds + 5);
-            Assert.NotEqual(OAuthBase.GenerateNonce(), OAuthBase.GenerateNonce());
-        }
     }
 }

@@ -20,7 +20,7 @@ namespace JalneRex.Tests
     /// </summary>
     public class ServerProcess : IDisposable
     {
-        public int Port { get; } = FreePort();
+        public int Port { get; } = Servers.FreePort();
         protected Process Process;
         private readonly StringBuilder _output = new StringBuilder();
 
@@ -66,15 +66,6 @@ namespace JalneRex.Tests
             try { Process.Kill(); } catch (Exception) { }
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static bool Listening(int port)
         {
             try { using (new TcpClient("127.0.0.1", port)) return true; }
@@ -118,13 +109,13 @@ namespace JalneRex.Tests
                 Directory.CreateDirectory(_dir);
                 File.WriteAllText(Path.Combine(_dir, "plugins"), "[].");
                 File.WriteAllText(Path.Combine(_dir, "rabbitmq.conf"), "listeners.tcp.default = 127.0.0.1:" + Port + "\n");
-                int epmdPort = FreePort();
+                int epmdPort = Servers.FreePort();
                 _epmd = Process.Start(new ProcessStartInfo("epmd", "-address 127.0.0.1 -port " + epmdPort) { UseShellExecute = false });
                 var info = new ProcessStartInfo("/usr/lib/rabbitmq/bin/rabbitmq-server");
                 var settings = new Dictionary<string, string>
                 {
                     ["HOME"] = _dir, ["RABBITMQ_NODENAME"] = "rabbit" + Port + "@localhost", ["RABBITMQ_NODE_IP_ADDRESS"] = "127.0.0.1",
-                    ["RABBITMQ_NODE_PORT"] = Port.ToString(), ["RABBITMQ_DIST_PORT"] = FreePort().ToString(),
+                    ["RABBITMQ_NODE_PORT"] = Port.ToString(), ["RABBITMQ_DIST_PORT"] = Servers.FreePort().ToString(),
                     ["ERL_EPMD_ADDRESS"] = "127.0.0.1", ["ERL_EPMD_PORT"] = epmdPort.ToString(),
                     ["RABBITMQ_MNESIA_BASE"] = Path.Combine(_dir, "mnesia"), ["RABBITMQ_LOG_BASE"] = Path.Combine(_dir, "log"),
                     ["RABBITMQ_ENABLED_PLUGINS_FILE"] = Path.Combine(_dir, "plugins"), ["RABBITMQ_CONFIG_FILE"] = Path.Combine(_dir, "rabbitmq.conf"),

@@ -18,7 +18,7 @@ namespace JalneRex.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "slapd-" + Guid.NewGuid().ToString("N"));
         private readonly Process _process;
 
-        public int Port { get; } = LiveApiServer.FreePort();
+        public int Port { get; } = Servers.FreePort();
 
         public SlapdServer(params string[] entries)
         {

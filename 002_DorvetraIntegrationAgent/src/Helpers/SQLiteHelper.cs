@@ -289,8 +289,8 @@ namespace Dorvetra.IntegrationAgent.Helpers
     }
 
     /// <summary>
-    /// Selects the native SQLite provider used by SQLitePCLRaw: the bundled e_sqlite3, unless
-    /// the Windows winsqlite3 reports a newer version. The choice is made once and frozen.
+    /// Selects the native SQLite provider used by SQLitePCLRaw: the system's libsqlite3. The
+    /// choice is made once and frozen.
     /// </summary>
     public static class SqliteProviderInitializer
     {

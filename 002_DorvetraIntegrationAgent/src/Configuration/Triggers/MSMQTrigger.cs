@@ -13,8 +13,8 @@ using Dorvetra.IntegrationAgent.Helpers.Twitter;
 namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 {
     /// <summary>
-    /// Reads strings from a local private queue, creating the queue if missing, and fires with
-    /// fields from a JSON status in each message.
+    /// Reads strings from a private queue (on this machine unless queue-host names another),
+    /// creating the queue if missing, and fires with fields from a JSON status in each message.
     /// </summary>
     public class MSMQTrigger : ITriggerInstance
     {

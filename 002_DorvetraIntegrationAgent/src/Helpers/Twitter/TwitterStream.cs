@@ -67,7 +67,7 @@ namespace Dorvetra.IntegrationAgent.Helpers.Twitter
             {
                 if (!String.IsNullOrEmpty(_queueName))
                 {
-                    // Local private queue. It is created on first use when missing, and that needs
+                    // Private queue on queue-host. It is created on first use when missing, and that needs
                     // the account to have rights to create queues.
                     string _path = String.Format(@"{0}\private$\{1}", _queueHost, _queueName);
                     if (System.Messaging.MessageQueue.Exists(_path))
