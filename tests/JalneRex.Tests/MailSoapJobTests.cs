@@ -36,7 +36,7 @@ namespace JalneRex.Tests
             File.WriteAllText(run.PathOf("template.xml"), "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
                 "<soap:Body><Upper xmlns=\"urn:jalnerex:calc\">" + upper + "</Upper></soap:Body></soap:Envelope>");
             return $"<callws id=\"ws\" url=\"{soap.Url}\" templatefilepath=\"{run.PathOf("template.xml")}\" contenttype=\"text/xml; charset=utf-8\" {attributes}>" +
-                "<header name=\"SOAPAction\">\"urn:jalnerex:calc/Upper\"</header><namespace prefix=\"c\">urn:jalnerex:calc</namespace>" +
+                "<header name=\"Empty\"/><header name=\"SOAPAction\">\"urn:jalnerex:calc/Upper\"</header><namespace prefix=\"c\">urn:jalnerex:calc</namespace>" +
                 outputs + "</callws>";
         }
 

@@ -69,7 +69,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 Namespaces = new Dictionary<string, string>();
 
 				// Step past the start tag into the children. The loop stops at the first node that
-				// is not an element, such as the closing tag.
+				// is not an element, such as the closing tag; other or empty children are skipped.
 				reader.Read(); 
 				while (reader.MoveToContent() == XmlNodeType.Element)
 				{
@@ -100,6 +100,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 					else if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "namespace")
 					{
 						Namespaces[reader.GetAttribute("prefix")] = reader.ReadElementContentAsString().Trim();
+						reader.Skip();
+					}
+					else
+					{
 						reader.Skip();
 					}
 				}
