@@ -139,11 +139,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 return "[" + (name ?? string.Empty).Replace("]", "]]") + "]";
             }
 
-            private static string QuoteLiteral(string value)
-            {
-                return "'" + (value ?? string.Empty).Replace("'", "''") + "'";
-            }
-
             private bool NeedForRerun()
             {
                 int count = int.Parse(_apiConnection.Request($"{GetBaseUrl()}api/v1.0/lists/{_action.ListId}/count", "application/json", "GET", "", _action.GetType(), _apiConnection.Ticket));
@@ -269,7 +264,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
                 string[] cols = _listInfo.Columns.Where(a => a.Hidden != true).OrderBy(a => a.DataIndex).Select(a => QuoteIdentifier(a.Heading)).ToArray();
                 string query = $"insert into [List_{_action.ListId}_Dump] ({_key}, {string.Join(", ", cols)}) values ";
-                SqliteParameter[] sqlParameters = { };
+                var sqlParameters = new List<SqliteParameter>();
                 List<string> rowsData = new List<string>();
                 int rowIdx = 0;
                 foreach (var row in listData)
@@ -289,12 +284,13 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     }
 
                     // Each value is a parameter of its own, @r<row>c<column>.
-                    rowsData.Add("(" + string.Join(", ", insertData.Select((value, i) => $"@r{rowIdx}c{i}")) + ")");
-                    sqlParameters = sqlParameters.Concat(insertData.Select((value, i) => new SqliteParameter($"@r{rowIdx}c{i}", value))).ToArray();
+                    var names = insertData.Select((value, i) => $"@r{rowIdx}c{i}").ToList();
+                    rowsData.Add("(" + string.Join(", ", names) + ")");
+                    sqlParameters.AddRange(names.Select((name, i) => new SqliteParameter(name, insertData[i])));
                     rowIdx++;
                 }
                 query += string.Join(", ", rowsData);
-                Query(query, sqlParameters);
+                Query(query, sqlParameters.ToArray());
             }
 
             private void TransferDataToProdTable()
