@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
 
 namespace JalneRex.Tests
@@ -8,34 +6,20 @@ namespace JalneRex.Tests
     /// <summary>
     /// Starts the Live API stand-in (stubs/LiveApi) on a free loopback port and stops it by its PID.
     /// </summary>
-    public sealed class LiveApiServer : IDisposable
+    public sealed class LiveApiServer : ServerProcess
     {
         public const string ApiKey = "test-key";
         public const string User = "agent";
         public const string Password = "secret";
 
-        private readonly Process _process;
         private string _ticket;
 
-        public int Port { get; }
         public string Root => "http://127.0.0.1:" + Port;
         public string Url => Root + "/api";
 
         public LiveApiServer()
         {
-            Port = Servers.FreePort();
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveApi.exe") + "\" " +
-                Port + " " + ApiKey + " " + User + " " + Password)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            _process = Process.Start(info);
-            string line;
-            while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("Listening"))
-            {
-            }
-            _process.StandardOutput.ReadToEndAsync();
+            StartStub("LiveApi", ApiKey + " " + User + " " + Password);
         }
 
         /// <summary>
@@ -65,11 +49,6 @@ namespace JalneRex.Tests
                 client.Headers[HttpRequestHeader.ContentType] = contentType;
                 return client.UploadString(Root + path, method, body ?? "");
             }
-        }
-
-        public void Dispose()
-        {
-            try { Process.GetProcessById(_process.Id).Kill(); } catch (Exception) { }
         }
     }
 }

@@ -90,23 +90,14 @@ service anvil {{
     /// <summary>
     /// The SOAP stand-in (stubs/SoapService) on 127.0.0.1 and a free port; Url is its service address.
     /// </summary>
-    public sealed class SoapServer : IDisposable
+    public sealed class SoapServer : ServerProcess
     {
-        public string Url { get; }
-        private readonly Process _process;
+        public string Url => "http://127.0.0.1:" + Port + "/calc";
 
         public SoapServer()
         {
-            var port = Servers.FreePort();
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SoapService.exe") + "\" " + port)
-            { UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            _process = Process.Start(info);
-            _process.StandardOutput.ReadLine();
-            Url = "http://127.0.0.1:" + port + "/calc";
+            StartStub("SoapService", "");
         }
-
-        public void Dispose() => Servers.Stop(_process);
     }
 
     public static class Servers

@@ -26,15 +26,23 @@ namespace JalneRex.Tests
 
         protected ServerProcess() { }
 
-        /// <summary>
-        /// Starts a stand-in built beside the tests (SignalHub, TwitterApi) with its port first on the command line.
-        /// </summary>
         public static ServerProcess Stub(string name, string arguments = "")
         {
             var server = new ServerProcess();
-            server.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2}",
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".exe"), server.Port, arguments)), 30);
+            server.StartStub(name, arguments);
             return server;
+        }
+
+        /// <summary>
+        /// Starts a stand-in built beside the tests (LiveApi, SignalHub, TwitterApi, SoapService) with
+        /// its port first on the command line.
+        /// </summary>
+        protected void StartStub(string name, string arguments)
+        {
+            var info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2}",
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".exe"), Port, arguments));
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Start(info, 30);
         }
 
         protected void Start(ProcessStartInfo info, int seconds)
