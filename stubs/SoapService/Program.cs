@@ -115,8 +115,7 @@ namespace SoapService
             sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?><wsdl:definitions xmlns:wsdl=\"http://schemas.xmlsoap.org/wsdl/\"")
               .Append(" xmlns:soap=\"http://schemas.xmlsoap.org/wsdl/soap/\" xmlns:s=\"http://www.w3.org/2001/XMLSchema\"")
               .Append(" xmlns:tns=\"urn:jalnerex:calc\" targetNamespace=\"urn:jalnerex:calc\"><wsdl:types>")
-              .Append("<s:schema targetNamespace=\"urn:jalnerex:calc/imports\"><s:import namespace=\"urn:jalnerex:calc\" schemaLocation=\"")
-              .Append(url).Append("?xsd=1\"/></s:schema></wsdl:types>");
+              .Append("<s:schema targetNamespace=\"urn:jalnerex:calc/imports\"><s:import namespace=\"urn:jalnerex:calc\" schemaLocation=\"?xsd=1\"/></s:schema></wsdl:types>");
             foreach (var o in Operations)
                 sb.Append($"<wsdl:message name=\"{o[0]}In\"><wsdl:part name=\"parameters\" element=\"tns:{o[0]}\"/></wsdl:message>")
                   .Append($"<wsdl:message name=\"{o[0]}Out\"><wsdl:part name=\"parameters\" element=\"tns:{o[0]}Response\"/></wsdl:message>");

@@ -97,6 +97,7 @@ namespace JalneRex.Tests
             Assert.Equal("$other.name$", VariableHelper.ProcessVariables(results, "$other.name$"));
             Assert.Equal("failed: disk full", VariableHelper.ProcessVariables(results, "failed: $failureresulttext$"));
             Assert.Equal("failed: disk full", VariableHelper.ProcessVariables(results, "failed: $failedActionText$", null));
+            Assert.Equal("O'Brien/O'Brien", VariableHelper.ProcessVariables(results, "$people.name$/$people.name$", null));
         }
 
         [Fact]

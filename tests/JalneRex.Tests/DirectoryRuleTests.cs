@@ -79,6 +79,28 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void ACancelledDeleteHoldsForItsRunOnly()
+        {
+            using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("sales", "alice")))
+            using (var api = new LiveApiServer())
+            {
+                var root = SeedGroup(api, "manual", "Directory");
+                SeedGroup(api, "ldap", "x", (int)root["Id"]);
+                SeedGroup(api, "ldap", "y", (int)root["Id"]);
+                // The first run finds 2 of 2 groups gone (100%), the next, with sales added, 2 of 3 (66%).
+                using (var run = new AgentRun(AgentRun.Config(api.ConfigElements() + "<datasources>" + ldap.DataSource() + "</datasources>" +
+                    "<triggers><trigger id=\"tick\" type=\"timer\"><period>00:00:02</period></trigger></triggers><tasks><task id=\"job\" trigger=\"tick\">" +
+                    Groups + "<directorygroupsync id=\"groupsync\" queryid=\"groups\" domainid=\"D1\" origin=\"ldap\" deletethreshold=\"66\" syncfoldersecurityid=\"" +
+                    root["SecurityId"] + "\">" + GroupFields + "</directorygroupsync></task></tasks>", "")))
+                {
+                    run.Start();
+                    Assert.True(run.WaitForLog("DELETE of group"), run.Log);
+                    Assert.Contains("intended delete level 100%", run.Log);
+                }
+            }
+        }
+
+        [Fact]
         public void GroupTreeIsAddedParentsFirstAndDeletedLeavesFirst()
         {
             using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("top", "cn=mid"), Group("mid", "cn=leaf"), Group("leaf", "alice"),

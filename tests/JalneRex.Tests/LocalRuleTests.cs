@@ -97,6 +97,9 @@ namespace JalneRex.Tests
             var result = RunTask($"<filter id=\"f\" queryid=\"orders\" cacheid=\"{_cacheId}\"><equals field=\"customer\">'Alfa'</equals></filter>", orders);
             Assert.Equal(new[] { "1001,Alfa", "1003,Alfa" }, Rows(result, "f"));
 
+            result = RunTask("<filter id=\"f\" queryid=\"orders\"><equals field=\"x\"/><other>1</other><equals field=\"customer\">'Beta'</equals></filter>", orders);
+            Assert.Equal(new[] { "1002,Beta" }, Rows(result, "f"));
+
             result = RunTask($"<filter id=\"f\" queryid=\"orders\" cacheid=\"{_cacheId}\"><equals field=\"number\">$other.number$</equals></filter>", orders);
             Assert.Contains("illegal value", result.ResultText);
 

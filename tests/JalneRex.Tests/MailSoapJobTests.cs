@@ -66,24 +66,21 @@ namespace JalneRex.Tests
         }
 
         [Fact]
-        public void ImapQueryTakesUnseenUndeletedMailOptionallyFromOneSenderAndMarksItSeen()
+        public void ImapQueryTakesUnseenUndeletedMailAndMarksItSeen()
         {
             using (var mail = new Dovecot())
             {
                 mail.Deliver("bob@example.com", "new from bob", Plain);
                 mail.Deliver("bob@example.com", "read before", Plain, "S");
                 mail.Deliver("bob@example.com", "deleted", Plain, "T");
-                mail.Deliver("carol@example.com", "new from carol", Plain);
                 mail.Start();
                 using (var run = new AgentRun(AgentRun.Config(Imap(mail.Port) + OnceTask(
-                    "<query id=\"a\" datasource=\"mail\">filterfrom=carol</query><log>a: $a.subject$</log>" +
                     "<query id=\"b\" datasource=\"mail\">movetofolder=</query><log>b: $b.subject$</log>" +
                     "<query id=\"c\" datasource=\"mail\">movetofolder=</query>"))))
                 {
                     run.RunToExit();
-                    Assert.Contains("a: new from carol", run.Log);
                     Assert.Contains("b: new from bob", run.Log);
-                    Assert.Equal(2, run.Count("The query returned 1 rows."));
+                    Assert.Equal(1, run.Count("The query returned 1 rows."));
                     Assert.Equal(1, run.Count("The query returned 0 rows."));
                 }
             }

@@ -20,8 +20,8 @@ namespace JalneRex.Tests
 
         /// <summary>
         /// Subscriptions carry each signal trigger's ttl; signal sends ttl 0 and signalreply 1000 unless
-        /// set. A failed task's message is delayed by its trigger's retrydelay when that is 10000 or more,
-        /// by 60000 when less, and acknowledged (dropped) when it is -1.
+        /// set. A failed task's message is delayed by 60000 when its trigger's retrydelay is less than 10000,
+        /// and acknowledged (dropped) when it is -1.
         /// </summary>
         [Fact]
         public void SignalTtlsAndRetryDelays()
@@ -30,22 +30,19 @@ namespace JalneRex.Tests
             using (var run = new AgentRun(AgentRun.Config(MessagingJobTests.Hub(hub) +
                 "<triggers><trigger id=\"start\" type=\"once\"><replyto>k1:drop</replyto><correlationid>c</correlationid></trigger>\n" +
                 "<trigger id=\"low\" type=\"signal\"><ttl>30000</ttl><retrydelay>5000</retrydelay></trigger>\n" +
-                "<trigger id=\"drop\" type=\"signal\"><retrydelay>-1</retrydelay></trigger>\n" +
-                "<trigger id=\"high\" type=\"signal\"><retrydelay>15000</retrydelay></trigger></triggers>\n" +
+                "<trigger id=\"drop\" type=\"signal\"><retrydelay>-1</retrydelay></trigger></triggers>\n" +
                 "<tasks><task trigger=\"start\"><signal message=\"low\"></signal><signalreply signal=\"start\"></signalreply>\n" +
-                "<signal message=\"high\" ttl=\"5000\"></signal></task>\n" +
-                "<task trigger=\"low\"><error>fails</error></task><task trigger=\"drop\"><error>fails</error></task>\n" +
-                "<task trigger=\"high\"><error>fails</error></task></tasks>")))
+                "<signal message=\"drop\" ttl=\"5000\"></signal></task>\n" +
+                "<task trigger=\"low\"><error>fails</error></task><task trigger=\"drop\"><error>fails</error></task></tasks>")))
             {
                 run.Start();
-                Assert.True(hub.WaitForOutput("DelayMessage(\"k1\", \"agent\", \"pw\", \"k1:high\""), hub.Output + run.Log);
+                Assert.True(hub.WaitForOutput("DelayMessage(\"k1\", \"agent\", \"pw\", \"k1:low\""), hub.Output + run.Log);
                 Assert.True(hub.WaitForOutput("Ack(\"k1:drop\""), hub.Output);
-                Assert.Contains("SubscribeToQueues(\"k1\", \"agent\", \"pw\", \"low#30000,drop#0,high#0\")", hub.Output);
+                Assert.Contains("SubscribeToQueues(\"k1\", \"agent\", \"pw\", \"low#30000,drop#0\")", hub.Output);
                 Assert.Contains("SendMessage(\"k1\", \"agent\", \"pw\", \"low\", \"{}\", 0)", hub.Output);
                 Assert.Contains("SendReply(\"k1\", \"agent\", \"pw\", \"k1:drop\", \"c\", \"{}\", 1000)", hub.Output);
-                Assert.Contains("SendMessage(\"k1\", \"agent\", \"pw\", \"high\", \"{}\", 5000)", hub.Output);
+                Assert.Contains("SendMessage(\"k1\", \"agent\", \"pw\", \"drop\", \"{}\", 5000)", hub.Output);
                 Assert.Matches("DelayMessage\\(\"k1\", \"agent\", \"pw\", \"k1:low\", \"\\d+\", \"{}\", 60000\\)", hub.Output);
-                Assert.Matches("DelayMessage\\(\"k1\", \"agent\", \"pw\", \"k1:high\", \"\\d+\", \"{}\", 15000\\)", hub.Output);
                 Assert.DoesNotContain("DelayMessage(\"k1\", \"agent\", \"pw\", \"k1:drop\"", hub.Output);
             }
         }

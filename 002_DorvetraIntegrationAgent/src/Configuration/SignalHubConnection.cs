@@ -97,12 +97,12 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
                 _hubProxy.On<string, string, string>("Signal", (data, origin, deliveryTag) =>
                 {
-                    ProcessEvent(data, origin, deliveryTag);
+                    ThreadPool.QueueUserWorkItem(state => ProcessEvent(data, origin, deliveryTag));
                 });
 
                 _hubProxy.On<string, string, string, string, string>("RequestReply", (data, origin, deliveryTag, replyTo, correlationId) =>
                 {
-                    ProcessEvent(data, origin, deliveryTag, replyTo, correlationId);
+                    ThreadPool.QueueUserWorkItem(state => ProcessEvent(data, origin, deliveryTag, replyTo, correlationId));
                 });
 
                 _hubProxy.On<string>("Error", (errorData) =>

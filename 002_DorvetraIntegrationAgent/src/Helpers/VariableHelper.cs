@@ -392,11 +392,12 @@ namespace Dorvetra.IntegrationAgent.Helpers
         /// <param name="keyValues">extensions of Key-Value to look up and replace</param>
         private static string ReplaceSysVariables(string data, Dictionary<string, string> keyValues)
         {
-            // scan for and replace any canned information, $Failed*$
+            // scan for and replace any canned information, $Failed*$; other matches, such as the
+            // "$/$" between two field variables, stay as written
             string replaceSysVariables = SysVariablePattern.Replace(data, regexMatch =>
             {
                 keyValues.TryGetValue(regexMatch.Value, out var retValue);
-                return retValue ?? "";
+                return retValue ?? regexMatch.Value;
             });
             return replaceSysVariables;
         }

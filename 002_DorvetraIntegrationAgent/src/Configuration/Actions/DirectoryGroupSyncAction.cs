@@ -190,6 +190,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private ITaskData _taskData;
             private DirectoryGroupSyncAction _action;
             private List<SpaceGroup> spaceGroups = new List<SpaceGroup>();
+            private bool _delete;
 
             private const int GROUPS_TAKE = 1000;
 
@@ -198,7 +199,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 _config = config;
                 _taskData = taskData;
                 _action = action;
-
+                _delete = action.Delete;
             }
 
             public IActionResult Run()
@@ -228,7 +229,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     // stripped.
                     var groupSyncUrl = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + "/api/v1.1/domains/" + _action.DomainId + "/groups";
                     var allResponses = new StringBuilder();
-                    if (_action.Delete)
+                    if (_delete)
                     {
                         var numberOfMissingLdapGroup = 0;
                         foreach (var spaceGroup in spaceGroupList.Where(g => g.Origin == _action.Origin))
@@ -248,10 +249,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // threshold of 0 blocks any delete at all.
                         if ((int)deleteThreshold > _action.DeleteThreshold)
                         {
-                            // This sets the flag on the shared action object, not on this
-                            // instance. DeleteGroups reads it to skip deleting, and the value
-                            // persists for later runs of the same action object.
-                            _action.Delete = false;
+                            // The cancel holds for this run only; DeleteGroups reads it to skip
+                            // deleting.
+                            _delete = false;
                             allResponses.Append($"WARNING! Delete of groups cancelled. Threshold of group delete {_action.DeleteThreshold}%, intended delete level {(int)deleteThreshold}%{Environment.NewLine}");
                         }
                     }
@@ -617,7 +617,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private StringBuilder DeleteGroups(IApiConnection apiConnection, string groupSyncUrl, List<SpaceGroup> spaceGroups, Dictionary<string, SpaceGroup> localGroups)
             {
-                if (!_action.Delete)
+                if (!_delete)
                     return new StringBuilder();
                 var groupsToDelete = new List<SpaceGroup>();
                 foreach (var spaceGroup in spaceGroups)

@@ -50,7 +50,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         };
                         return _result;
                     }
-                    var cache = CacheManager.GetCache(_action.CacheId);
+                    var cache = _action.CacheId == null ? null : CacheManager.GetCache(_action.CacheId);
                     var operators = new Dictionary<string, string>();
                     var cache_columns = new Dictionary<string, string>();
 
@@ -230,14 +230,18 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
-                    // An equals element that is empty or self-closing is not consumed by this
-                    // branch.
+                    // An equals element that is empty or self-closing, or any other element, is
+                    // skipped.
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "equals")
                     {
                         // The key is the field attribute; a later equals for the same field
                         // replaces the earlier one.
                         this.Operators[reader.GetAttribute("field")] = reader.ReadElementContentAsString().Trim();
                         reader.Skip(); //skip over close tag...
+                    }
+                    else
+                    {
+                        reader.Skip();
                     }
                 }
 

@@ -412,8 +412,25 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 WsdlImporter importer = new WsdlImporter(new MetadataSet(sections));
 
-                // Schemas referenced with xs:import are fetched by the importer itself; adding
-                // them here too declares their elements twice and no contract is imported.
+                // This is where you have to import schemas referenced with xs:import; one the
+                // importer already holds is not added twice.
+
+                foreach (object obj in sd.Types.Schemas)
+                {
+                    foreach (XmlSchemaObject xmlSchemaObject in ((XmlSchema)obj).Includes)
+                    {
+                        if (xmlSchemaObject is XmlSchemaImport && !importer.XmlSchemas.Contains(((XmlSchemaImport)xmlSchemaObject).Namespace))
+                        {
+                            Uri baseUri = this.webServiceUri;
+                            if (!string.IsNullOrEmpty(((XmlSchemaExternal)xmlSchemaObject).SchemaLocation))
+                            {
+                                Uri resolvedUri = new Uri(baseUri, ((XmlSchemaExternal)xmlSchemaObject).SchemaLocation);
+                                XmlSchema importedSchema = XmlSchema.Read(GetHttpWebResponse(resolvedUri.ToString()), null);
+                                importer.XmlSchemas.Add(importedSchema);
+                            }
+                        }
+                    }
+                }
 
                 ServiceContractGenerator xscgen = new ServiceContractGenerator();
 
