@@ -46,12 +46,16 @@ namespace JalneRex.Tests
             using (var run = new AgentRun(AgentRun.Config(Hub(hub) +
                 "<triggers><trigger id=\"start\" type=\"once\"></trigger><trigger id=\"ask\" type=\"signal\"></trigger>\n" +
                 "<trigger id=\"back\" type=\"signal\"></trigger></triggers>\n" +
-                "<tasks><task trigger=\"start\"><signal message=\"ask\"><param name=\"ReplyTo\">k1:back</param><param name=\"CorrelationId\">c-42</param></signal></task>\n" +
+                "<tasks><task trigger=\"start\"><signal message=\"ask\"><param name=\"ReplyTo\">k1:back</param><param name=\"CorrelationId\">c-41</param></signal>\n" +
+                "<signal message=\"ask\"><param name=\"ReplyTo\">k1:back</param><param name=\"CorrelationId\">c-42</param></signal></task>\n" +
                 "<task trigger=\"ask\"><signalreply signal=\"ask\"><param name=\"answer\">yes</param></signalreply></task>\n" +
                 "<task trigger=\"back\"><log>answer $back.answer$ to $back.ReplyTo$ for $back.CorrelationId$</log></task></tasks>")))
             {
                 run.Start();
-                Assert.True(run.WaitForLog("answer yes to k1:back for c-42"), run.Log);
+                Assert.True(run.WaitForLog("answer yes to k1:back for c-4"), run.Log);
+                // Both asks arrive together; the second runs after the first, not at the hub's redelivery 10 s later.
+                Assert.True(SpinWait.SpinUntil(() => run.Count("answer yes to k1:back for c-4") == 2, 5000), run.Log);
+                Assert.Contains("answer yes to k1:back for c-42", run.Log);
                 // The replying task runs inside the hub's Signal event, so its reply must not wait on that event.
                 Assert.True(hub.WaitForOutput("Ack(\"k1:ask\"", 20), hub.Output + run.Log);
                 Assert.True(hub.WaitForOutput("Ack(\"k1:back\""), hub.Output);

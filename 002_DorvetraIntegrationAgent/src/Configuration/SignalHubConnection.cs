@@ -23,6 +23,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
         string _queueNames;
         HubConnection _hubConnection;
         IHubProxy _hubProxy;
+        System.Threading.Tasks.Task _events = System.Threading.Tasks.Task.FromResult(0);
 
         Thread _keepAliveThread;
         int SIGNAL_TIMEOUT_SECONDS = 30;
@@ -97,12 +98,12 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
                 _hubProxy.On<string, string, string>("Signal", (data, origin, deliveryTag) =>
                 {
-                    ThreadPool.QueueUserWorkItem(state => ProcessEvent(data, origin, deliveryTag));
+                    _events = _events.ContinueWith(t => ProcessEvent(data, origin, deliveryTag));
                 });
 
                 _hubProxy.On<string, string, string, string, string>("RequestReply", (data, origin, deliveryTag, replyTo, correlationId) =>
                 {
-                    ThreadPool.QueueUserWorkItem(state => ProcessEvent(data, origin, deliveryTag, replyTo, correlationId));
+                    _events = _events.ContinueWith(t => ProcessEvent(data, origin, deliveryTag, replyTo, correlationId));
                 });
 
                 _hubProxy.On<string>("Error", (errorData) =>
