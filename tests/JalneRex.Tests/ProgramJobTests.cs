@@ -26,6 +26,17 @@ namespace JalneRex.Tests
                 Assert.Contains("hello from the once trigger", run.Log);
                 Assert.Contains("Task \"job\" completed successfully", run.Log);
             }
+            // agent.xml written on one line, the trigger and an action self-closing
+            using (var run = new AgentRun(null))
+            {
+                File.WriteAllText(run.PathOf("agent.xml"), AgentRun.Config("<triggers><trigger id=\"go\" type=\"once\"/></triggers>" +
+                    "<tasks><task id=\"job\" trigger=\"go\"><log>first line</log><delay delaytimeseconds=\"1\"/><log>second line</log><log>third line</log></task></tasks>").Replace("\n", ""));
+                run.RunToExit();
+                Assert.Contains("first line", run.Log);
+                Assert.Contains("second line", run.Log);
+                Assert.Contains("third line", run.Log);
+                Assert.Contains("Task \"job\" completed successfully", run.Log);
+            }
         }
 
         [Fact]

@@ -41,7 +41,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
       {
         if (!reader.IsEmptyElement)
         {
-          // Deserialize consumes the element. A repeated id overwrites the earlier config.
+          // Deserialize reads up to the config's end tag, from where ReadToNextSibling moves on.
+          // A repeated id overwrites the earlier config.
           Configs[reader.GetAttribute("id")] = serializer.Deserialize(reader) as Config;
 
           reader.ReadToNextSibling("config");

@@ -58,13 +58,18 @@ namespace Dorvetra.IntegrationAgent.Configuration
 					this.ConfigSettings.Debug = false;
 				}
 
-				// Each Read moves past the node that ParseXml just handled. The list readers end
-				// on the end tag, so Read moves on to the next section.
-				while (reader.Read())
+				// ParseXml reads each section to its end, so the reader stands on the next one; the
+				// loop ends at the config's end tag.
+				reader.Read();
+				while (reader.MoveToContent() == XmlNodeType.Element)
 				{
-					if (!reader.IsEmptyElement && reader.NodeType != XmlNodeType.Whitespace)
+					if (!reader.IsEmptyElement)
 					{
 						ParseXml(reader);
+					}
+					else
+					{
+						reader.Skip();
 					}
 				}
 			}
@@ -106,18 +111,16 @@ namespace Dorvetra.IntegrationAgent.Configuration
 					ConfigSettings.Version = reader.ReadElementContentAsString().Trim();
 					break;
 				case "variables":
-					if (!reader.ReadToFollowing("variable"))
-						break;
+					reader.ReadToDescendant("variable");
 					while (reader.MoveToContent() == XmlNodeType.Element)
 					{
-						if (!reader.IsEmptyElement)
+						if (!reader.IsEmptyElement && reader.LocalName == "variable")
 						{
 							// A repeated name overwrites the earlier value; a missing name
 							// attribute throws, since null cannot be a dictionary key.
+							// ReadElementContentAsString moves past the element, onto the next
+							// sibling or the end tag, where the loop stops.
 							ConfigSettings.Variables[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-							// ReadElementContentAsString already moves past the element, so this
-							// moves to the next sibling or to the end tag, where the loop stops.
-							reader.ReadToNextSibling("variable");
 						}
 						else
 						{
@@ -127,8 +130,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 					reader.ReadEndElement();
 					break;
 				case "datasources":
-					if (!reader.ReadToFollowing("datasource"))
-						break;
+					reader.ReadToDescendant("datasource");
 					var dataSourceSerializer = new XmlSerializer(typeof(DataSource));
 					while (reader.MoveToContent() == XmlNodeType.Element)
 					{
@@ -147,27 +149,19 @@ namespace Dorvetra.IntegrationAgent.Configuration
 					reader.ReadEndElement();
 					break;
 				case "triggers":
-					if (!reader.ReadToFollowing("trigger"))
-						break;
+					reader.ReadToDescendant("trigger");
 					var triggerSerializer = new XmlSerializer(typeof(Trigger));
 
 					while (reader.MoveToContent() == XmlNodeType.Element)
 					{
-						if (!reader.IsEmptyElement)
-						{
-							Triggers[reader.GetAttribute("id")] = triggerSerializer.Deserialize(reader) as Trigger;
-							reader.ReadToNextSibling("trigger");
-						}
-						else
-						{
-							reader.ReadToNextSibling("trigger");
-						}
+						// A self-closing trigger is read for its attributes too.
+						Triggers[reader.GetAttribute("id")] = triggerSerializer.Deserialize(reader) as Trigger;
+						reader.ReadToNextSibling("trigger");
 					}
 					reader.ReadEndElement();
 					break;
 				case "tasks":
-					if (!reader.ReadToFollowing("task"))
-						break;
+					reader.ReadToDescendant("task");
 					var taskSerializer = new XmlSerializer(typeof(Task));
 					var currentTaskOrder = 0;
 					while (reader.MoveToContent() == XmlNodeType.Element)
@@ -217,8 +211,13 @@ namespace Dorvetra.IntegrationAgent.Configuration
 								}
 							}
 							reader.ReadEndElement();
+							break;
 						}
 					}
+					goto default;
+				default:
+					// Elements that are not read above are skipped with their content.
+					reader.Skip();
 					break;
 			}
 		}

@@ -81,7 +81,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
                     if (!reader.IsEmptyElement)
                     {
                         this.Settings[reader.LocalName.ToLower()] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                     {

@@ -64,14 +64,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
             int order = 0;
             while (reader.MoveToContent() == XmlNodeType.Element)
             {
-                // Empty child elements are skipped, so an action written as a self-closing tag is
-                // never loaded.
-                if(reader.IsEmptyElement)
-                {
-                    reader.Skip();
-                    continue;
-                }
-
                 var localName = reader.LocalName;
                 var actionType = ActionHelper.GetActionType(localName);
                 // Element names with no known action type are skipped instead of failing the whole
@@ -82,8 +74,12 @@ namespace Dorvetra.IntegrationAgent.Configuration
                     continue;
                 }
 
+                // The action reads from a reader of its own element only; closing that reader
+                // leaves this one on the element's end tag, which the Skip below moves past.
                 var serializer = new XmlSerializer(actionType);
-                var action = (serializer.Deserialize(reader) as IAction);
+                IAction action;
+                using (var actionReader = reader.ReadSubtree())
+                    action = (serializer.Deserialize(actionReader) as IAction);
                 if (action != null)
                 {
                     // "on" elements become event handlers keyed by their event name; the first

@@ -154,7 +154,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
             if (this.Settings == null)
                 this.Settings = new Dictionary<string, string>();
 
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "trigger")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "trigger")
             {
                 this.Id = reader.GetAttribute("id");
                 this.Type = reader.GetAttribute("type");
@@ -169,6 +169,9 @@ namespace Dorvetra.IntegrationAgent.Configuration
                 else
                     this.Log = true;
 
+                // A self-closing trigger has its attributes only; the reader stays on it.
+                if (reader.IsEmptyElement)
+                    return;
                 reader.Read();
 
                 // Each non-empty child element becomes a setting under its lowercased name, and a
@@ -178,7 +181,6 @@ namespace Dorvetra.IntegrationAgent.Configuration
                     if (!reader.IsEmptyElement)
                     {
                         this.Settings[reader.LocalName.ToLower()] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                     {

@@ -37,9 +37,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             if(Params == null)
                 Params = new Dictionary<string, string>();
             
-            // An empty element or one with another name leaves every property at its default,
-            // including Enabled as false.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "amqsendmessage")
+            // An element with another name leaves every property at its default, including
+            // Enabled as false.
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "amqsendmessage")
             {
                 this.Id = reader.GetAttribute("id");
 
@@ -87,20 +87,22 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 reader.Read();
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
-                    // An empty or unrecognised child element is not consumed by any branch, so the
-                    // loop never advances past it.
+                    // Both reads move past the child element; an empty or unrecognised one is
+                    // skipped.
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "param")
                     {
                         // A param element without a "name" attribute throws. A repeated name keeps
                         // the last value.
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "body")
                     {
                         // The body is taken as raw inner XML, so its markup survives into the
                         // message text.
                         MessageBody = reader.ReadInnerXml().Trim();
+                    }
+                    else
+                    {
                         reader.Skip();
                     }
                 }

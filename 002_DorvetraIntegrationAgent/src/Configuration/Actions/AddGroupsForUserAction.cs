@@ -78,10 +78,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "group")
                     {
                         Groups.Add(reader.ReadElementContentAsString().Trim());
-                        // ReadElementContentAsString already moves past the end tag, so this Skip
-                        // also passes over the next sibling element, which means consecutive group
-                        // elements are not all read.
-                        reader.Skip();
                     }
                     else
                     {

@@ -106,9 +106,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                 // A repeated field name overwrites the earlier one rather than
                                 // throwing; the value is trimmed of surrounding whitespace.
                                 this.Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                                // ReadElementContentAsString already moves past the field's end
-                                // tag, so this Skip passes over the next sibling as well.
-                                reader.Skip();
                                 break;
                             default:
                                 reader.Skip();

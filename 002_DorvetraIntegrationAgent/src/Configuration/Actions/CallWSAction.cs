@@ -46,11 +46,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            // The element must be non-empty and named "callws" in any letter case. Otherwise
-            // nothing is read: Headers, OutputParams and Namespaces stay null and Enabled stays
-            // false.
-            if (!reader.IsEmptyElement && 
-                reader.MoveToContent() == XmlNodeType.Element && 
+            // The element must be named "callws" in any letter case. Otherwise nothing is read:
+            // Headers, OutputParams and Namespaces stay null and Enabled stays false.
+            if (reader.MoveToContent() == XmlNodeType.Element && 
                 reader.LocalName.ToLower() == "callws")
             {
                 Id = reader.GetAttribute("id");
@@ -77,7 +75,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 					{
 						// If a header name repeats, the last value wins.
 						Headers[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-						reader.Skip();
 					}
 					else if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "outputparam")
 					{
@@ -95,12 +92,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 							Multiple = GetOnMultiple(multipleValue),
 							XPath = reader.ReadElementContentAsString().Trim()
 						});
-						reader.Skip();
 					}
 					else if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "namespace")
 					{
 						Namespaces[reader.GetAttribute("prefix")] = reader.ReadElementContentAsString().Trim();
-						reader.Skip();
 					}
 					else
 					{

@@ -35,9 +35,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            // For an empty element nothing is read, and Enabled stays false.
-            if (!reader.IsEmptyElement &&
-                reader.MoveToContent() == XmlNodeType.Element &&
+            if (reader.MoveToContent() == XmlNodeType.Element &&
                 reader.LocalName.ToLower() == XML_NODE_NAME
             )
             {

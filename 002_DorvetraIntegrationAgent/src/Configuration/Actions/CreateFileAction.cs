@@ -94,12 +94,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         #region IXmlSerializable Members
 
         /// <summary>
-        /// Reads only attributes. An empty element such as &lt;createfile/&gt; is skipped entirely,
-        /// leaving every property at its default and Enabled false.
+        /// Reads only attributes, also from an empty element such as &lt;createfile .../&gt;.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createfile")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createfile")
             {
                 Id = reader.GetAttribute("id");
 

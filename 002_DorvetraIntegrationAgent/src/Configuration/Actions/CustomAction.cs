@@ -39,7 +39,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "action")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "action")
             {
 
                 Id = reader.GetAttribute("id");

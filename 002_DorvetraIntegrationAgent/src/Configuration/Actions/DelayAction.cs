@@ -25,10 +25,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            // For an empty or differently named element nothing is read, so Enabled stays false
-            // and the delay stays 0.
-            if (!reader.IsEmptyElement && 
-                reader.MoveToContent() == XmlNodeType.Element && 
+            // For a differently named element nothing is read, so Enabled stays false and the
+            // delay stays 0.
+            if (reader.MoveToContent() == XmlNodeType.Element && 
                 reader.LocalName.ToLower() == "delay")
             {
                 Id = reader.GetAttribute("id");

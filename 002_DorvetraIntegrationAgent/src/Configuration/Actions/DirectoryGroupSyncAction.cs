@@ -167,9 +167,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "field")
                 {
                     Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-
-                    // Move away from the end element or we might never hit it!
-                    reader.Skip();
                     continue;
                 }
 

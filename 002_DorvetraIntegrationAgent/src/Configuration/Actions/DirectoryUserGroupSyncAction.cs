@@ -92,7 +92,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // A repeated field name overwrites the earlier value, so the last <field>
                         // with a given name wins.
                         Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                         reader.Skip();

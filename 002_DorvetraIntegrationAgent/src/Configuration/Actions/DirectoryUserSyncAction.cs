@@ -77,10 +77,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "field")
                     {
                         // The field value is trimmed, and a repeated name overwrites the earlier
-                        // one. The extra Skip moves past whatever follows the element that was
-                        // just read.
+                        // one.
                         Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                     {

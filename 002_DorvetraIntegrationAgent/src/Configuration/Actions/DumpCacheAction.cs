@@ -104,7 +104,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         {
             // Only id, enabled and cacheid are read; the reader is not moved past the element
             // here.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "dumpcache")
             // Read the element and then move foward
             {

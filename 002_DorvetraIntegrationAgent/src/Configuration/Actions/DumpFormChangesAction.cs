@@ -48,9 +48,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            // Reads attributes only from a non-empty element with a matching name, compared
+            // Reads attributes only from an element with a matching name, compared
             // case-insensitively. Fields is never read here.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == XML_NODE_NAME.ToLower())
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == XML_NODE_NAME.ToLower())
             {
                 Id = reader.GetAttributeValue("id", (string)null);
                 Enabled = reader.GetAttributeValue("enabled", true);

@@ -78,9 +78,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         /// <param name="reader">XmlReader to get data from</param>
         public void ReadXml(XmlReader reader)
         {
-            // An empty or differently named element leaves every property unset, so Format stays
-            // null and Run would fail on ToLower.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "dumpquery")
+            // A differently named element leaves every property unset, so Format stays null and
+            // Run would fail on ToLower.
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "dumpquery")
             {
                 Id = reader.GetAttributeValue<string>("id");
                 Enabled = reader.GetAttributeValue<bool>("enabled", true);

@@ -83,7 +83,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         {
             // Only id, enabled and smtpserver are read; subject, message, sender and recipients
             // stay at their defaults.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "email")
             // Read the element and then move foward
             {

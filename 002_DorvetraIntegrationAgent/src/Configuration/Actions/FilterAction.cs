@@ -237,7 +237,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // The key is the field attribute; a later equals for the same field
                         // replaces the earlier one.
                         this.Operators[reader.GetAttribute("field")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip(); //skip over close tag...
                     }
                     else
                     {

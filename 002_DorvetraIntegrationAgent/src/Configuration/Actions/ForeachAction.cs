@@ -193,27 +193,22 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 int actionNumber = 0;
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
-                    if (!reader.IsEmptyElement)
+                    // Element names that map to no known step type are skipped; Order follows
+                    // document position among recognised steps.
+                    Type actionType = ActionHelper.GetActionType(reader.LocalName);
+                    if (actionType != null)
                     {
-                        // Element names that map to no known step type are skipped; Order follows
-                        // document position among recognised steps.
-                        Type actionType = ActionHelper.GetActionType(reader.LocalName);
-                        if (actionType != null)
+                        XmlSerializer actionSerializer = new XmlSerializer(actionType);
+                        IAction action;
+                        using (var actionReader = reader.ReadSubtree())
+                            action = actionSerializer.Deserialize(actionReader) as IAction;
+                        if (action != null)
                         {
-                            XmlSerializer actionSerializer = new XmlSerializer(actionType);
-                            var action = actionSerializer.Deserialize(reader) as IAction;
-                            if (action != null)
-                            {
-                                action.Order = actionNumber++;
-                                this.Actions.Add(action);
-                            }
+                            action.Order = actionNumber++;
+                            this.Actions.Add(action);
                         }
-                        reader.Skip();
                     }
-                    else
-                    {
-                        reader.Skip();
-                    }
+                    reader.Skip();
                 }
             }
 

@@ -32,9 +32,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
 
         public void ReadXml(XmlReader reader) {
             ValueReplacements = new List<ValueReplacement>();
-            // An empty <generatefile/> element leaves every setting null except an empty
-            // replacement list, so Validate fails at run time rather than here.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "generatefile") {
+            // A differently named element leaves every setting null except an empty replacement
+            // list, so Validate fails at run time rather than here.
+            if (reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "generatefile") {
                 Id = reader.GetAttributeValue<string>("id", null);
                 Enabled = reader.GetAttributeValue("enabled", true);
                 TemplatePath = reader.GetAttributeValue<string>("templatepath", null);
@@ -43,9 +43,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
 
                 reader.Read();
                 while (reader.MoveToContent() == System.Xml.XmlNodeType.Element) {
-                    // Only non-empty <param> elements are read; a self-closing <param .../> is
-                    // skipped along with any other child element.
-                    if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "param") {
+                    // <param> elements, also self-closing ones, are read; any other child element is
+                    // skipped.
+                    if (reader.LocalName.ToLower() == "param") {
                         ValueReplacements.Add(new ValueReplacement { Key = reader.GetAttribute("key"), Value = reader.GetAttribute("value"), Method = reader.GetAttribute("method") });
                         reader.Skip();
                     } else {

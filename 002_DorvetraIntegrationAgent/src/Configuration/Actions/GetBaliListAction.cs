@@ -34,8 +34,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            if ((!reader.IsEmptyElement) &&
-                (reader.MoveToContent() == XmlNodeType.Element) &&
+            if ((reader.MoveToContent() == XmlNodeType.Element) &&
                 (reader.LocalName.ToLower() == "getbalilist"))
             {
                 Id = reader.GetAttributeValue<string>("id");

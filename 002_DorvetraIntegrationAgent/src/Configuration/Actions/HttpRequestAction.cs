@@ -34,7 +34,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
         }
 
         public void ReadXml(XmlReader reader) {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "httprequest") {
+            if (reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "httprequest") {
                 Id = reader.GetAttribute("id");
                 // An absent or empty enabled attribute means enabled; any other value must be a
                 // valid XML boolean or the read throws.

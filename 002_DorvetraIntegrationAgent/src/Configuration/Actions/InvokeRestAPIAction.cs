@@ -110,7 +110,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "invokerestapi")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "invokerestapi")
             {
 
                 Id = reader.GetAttribute("id");

@@ -99,7 +99,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 Params = new Dictionary<string, string>();
             }
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "invokewebservice")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "invokewebservice")
             {
                 Id = reader.GetAttribute("id");
 
@@ -134,11 +134,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "param")
                     {
                         // A repeated name overwrites the earlier value, and a param without a name
-                        // attribute throws on a null key. ReadElementContentAsString already moves
-                        // past the element, so the following Skip also passes over the next
-                        // sibling.
+                        // attribute throws on a null key.
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                     {

@@ -58,7 +58,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
 
                 reader.Read();
                 while (reader.MoveToContent() == System.Xml.XmlNodeType.Element) {
-                    if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "on") {
+                    if (reader.LocalName.ToLower() == "on") {
                         Ons.Add(new On { Left = reader.GetAttribute("left"), Right = reader.GetAttribute("right") });
                         reader.Skip();
                     } else {

@@ -29,7 +29,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
         }
 
         public void ReadXml(XmlReader reader) {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "numberserie") {
+            if (reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName.ToLower() == "numberserie") {
                 Id = reader.GetAttribute("id");
                 if (!string.IsNullOrEmpty(reader["enabled"])) { Enabled = System.Xml.XmlConvert.ToBoolean(reader.GetAttribute("enabled")); } else { Enabled = true; }
                 if (!string.IsNullOrEmpty(reader["queryid"])) { QueryId = reader.GetAttribute("queryid"); }

@@ -169,32 +169,27 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 #region Actions element
                 // Order is zero-based and counts only children that deserialized into an IAction.
-                // Unknown or empty elements do not use up a number.
+                // Unknown elements do not use up a number.
                 int actionOrder = 0;
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
-                    if (!reader.IsEmptyElement)
-                    {
-                        // A null type means the element name is not a known action, and the
-                        // element is skipped.
-                        Type actionType = ActionHelper.GetActionType(reader.LocalName);
+                    // A null type means the element name is not a known action, and the
+                    // element is skipped.
+                    Type actionType = ActionHelper.GetActionType(reader.LocalName);
 
-                        if (actionType != null)
-                        {
-                            XmlSerializer xmlAction = new XmlSerializer(actionType);
-                            if (xmlAction.Deserialize(reader) is IAction action)
-                            {
-                                action.Order = actionOrder++;
-                                Actions.Add(action);
-                            }
-                        }
-                        reader.Skip();
-                    }
-                    else
+                    if (actionType != null)
                     {
-                        // Self-closing child elements are never turned into actions.
-                        reader.Skip();
+                        XmlSerializer xmlAction = new XmlSerializer(actionType);
+                        object read;
+                        using (var actionReader = reader.ReadSubtree())
+                            read = xmlAction.Deserialize(actionReader);
+                        if (read is IAction action)
+                        {
+                            action.Order = actionOrder++;
+                            Actions.Add(action);
+                        }
                     }
+                    reader.Skip();
                 }
                 #endregion
             }

@@ -288,8 +288,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
                         if(!reader.IsEmptyElement && reader.LocalName.ToLower() == "text")
                         {
-                            // Query text is trimmed of surrounding whitespace.
+                            // Query text is trimmed of surrounding whitespace. Reading it moves past
+                            // the element, so the Skip below is not for it.
                             this.QueryText = reader.ReadElementContentAsString().Trim();    //  QueryText
+                            continue;
                         }
                         else if(!reader.IsEmptyElement && reader.LocalName.ToLower() == "filters")// Otherwise it has to be filter operators (<equals>, <notequals>)
                         {
@@ -309,6 +311,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                         // Repeating a field in <equals> overwrites its earlier
                                         // value; a field can hold only one condition per operator.
                                         FilterOperators[FilterType.Equals][reader.GetAttribute("field")] = reader.ReadElementContentAsString().Trim();
+                                        continue;
                                     }
                                     if (!inner.IsEmptyElement && reader.LocalName.ToLower() == "notequals")
                                     {
@@ -318,6 +321,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                         }
 
                                         FilterOperators[FilterType.NotEquals][reader.GetAttribute("field")] = reader.ReadElementContentAsString().Trim();
+                                        continue;
                                     }
 
                                     inner.Skip();

@@ -142,7 +142,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 Params = new Dictionary<string, string>();
             }
 
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "rmqsendmessage")
             // Read the element and then move foward
             {
@@ -195,7 +195,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "param")
                     {
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip(); //skip over close tag...
+                    }
+                    else
+                    {
+                        reader.Skip();
                     }
                 }
             }

@@ -101,32 +101,27 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 // MoveToContent, such as text.
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
-                    if (!reader.IsEmptyElement)
-                    {
-                        // Child element names are resolved to action types. Unknown names and
-                        // empty child elements are skipped rather than rejected.
-                        Type actionType = ActionHelper.GetActionType(reader.LocalName);
+                    // Child element names are resolved to action types. Unknown names are
+                    // skipped rather than rejected.
+                    Type actionType = ActionHelper.GetActionType(reader.LocalName);
 
-                        if (actionType != null)
+                    if (actionType != null)
+                    {
+                        XmlSerializer serializer = new XmlSerializer(actionType);
+                        IAction action;
+                        using (var actionReader = reader.ReadSubtree())
+                            action = serializer.Deserialize(actionReader) as IAction;
+
+                        if (action != null)
                         {
-                            XmlSerializer serializer = new XmlSerializer(actionType);
-                            IAction action = serializer.Deserialize(reader) as IAction;
-
-                            if (action != null)
-                            {
-                                ((IOrderedConfigItem)action).Order = order++;
-                                Actions.Add(action);
-                            }
+                            ((IOrderedConfigItem)action).Order = order++;
+                            Actions.Add(action);
                         }
+                    }
 
-                        // Skip after Deserialize advances past whatever the serializer left at the
-                        // current position so the loop moves on to the next sibling.
-                        reader.Skip();
-                    }
-                    else
-                    {
-                        reader.Skip();
-                    }
+                    // Skip after Deserialize advances past whatever the serializer left at the
+                    // current position so the loop moves on to the next sibling.
+                    reader.Skip();
                 }
             }
         }

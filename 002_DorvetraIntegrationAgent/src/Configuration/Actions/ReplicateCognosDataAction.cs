@@ -144,7 +144,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 this.Fields = new Dictionary<string, string>();
             }
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "replicatecognosdata")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "replicatecognosdata")
             {
 
                 Id = reader.GetAttribute("id");

@@ -52,9 +52,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 			if (Columns == null)
 				Columns = new List<string>();
 
-			// An empty element or a different root leaves every setting at its default; Columns is
-			// still created, so later code never sees it null.
-			if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element &&
+			// A different root leaves every setting at its default; Columns is still created, so
+			// later code never sees it null.
+			if (reader.MoveToContent() == XmlNodeType.Element &&
 			    reader.LocalName.ToLower() == "replicatedataset")
 			{
 				Id = reader.GetAttribute("id");

@@ -86,6 +86,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // A field element without a "name" attribute throws. A repeated name keeps
                         // the last value.
                         Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
+                    }
+                    else
+                    {
                         reader.Skip();
                     }
                 }

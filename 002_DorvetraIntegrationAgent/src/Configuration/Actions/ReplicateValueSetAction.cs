@@ -353,10 +353,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
 
                         // A repeated field name overwrites the earlier value; reading the content
-                        // already moves past the element, so the Skip that follows passes over the
-                        // next sibling.
+                        // moves past the element.
                         Fields[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
                     else
                     {

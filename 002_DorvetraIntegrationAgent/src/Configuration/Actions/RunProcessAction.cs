@@ -28,8 +28,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement &&
-                reader.MoveToContent() == XmlNodeType.Element &&
+            if (reader.MoveToContent() == XmlNodeType.Element &&
                 reader.LocalName.ToLower() == "runprocess")
             {
                 Id = reader.GetAttribute("id");

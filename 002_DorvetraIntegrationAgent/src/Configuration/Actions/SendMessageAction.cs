@@ -70,7 +70,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             }
 
             //  Parse XML
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "sendmessage")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "sendmessage")
             {
                 this.Id = reader.GetAttribute("id");
 
@@ -152,9 +152,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
                         // A repeated parameter name keeps the last value.
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip();
                     }
-                    else if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "attachment")
+                    else if (reader.LocalName.ToLower() == "attachment")
                     {
                         Attachments.Add(reader.GetAttribute("name"));
                         reader.Skip();

@@ -85,7 +85,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 Params = new Dictionary<string, string>();
             }
 
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "signal")
             // Read the element and then move foward
             {
@@ -126,7 +126,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // The name attribute is the key; a missing name gives a null key and
                         // Dictionary throws.
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip(); //skip over close tag...
+                    }
+                    else
+                    {
+                        reader.Skip();
                     }
                 }
             }

@@ -145,9 +145,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 Params = new Dictionary<string, string>();
             }
 
-            // Self-closing or differently named elements leave every property at its default,
-            // including Enabled false.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            // Differently named elements leave every property at its default, including Enabled
+            // false.
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "signalreply")
             // Read the element and then move foward
             {
@@ -181,8 +181,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 reader.Read();
 
-                // Loops while the reader stands on an element; ReadElementContentAsString already
-                // moves past the end tag, and Skip then passes the next node.
+                // Loops while the reader stands on an element; ReadElementContentAsString moves
+                // past the end tag, and other or empty elements are skipped.
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
                     if (!reader.IsEmptyElement && reader.LocalName.ToLower() == "param")
@@ -190,7 +190,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // A repeated param name overwrites the earlier value, so the last one
                         // wins.
                         Params[reader.GetAttribute("name")] = reader.ReadElementContentAsString().Trim();
-                        reader.Skip(); //skip over close tag...
+                    }
+                    else
+                    {
+                        reader.Skip();
                     }
                 }
  

@@ -68,7 +68,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         public void ReadXml(XmlReader reader)
         {
             // Id is never read here, so it stays null for sleep actions.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+            if (reader.MoveToContent() == XmlNodeType.Element
                 && reader.LocalName.ToLower() == "sleep")
             {
                 // The timeout attribute is required: int.Parse throws when it is absent or not an

@@ -31,7 +31,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "union")
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "union")
             {
                 Id = reader.GetAttribute("id");
 

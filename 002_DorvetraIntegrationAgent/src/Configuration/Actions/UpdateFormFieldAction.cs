@@ -59,9 +59,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                             FieldId = reader.GetAttribute("fieldid"),
                             Value = reader.ReadElementContentAsString().Trim()
                         });
-                        // ReadElementContentAsString already moved past the end tag, so this Skip
-                        // passes over the following sibling as well.
-                        reader.Skip();
                     }
                     else
                     {

@@ -46,7 +46,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
 		public void ReadXml(XmlReader reader)
 		{
-			if (reader.IsEmptyElement || reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != UploadFileToInstanceAction.XML_NODE_NAME)
+			if (reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != UploadFileToInstanceAction.XML_NODE_NAME)
 				return;
 
 			Id = reader.GetAttribute("id");

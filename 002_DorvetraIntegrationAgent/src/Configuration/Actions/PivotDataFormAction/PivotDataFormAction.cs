@@ -36,9 +36,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.PivotDataFormAction
 
         public void ReadXml(XmlReader reader)
         {
-            // An element with a different name, or a self-closing one, leaves every property at
-            // its default without error.
-            if (reader.IsEmptyElement || reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != XML_NODE_NAME)
+            // An element with a different name leaves every property at its default without
+            // error.
+            if (reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != XML_NODE_NAME)
             {
                 return;
             }

@@ -65,9 +65,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.PivotFormChangesAction
 
         public void ReadXml(XmlReader reader)
         {
-            // A self-closing element returns before ReadElementContentAsString, so no properties
-            // are set and mandatory attributes are not checked.
-            if (reader.IsEmptyElement || reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != XML_NODE_NAME)
+            if (reader.MoveToContent() != XmlNodeType.Element || reader.LocalName.ToLower() != XML_NODE_NAME)
             {
                 return;
             }

@@ -45,28 +45,25 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement)
+            // Attributes are read only when the current node is the expected element, also a
+            // self-closing one. Otherwise every property keeps its default, including Enabled,
+            // which then stays false.
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createesabinvoice")
             {
-                // Attributes are read only when the current node is the expected element.
-                // Otherwise every property keeps its default, including Enabled, which then stays
-                // false.
-                if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createesabinvoice")
-                {
-                    Id = reader.GetAttributeValue<string>("id");
-                    // Enabled defaults to true when the attribute is absent, so an action runs
-                    // unless it is switched off explicitly.
-                    Enabled = reader.GetAttributeValue<bool>("enabled", true);
-                    WsUrl = reader.GetAttributeValue<string>("wsurl");
-                    FormDataId = reader.GetAttributeValue<string>("formdataid");
-                    StatusFieldId = reader.GetAttributeValue<string>("statusfieldid");
-                    InvoicePrelimianryFieldId = reader.GetAttributeValue<string>("invoiceprelimianryfieldid");
-                    ErrorFieldId = reader.GetAttributeValue<string>("errorfieldid");
-                    Message = reader.GetAttributeValue<string>("message");
-                    QueryId_1 = reader.GetAttributeValue<string>("queryid_1");
-                    QueryId_2 = reader.GetAttributeValue<string>("queryid_2");
-                    InstanceId = reader.GetAttributeValue<string>("instanceid");
-                    reader.Read();
-                }
+                Id = reader.GetAttributeValue<string>("id");
+                // Enabled defaults to true when the attribute is absent, so an action runs
+                // unless it is switched off explicitly.
+                Enabled = reader.GetAttributeValue<bool>("enabled", true);
+                WsUrl = reader.GetAttributeValue<string>("wsurl");
+                FormDataId = reader.GetAttributeValue<string>("formdataid");
+                StatusFieldId = reader.GetAttributeValue<string>("statusfieldid");
+                InvoicePrelimianryFieldId = reader.GetAttributeValue<string>("invoiceprelimianryfieldid");
+                ErrorFieldId = reader.GetAttributeValue<string>("errorfieldid");
+                Message = reader.GetAttributeValue<string>("message");
+                QueryId_1 = reader.GetAttributeValue<string>("queryid_1");
+                QueryId_2 = reader.GetAttributeValue<string>("queryid_2");
+                InstanceId = reader.GetAttributeValue<string>("instanceid");
+                reader.Read();
             }
         }
 

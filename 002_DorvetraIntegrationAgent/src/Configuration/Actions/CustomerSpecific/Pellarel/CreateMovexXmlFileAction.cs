@@ -327,10 +327,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Pella
 
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            // Attributes are read only from a non-empty element whose name matches without regard
-            // to case. In any other case every property keeps its default, including Enabled,
-            // which stays false.
-            if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createmovexxmlfile")
+            // Attributes are read only from an element whose name matches without regard to case.
+            // In any other case every property keeps its default, including Enabled, which stays
+            // false.
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "createmovexxmlfile")
             {
                 Id = reader.GetAttributeValue<string>("id", null);
                 // Enabled defaults to true when the attribute is absent, while every other

@@ -68,17 +68,14 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Pella
 
         public void ReadXml(XmlReader reader)
         {
-            if (!reader.IsEmptyElement)
+            if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "parseplocklista")
             {
-                if (reader.MoveToContent() == XmlNodeType.Element && reader.LocalName.ToLower() == "parseplocklista")
-                {
-                    Id = reader.GetAttributeValue<string>("id");
-                    Enabled = reader.GetAttributeValue<bool>("enabled", true);
-                    FilePath = reader.GetAttributeValue<string>("file");
-                    Movetopath = reader.GetAttributeValue<string>("movetopath");
-                    MovetopathOnError = reader.GetAttributeValue<string>("movetopathonerror");
-                    reader.Read();
-                }
+                Id = reader.GetAttributeValue<string>("id");
+                Enabled = reader.GetAttributeValue<bool>("enabled", true);
+                FilePath = reader.GetAttributeValue<string>("file");
+                Movetopath = reader.GetAttributeValue<string>("movetopath");
+                MovetopathOnError = reader.GetAttributeValue<string>("movetopathonerror");
+                reader.Read();
             }
         }
 

@@ -36,11 +36,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Welsa
 		}
 
 		/// <summary>
-		/// Only the attributes are read; an empty element leaves every property at its default.
+		/// Only the attributes are read.
 		/// </summary>
 		public void ReadXml(XmlReader reader)
 		{
-			if (!reader.IsEmptyElement && reader.MoveToContent() == XmlNodeType.Element
+			if (reader.MoveToContent() == XmlNodeType.Element
 			    && reader.LocalName.ToLower() == "createiipaxxmlaction")
 			{
 				Id = reader.GetAttributeValue<string>("id");
