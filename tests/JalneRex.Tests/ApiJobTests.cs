@@ -74,6 +74,18 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void HttpRequestSendsAHeaderValueHoldingEqualsSigns()
+        {
+            using (var api = new LiveApiServer())
+            using (var run = Run(api, "",
+                "<httprequest id=\"get\" url=\"" + api.Root + "/echo\" headers=\"X-Key=YWI=,X-Test=a=b\" accept=\"application/json\"></httprequest>" +
+                "<log>key $get.X-Key$ test $get.X-Test$</log>"))
+            {
+                Assert.Contains("key YWI= test a=b", run.Log);
+            }
+        }
+
+        [Fact]
         public void RestAdapterPagesListsAndGets()
         {
             using (var api = new LiveApiServer())

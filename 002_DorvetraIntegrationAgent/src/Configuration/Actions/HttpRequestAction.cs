@@ -51,7 +51,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
                     // Headers are given as "name=value,name=value"; a pair without '=' throws, and
                     // a repeated name throws on Add.
                     foreach (var header in reader.GetAttribute("headers").Split(',').ToList()) {
-                        var kvPair = header.Split('=');
+                        var kvPair = header.Split(new[] { '=' }, 2);
                         Headers.Add(kvPair[0], kvPair[1]);
                     }
                 }
