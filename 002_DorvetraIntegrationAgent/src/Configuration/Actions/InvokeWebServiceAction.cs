@@ -359,15 +359,15 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             }
 
             /// <summary>
-            /// A new client is built per call. Without credentials the call is plain HTTP with no
-            /// security; with credentials it uses transport-level NTLM.
+            /// A new client is built per call. Without credentials the call has no security beyond
+            /// TLS for an https address; with credentials it uses transport-level NTLM.
             /// </summary>
             public object InvokeMethod(string serviceName, string methodName, params object[] args)
             {
-                System.ServiceModel.Channels.Binding binding = new BasicHttpBinding(BasicHttpSecurityMode.None);
+                System.ServiceModel.Channels.Binding binding = new BasicHttpBinding(webServiceUri.Scheme == System.Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
                 if (credentials != null)
                 {
-                    ((BasicHttpBinding)binding).Security.Mode = BasicHttpSecurityMode.TransportCredentialOnly;
+                    ((BasicHttpBinding)binding).Security.Mode = webServiceUri.Scheme == System.Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly;
                     ((BasicHttpBinding)binding).Security.Transport.ClientCredentialType = HttpClientCredentialType.Ntlm;
                 }
 
