@@ -119,6 +119,20 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void CallWsFillsTheVariablesOfTheMultiClones()
+        {
+            using (var soap = new SoapServer())
+            using (var run = new AgentRun(null))
+            {
+                run.WriteConfig(AgentRun.Config(Variables("tail", "z", "list", "x; y") + OnceTask(CallWs(run, soap,
+                    "<dorvetra_multi values=\"$variables.list$\" separator=\";\"><text>$variables.tail$-#v</text></dorvetra_multi>",
+                    "<outputparam name=\"sent\">//c:UpperResult</outputparam>") + "<log>sent: $ws.sent$</log>")));
+                run.RunToExit();
+                Assert.Contains("sent: Z-X,Z-Y\n", run.Log);
+            }
+        }
+
+        [Fact]
         public void CallWsOutputParamsJoinTakeTheFirstOrSplitTheMatches()
         {
             using (var soap = new SoapServer())

@@ -266,9 +266,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 						foreach (var item in list)
 						{
 							var clonedNode = node.FirstChild.Clone();
-							// "#v" is replaced only in the clone's first child. With values "a; b"
-							// and separator ";", two clones get "a" and "b".
-							clonedNode.FirstChild.Value = clonedNode.FirstChild.Value.Replace("#v", item.Trim());
+							// Variables are filled, then "#v" is replaced, only in the clone's first
+							// child. With values "a; b" and separator ";", two clones get "a" and "b".
+							clonedNode.FirstChild.Value = ParseValue(clonedNode.FirstChild.Value).Replace("#v", item.Trim());
 							parent.AppendChild(clonedNode);
 						}
 
