@@ -3,6 +3,7 @@
 // Usage: SoapService.exe PORT. Listens on http://127.0.0.1:PORT/ only; any other path is the SOAP service.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -15,6 +16,7 @@ namespace SoapService
     /// computed from the request: Upper gives each child's text in upper case, one UpperResult per
     /// child, and Add gives the sum of the children's numbers. The operation is named by the
     /// SOAPAction header, which must be present; "*" or empty means the body's first element.
+    /// Posted XML is read in the charset its Content-Type declares, as a real service reads it.
     /// </summary>
     public static class Program
     {
@@ -41,9 +43,9 @@ namespace SoapService
                     else if (request.HttpMethod == "GET" && request.Url.Query.StartsWith("?xsd", StringComparison.OrdinalIgnoreCase))
                         body = Schema();
                     else if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/invoices")
-                        body = Invoice(XDocument.Load(request.InputStream));
+                        body = Invoice(XDocument.Load(new StreamReader(request.InputStream, Charset(request.ContentType))));
                     else
-                        body = Answer(request.Headers["SOAPAction"], XDocument.Load(request.InputStream));
+                        body = Answer(request.Headers["SOAPAction"], XDocument.Load(new StreamReader(request.InputStream, Charset(request.ContentType))));
                 }
                 catch (Exception e)
                 {
@@ -57,6 +59,15 @@ namespace SoapService
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
+        }
+
+        /// <summary>
+        /// The charset a Content-Type declares, or UTF-8 when it declares none.
+        /// </summary>
+        private static Encoding Charset(string contentType)
+        {
+            var charset = contentType == null ? null : new System.Net.Mime.ContentType(contentType).CharSet;
+            return charset == null ? Encoding.UTF8 : Encoding.GetEncoding(charset);
         }
 
         private static string Answer(string soapAction, XDocument envelope)

@@ -14,11 +14,11 @@ namespace JalneRex.Tests
         /// Runs an agent whose task reads the invoice row (lines 1 and 2, line 3 empty) for
         /// instance I1 and creates the invoice; returns the fields of the instance's form F1.
         /// </summary>
-        private static string CreateInvoice(LiveApiServer api, string wsUrl, string line2Price, out AgentRun run)
+        private static string CreateInvoice(LiveApiServer api, string wsUrl, string line2Price, out AgentRun run, string businessId = "B7")
         {
             var formId = JObject.Parse(api.Call("POST", "/api/instances", "id=I1&dataid=F1"))["Items"][0]["Id"].ToString();
             run = new AgentRun(null);
-            var row = "<Instance_ObjectID>I1</Instance_ObjectID><fakturaunderlag.aonr_affarsid>B7</fakturaunderlag.aonr_affarsid>" +
+            var row = "<Instance_ObjectID>I1</Instance_ObjectID><fakturaunderlag.aonr_affarsid>" + businessId + "</fakturaunderlag.aonr_affarsid>" +
                 "<fakturaunderlag.aonr_kundref>Kim</fakturaunderlag.aonr_kundref><fakturaunderlag.aonr_kundrefnr>R1</fakturaunderlag.aonr_kundrefnr>" +
                 "<fakturaunderlag.aonr_omfattning>Repairs</fakturaunderlag.aonr_omfattning>";
             var lines = new[] { new[] { "A1", "2", "10,5" }, new[] { "A2", "1", line2Price }, new[] { "", "", "" } };
@@ -50,6 +50,20 @@ namespace JalneRex.Tests
                     Assert.Contains("\"Name\":\"status\",\"Value\":\"SKAPAD\"", fields);
                     Assert.Contains("invoiceCreated", api.Call("GET", "/api/instances/I1"));
                     Assert.Contains("was created successfully", run.Log);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnInvoiceWithAccentedLettersReachesTheServiceUnchanged()
+        {
+            using (var api = new LiveApiServer())
+            using (var soap = new SoapServer())
+            {
+                var fields = CreateInvoice(api, soap.Url.Replace("/calc", "/invoices"), "4", out var run, "Sö7");
+                using (run)
+                {
+                    Assert.Contains("\"Name\":\"order\",\"Value\":\"1-Sö7-2\"", fields);
                 }
             }
         }

@@ -29,13 +29,14 @@ namespace JalneRex.Tests
 
         /// <summary>
         /// A callws step "ws" posting the template (the inside of an Upper call) with the SOAPAction
-        /// header the stand-in requires.
+        /// header the stand-in requires; attributes null leaves the content type to its default.
         /// </summary>
         private static string CallWs(AgentRun run, SoapServer soap, string upper, string outputs, string attributes = "")
         {
             File.WriteAllText(run.PathOf("template.xml"), "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
                 "<soap:Body><Upper xmlns=\"urn:jalnerex:calc\">" + upper + "</Upper></soap:Body></soap:Envelope>");
-            return $"<callws id=\"ws\" url=\"{soap.Url}\" templatefilepath=\"{run.PathOf("template.xml")}\" contenttype=\"text/xml; charset=utf-8\" {attributes}>" +
+            return $"<callws id=\"ws\" url=\"{soap.Url}\" templatefilepath=\"{run.PathOf("template.xml")}\" " +
+                (attributes == null ? "" : "contenttype=\"text/xml; charset=utf-8\" " + attributes) + ">" +
                 "<header name=\"Empty\"/><header name=\"SOAPAction\">\"urn:jalnerex:calc/Upper\"</header><namespace prefix=\"c\">urn:jalnerex:calc</namespace>" +
                 outputs + "</callws>";
         }
@@ -129,6 +130,19 @@ namespace JalneRex.Tests
                     "<outputparam name=\"sent\">//c:UpperResult</outputparam>") + "<log>sent: $ws.sent$</log>")));
                 run.RunToExit();
                 Assert.Contains("sent: Z-X,Z-Y\n", run.Log);
+            }
+        }
+
+        [Fact]
+        public void CallWsSendsAccentedLettersWithTheDefaultContentType()
+        {
+            using (var soap = new SoapServer())
+            using (var run = new AgentRun(null))
+            {
+                run.WriteConfig(AgentRun.Config(OnceTask(CallWs(run, soap, "<text>smörgås</text>",
+                    "<outputparam name=\"reply\">//c:UpperResult</outputparam>", null) + "<log>reply: $ws.reply$</log>")));
+                run.RunToExit();
+                Assert.Contains("reply: SMÖRGÅS\n", run.Log);
             }
         }
 

@@ -58,7 +58,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 TemplateFilePath = reader.GetAttributeValue<string>("templatefilepath");
                 URL = reader.GetAttributeValue<string>("url");
                 Method = reader.GetAttributeValue("method", "POST");
-                ContentType = reader.GetAttributeValue("contenttype", "application/xml; charset=iso-8859-1");
+                ContentType = reader.GetAttributeValue("contenttype", "application/xml; charset=utf-8");
                 PfxFilePath = reader.GetAttributeValue<string>("pfxfilepath");
                 PfxPassword = reader.GetAttributeValue<string>("pfxpassword");
                 Debug = reader.GetAttributeValue("debug", false);

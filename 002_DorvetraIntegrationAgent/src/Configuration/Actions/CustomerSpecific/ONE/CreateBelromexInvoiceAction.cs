@@ -322,13 +322,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE
             private string MakeWebRequest(string body)
             {
                 var request = (HttpWebRequest)WebRequest.Create(_action.WsUrl);
-                // The body is encoded as UTF-8 while the content type names iso-8859-1, so the two
-                // agree only for ASCII text.
+                // The body is encoded as UTF-8, the charset the content type names.
                 var data = Encoding.UTF8.GetBytes(body);
 
                 request.Method = "POST";
                 request.Headers.Add("Consumer", "DORVETRA");
-                request.ContentType = "application/xml; charset=iso-8859-1";
+                request.ContentType = "application/xml; charset=utf-8";
                 request.ContentLength = data.Length;
 
                 using (var stream = request.GetRequestStream())
