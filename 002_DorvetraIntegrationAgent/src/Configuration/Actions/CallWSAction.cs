@@ -56,7 +56,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 TemplateFilePath = reader.GetAttributeValue<string>("templatefilepath");
                 URL = reader.GetAttributeValue<string>("url");
                 Method = reader.GetAttributeValue("method", "POST");
-                ContentType = reader.GetAttributeValue("contenttype", "application/xml; charset=iso-8859-1");
+                ContentType = reader.GetAttributeValue("contenttype", "application/xml; charset=utf-8");
                 PfxFilePath = reader.GetAttributeValue<string>("pfxfilepath");
                 PfxPassword = reader.GetAttributeValue<string>("pfxpassword");
                 Debug = reader.GetAttributeValue("debug", false);
@@ -261,9 +261,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 						foreach (var item in list)
 						{
 							var clonedNode = node.FirstChild.Clone();
-							// "#v" is replaced only in the clone's first child. With values "a; b"
-							// and separator ";", two clones get "a" and "b".
-							clonedNode.FirstChild.Value = clonedNode.FirstChild.Value.Replace("#v", item.Trim());
+							// Variables are filled, then "#v" is replaced, only in the clone's first
+							// child. With values "a; b" and separator ";", two clones get "a" and "b".
+							clonedNode.FirstChild.Value = ParseValue(clonedNode.FirstChild.Value).Replace("#v", item.Trim());
 							parent.AppendChild(clonedNode);
 						}
 
