@@ -170,6 +170,7 @@ namespace JalneRex.Tests
       <on event=""error"">
         <createfile id=""f"" queryid=""q"" filename=""out.xml""/>
       </on>
+      <parseplocklista id=""p"" file=""list.txt"">content</parseplocklista>
       <log>after</log>
     </task>
   </tasks>
@@ -184,7 +185,7 @@ namespace JalneRex.Tests
             Assert.Equal("b", ((JoinAction)actions[5]).Ons.Single().Right);
             Assert.Equal("v", ((GenerateFileAction)actions[6]).ValueReplacements.Single().Value);
             Assert.Equal("x", ((SendMessageAction)actions[7]).Attachments.Single());
-            Assert.Equal("after", ((LogAction)actions[8]).LogText);
+            Assert.Equal("after", ((LogAction)actions[9]).LogText);
             var createFile = (CreateFileAction)new List<IAction>(((OnAction)task.Handlers["error"]).Actions).Single();
             Assert.True(createFile.Enabled);
             Assert.Equal("out.xml", createFile.FileName);
