@@ -167,6 +167,12 @@ namespace JalneRex.Tests
                     var rows = JObject.Parse(api.Call("GET", list))["data"].Select(r => string.Join("|", r)).OrderBy(r => r);
                     Assert.Equal(new[] { Sha256("alice") + "|Alice Smith|alice@example.com", Sha256("bob") + "|Bob Brown|bob@example.com" }.OrderBy(r => r), rows);
                 }
+                // A query id with no result fails the action and deletes nothing.
+                using (var run = Run(api, ldap, "<replicatedataset id=\"rep\" queryid=\"absent\" domainid=\"D1\" referenceid=\"people\" keycolumn=\"uid\" deleterows=\"true\"></replicatedataset>"))
+                {
+                    Assert.DoesNotContain("deletes:", run.Log);
+                    Assert.Equal(2, JObject.Parse(api.Call("GET", list))["data"].Count());
+                }
             }
         }
 

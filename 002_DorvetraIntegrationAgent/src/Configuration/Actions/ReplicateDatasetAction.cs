@@ -195,10 +195,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
 			private IEnumerable<string[]> GetQueryData()
 			{
-				// A missing query result yields no rows, so every live row becomes a delete
-				// candidate when DeleteRows is set.
+				// A missing query result fails the action, so no live row is deleted for want of
+				// query data.
 				if (!_taskData.ActionResults.ContainsKey(_action.QueryId))
-					return Enumerable.Empty<string[]>();
+					throw new InvalidOperationException("Query data not found: " + _action.QueryId);
 
 				var result = _taskData.ActionResults[_action.QueryId];
 
