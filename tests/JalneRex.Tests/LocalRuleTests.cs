@@ -131,6 +131,23 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void DumpQueryToSqliteKeepsBackslashesAndNullFlagsInFullBatches()
+        {
+            _settings.DataSources["db"] = new DataSource { Id = "db", Adapter = "sqlite", Settings = new Dictionary<string, string> { { "datasource", "dump" }, { "folderpath", _folder } } };
+            var files = new DataTable("files");
+            files.Columns.Add("path");
+            files.Columns.Add("done", typeof(bool));
+            files.Rows.Add(@"C:\in\a.txt", DBNull.Value);
+            for (var i = 1; i < 10000; i++)
+                files.Rows.Add("f" + i, true);
+
+            var result = RunTask("<dumpquery id=\"stored\" queryid=\"files\" format=\"sqlite\" datasource=\"db\">x</dumpquery>" +
+                "<query id=\"back\" datasource=\"db\">select path, done is null undone, (select count(*) from stored) n from stored where rowid = 1</query>", files);
+            Assert.True(result.Success, result.ResultText);
+            Assert.Equal(new[] { @"C:\in\a.txt,1,10000" }, Rows(result, "back"));
+        }
+
+        [Fact]
         public void JoinKeepsLeftRowsWithoutAMatchOnEveryPair()
         {
             var lines = Table("lines", "number,line", "1,1", "1,2", "2,1");

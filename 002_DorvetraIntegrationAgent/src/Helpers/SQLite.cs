@@ -111,7 +111,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
 				foreach (var c in dt.Columns)
 				{
 					
-					newValuesArray.Add("'" + dr[c.ToString()].ToString().Replace("'", "''").Replace("\\", "\\\\") + "'");
+					newValuesArray.Add("'" + dr[c.ToString()].ToString().Replace("'", "''") + "'");
 				}
 				valuesArray.Add("(" + string.Join(", ", newValuesArray.ToArray()) + ")");
 

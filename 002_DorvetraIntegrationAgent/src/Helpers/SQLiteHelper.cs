@@ -236,18 +236,18 @@ namespace Dorvetra.IntegrationAgent.Helpers
                 List<object> values = new List<object>();
                 foreach (DataColumn column in dt.Columns)
                 {
-                    // Bool values are written unquoted, as the text True or False; every other
-                    // value is written as a quoted string literal.
+                    // Bool values are written unquoted, as the text True or False, and a DBNull
+                    // bool as NULL; every other value is written as a quoted string literal.
                     if (column.DataType == typeof(bool))
                     {
-                        values.Add(r[column.ToString()]);
+                        values.Add(r[column.ToString()] is DBNull ? "NULL" : r[column.ToString()]);
                     }
                     else
                     {
                         // Single quotes are doubled so the value cannot end the SQL literal;
                         // "O'Brien" becomes 'O''Brien'. A DBNull value becomes the empty string
                         // ''.
-                        values.Add("'" + r[column.ToString()].ToString().Replace("'", "''").Replace(@"\", @"\\") + "'");
+                        values.Add("'" + r[column.ToString()].ToString().Replace("'", "''") + "'");
                     }
                 }
                 items.Add("(" + string.Join(", ", values.ToArray()) + ")");
@@ -268,11 +268,14 @@ namespace Dorvetra.IntegrationAgent.Helpers
             }
 
             //finish off last run
-            Query(
-                dataSourceDatabase,
-                query + string.Join("," + Environment.NewLine, items.ToArray()),
-                folderPath
-            );
+            if (items.Count > 0)
+            {
+                Query(
+                    dataSourceDatabase,
+                    query + string.Join("," + Environment.NewLine, items.ToArray()),
+                    folderPath
+                );
+            }
         }
 
         public static string GetDataSourceDatabase(IDataSource dataSource)
