@@ -88,7 +88,8 @@ namespace JalneRex.Tests
             var results = new Dictionary<string, IActionResult>
             {
                 { "people", new ActionResult { Success = true, Data = table } },
-                { "stop", new ActionResult { Success = false, ResultText = "disk full" } }
+                { "stop", new ActionResult { Success = false, ResultText = "disk full" } },
+                { "none", new ActionResult { Success = true, Data = table.Clone() } }
             };
 
             Assert.Equal("Hi O'Brien", VariableHelper.ProcessVariables(results, "Hi $people.name$"));
@@ -98,6 +99,10 @@ namespace JalneRex.Tests
             Assert.Equal("failed: disk full", VariableHelper.ProcessVariables(results, "failed: $failureresulttext$"));
             Assert.Equal("failed: disk full", VariableHelper.ProcessVariables(results, "failed: $failedActionText$", null));
             Assert.Equal("O'Brien/O'Brien", VariableHelper.ProcessVariables(results, "$people.name$/$people.name$", null));
+            Assert.Equal("[]", VariableHelper.ProcessVariables(results, "[$none.name$]"));
+            Assert.Equal("[]", VariableHelper.ProcessVariables(results, "[$none.name$]", null));
+            table.Rows[0][0] = "say \"hi\" \\";
+            Assert.Equal("{\"q\":\"say \\\"hi\\\" \\\\\"}", VariableHelper.ProcessVariables(results, "{\"q\":\"$people.name$\"}", null, "application/json"));
         }
 
         [Fact]

@@ -227,7 +227,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
 
                 DataTable dataTable = actionResults[actionName].Data;
                 string actualData = string.Empty;
-                if (dataTable != null && dataTable.Columns.Contains(columnToRetrieve))
+                if (dataTable != null && dataTable.Rows.Count > 0 && dataTable.Columns.Contains(columnToRetrieve))
                 {
                     // Use the first row's value for the column
                     actualData = dataTable.Rows[0][columnToRetrieve] == null ? "" : dataTable.Rows[0][columnToRetrieve].ToString();
@@ -296,7 +296,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
             data = ReplaceSysVariables(data, variableLookups);
 
             // Now do replacement of *DataVariables*, such as $startdate.started$ tokens.
-            data = ReplaceFieldVariables(actionResults, data);
+            data = ReplaceFieldVariables(actionResults, data, format);
 
             return data;
         }
@@ -347,12 +347,11 @@ namespace Dorvetra.IntegrationAgent.Helpers
 
                 DataTable dataTable = actionResults[actionName].Data;
                 string actualData = string.Empty;
-                if (dataTable != null && dataTable.Columns.Contains(columnToRetrieve))
+                if (dataTable != null && dataTable.Rows.Count > 0 && dataTable.Columns.Contains(columnToRetrieve))
                 {
                     // Use the first row's value for the column
                     actualData = dataTable.Rows[0][columnToRetrieve] == null ? "" : dataTable.Rows[0][columnToRetrieve].ToString();
-                    // The format is always empty here because the caller passes none, so column
-                    // values are not encoded.
+                    // Column values are encoded for the caller's format, as the system variables are.
                     actualData = EncodeValueOnFormat(format, actualData);
                 }
 
