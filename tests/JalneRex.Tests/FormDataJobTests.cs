@@ -145,6 +145,9 @@ namespace JalneRex.Tests
                 Assert.Contains("1 rows were fetched", run.Log);
                 Assert.Equal(3, Rows(run, "select * from List_L1").Count);
                 Assert.Single(Rows(run, "select lastRun from List where listId = 'L1'"));
+
+                Run(api, "<getbalilist id=\"list\" sqlitedatasource=\"db\" url=\"" + api.Url + "\"></getbalilist>", run);
+                Assert.Contains("Error: The action requires data in parameter ListId", run.Log);
             }
         }
 

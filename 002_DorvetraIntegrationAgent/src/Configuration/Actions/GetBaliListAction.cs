@@ -103,7 +103,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
                 catch (Exception ex)
                 {
-                    SetActionResult(string.Format("Error in task \"{0}\". Error: {1}", _action.Id, ex.InnerException), success: false);
+                    SetActionResult(string.Format("Error in task \"{0}\". Error: {1}", _action.Id, ex.Message), success: false);
                 }
 
                 if (_result == null)
