@@ -20,9 +20,9 @@ namespace JalneRex.Tests
         internal const string GroupFields = "<field name=\"name\">$name$</field>\n<field name=\"originKey\">$objectGUID$</field>\n<field name=\"dn\">$distinguishedName$</field>\n";
         internal const string Groups = "<query id=\"groups\" datasource=\"dir\" fields=\"name,objectClass,member,objectGUID,distinguishedName\">(objectClass=groupOfNames)</query>";
 
-        internal static AgentRun Run(LiveApiServer api, SlapdServer ldap, string actions, string datasources = "")
+        internal static AgentRun Run(LiveApiServer api, SlapdServer ldap, string actions, string datasources = "", string apiUrl = null)
         {
-            var run = new AgentRun(AgentRun.Config(api.ConfigElements() + "<datasources>" + ldap.DataSource() + datasources + "</datasources>" +
+            var run = new AgentRun(AgentRun.Config(api.ConfigElements().Replace(api.Url, apiUrl ?? api.Url) + "<datasources>" + ldap.DataSource() + datasources + "</datasources>" +
                 "<triggers><trigger id=\"start\" type=\"once\"></trigger></triggers>" +
                 "<tasks><task id=\"job\" trigger=\"start\">" + actions + "</task></tasks>", ""));
             run.RunToExit();

@@ -171,6 +171,33 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void TheJobsReachTheApiAtARootApiUrl()
+        {
+            using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("sales", "alice")))
+            using (var api = new LiveApiServer())
+            {
+                SeedUsers(api, "ldap", "alice:Alice:Old", "dave:Dave:Dunn");
+                var root = SeedGroup(api, "manual", "Directory");
+                var readers = SeedGroup(api, "manual", "readers");
+                using (var run = Run(api, ldap, People + Groups + UserSync + " disablethreshold=\"100\">" + UserFields + "</directoryusersync>" +
+                    "<directorygroupsync id=\"groupsync\" queryid=\"groups\" domainid=\"D1\" origin=\"ldap\" syncfoldersecurityid=\"" + root["SecurityId"] + "\">" + GroupFields + "</directorygroupsync>" +
+                    "<query id=\"all\" datasource=\"dir\" fields=\"uid,givenName,sn,mail,name,objectClass,member,objectGUID,distinguishedName\">" +
+                    "(|(objectClass=inetOrgPerson)(objectClass=groupOfNames))</query><directoryusergroupsync id=\"sync\" queryid=\"all\" domainid=\"D1\" origin=\"ldap\">" +
+                    UserFields + "<field name=\"dn\">uid=$uid$,ou=people," + Base + "</field>\n</directoryusergroupsync>" +
+                    "<addgroupsforuser id=\"add\" queryid=\"people\" domainid=\"D1\" origin=\"ldap\" originkeycolumn=\"uid\"><group>" + readers["SecurityId"] + "</group>\n</addgroupsforuser>" +
+                    "<replicatevalueset id=\"rep\" queryid=\"people\" domainid=\"D1\" typenamespace=\"people\"><field name=\"KeyValue\">$uid$</field>\n" +
+                    "<field name=\"Value\">$sn$</field>\n<field name=\"Description\">$mail$</field>\n</replicatevalueset>", apiUrl: api.Root))
+                {
+                    Assert.Equal("Smith", (string)User(api, "alice")["LastName"]);
+                    Assert.True((bool)User(api, "dave")["Disabled"], run.Log);
+                    Assert.Equal(root["Id"], GroupsNamed(api)["sales"]["ParentId"]);
+                    Assert.Equal("readers,sales", GroupNames(User(api, "alice")));
+                    Assert.Equal("alice", (string)JArray.Parse(api.Call("GET", "/api/types/people/typeinstances")).Single()["Key"]);
+                }
+            }
+        }
+
+        [Fact]
         public void ValueSetsAreSentAHundredValuesARequest()
         {
             using (var ldap = new SlapdServer(Enumerable.Range(0, 250).Select(i => Person("p" + i, "P", "N" + i)).ToArray()))

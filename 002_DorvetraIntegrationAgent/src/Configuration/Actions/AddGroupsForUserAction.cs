@@ -225,7 +225,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 try
                 {
-                    var getUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users?originkey={Uri.EscapeDataString(originKey)}&origin={Uri.EscapeDataString(_action.Origin)}";
+                    var getUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users?originkey={Uri.EscapeDataString(originKey)}&origin={Uri.EscapeDataString(_action.Origin)}";
                     var result = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(apiConnection.Request(getUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                     if (result != null && result.TotalCount > 0)
                     {
@@ -250,7 +250,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     var processed = VariableHelper.ProcessVariables(_taskData.ActionResults, group);
                     if (!string.IsNullOrEmpty(processed))
                     {
-                        var getUrl = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + $"/api/v1.1/domains/{_action.DomainId}/groups?securityid={Uri.EscapeDataString(processed)}";
+                        var getUrl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + $"/api/v1.1/domains/{_action.DomainId}/groups?securityid={Uri.EscapeDataString(processed)}";
                         var result = JsonConvert.DeserializeObject<ApiResult<DomainGroupsGetResult>>(apiConnection.Request(getUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                         if (result != null && result.TotalCount > 0)
                         {
@@ -283,7 +283,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         {
                             // One POST per user and group pair; with 3 users and 2 groups that is
                             // 6 requests.
-                            var addGroupUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users/{user.UserId}/groups";
+                            var addGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{user.UserId}/groups";
                             var jsonBody = JsonConvert.SerializeObject(new { groupId = group.SecurityId });
 
                             var response = apiConnection.Request(addGroupUrl, "application/json", "POST", jsonBody, _action.GetType(), apiConnection.Ticket);
@@ -321,7 +321,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     try
                     {
-                        var getGroupUsersUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/groups/{group.Id}/users";
+                        var getGroupUsersUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/groups/{group.Id}/users";
                         var result = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(apiConnection.Request(getGroupUsersUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                         if (result != null && result.TotalCount > 0)
                         {
@@ -335,7 +335,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     // If user is not in the list then remove group
                                     if (!users.Any(u => u.UserId == groupUser.UserId))
                                     {
-                                        var addGroupUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
+                                        var addGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
                                         apiConnection.Request(addGroupUrl, "application/json", "DELETE", "", _action.GetType(), apiConnection.Ticket);
                                         // Both counters rise per removal, so one user removed from
                                         // two groups counts as two users.

@@ -227,7 +227,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     var syncRoot = GetSyncRoot(spaceGroups, _action.SyncFolderSecurityId);
                     // The base URL is the scheme and host of ApiUrl, with the path and query
                     // stripped.
-                    var groupSyncUrl = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + "/api/v1.1/domains/" + _action.DomainId + "/groups";
+                    var groupSyncUrl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + "/api/v1.1/domains/" + _action.DomainId + "/groups";
                     var allResponses = new StringBuilder();
                     if (_delete)
                     {
@@ -320,7 +320,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private List<DomainGroupsGetResult> GetSpaceGroupsPaged(IApiConnection apiConnection, int skip, int take)
             {
-                var apiResult = JsonConvert.DeserializeObject<ApiResult<DomainGroupsGetResult>>(apiConnection.Request(_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + string.Format("/api/v1.1/domains/{0}/groups?skip={1}&take={2}", _action.DomainId, skip, take), "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
+                var apiResult = JsonConvert.DeserializeObject<ApiResult<DomainGroupsGetResult>>(apiConnection.Request(new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + string.Format("/api/v1.1/domains/{0}/groups?skip={1}&take={2}", _action.DomainId, skip, take), "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                 // Throws if the response carries no Data. A null page check in the caller
                 // therefore only covers an empty list.
                 return apiResult.Data.ToList();

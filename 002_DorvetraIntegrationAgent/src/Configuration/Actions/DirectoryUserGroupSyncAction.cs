@@ -151,7 +151,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     else
                         throw new ApplicationException(string.Format("No users found from query {0}. Sync aborted.", queryResult.TableName));
 
-                    var userSyncUrl = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + $"/api/v1.1/domains/{_action.DomainId}/users";
+                    var userSyncUrl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + $"/api/v1.1/domains/{_action.DomainId}/users";
                     StringBuilder responses = SyncUsers(spaceUsers, spaceAllAdGroups, directoryUsers, directoryGroups, userSyncUrl, apiConnection);
 
                     return new ActionResult
@@ -213,7 +213,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 var spaceUsers = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(
                                     apiConnection.Request(
-                                        _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + $"/api/v1.1/domains/{_action.DomainId}/usergroups?skip={skip}&take={take}",
+                                        new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + $"/api/v1.1/domains/{_action.DomainId}/usergroups?skip={skip}&take={take}",
                                         "text/xml",
                                         "GET",
                                         "",
@@ -265,7 +265,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 var getResult = JsonConvert.DeserializeObject<ApiResult<DomainGroupsGetResult>>(
                                     apiConnection.Request(
-                                        _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + $"/api/v1.1/domains/{_action.DomainId}/groups?skip={skip}&take={take}",
+                                        new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + $"/api/v1.1/domains/{_action.DomainId}/groups?skip={skip}&take={take}",
                                         "text/xml",
                                         "GET",
                                         "",

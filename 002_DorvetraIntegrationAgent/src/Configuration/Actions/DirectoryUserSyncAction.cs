@@ -272,7 +272,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 Dictionary<string, DomainUsersGetResult> returnValue = null;
 
-                string url = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")
+                string url = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)
                     + $"/api/v1.1/domains/{_action.DomainId}/users?skip={skip}&take={take}";
 
                 string responseStr = _apiConnection.Request(url, "text/xml", "GET", "", _action.GetType(), _apiConnection.Ticket);
@@ -444,7 +444,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private void CallApi_AddUpdateUsers(List<DomainUsersPostRequest.DomainUser> userList)
             {
-                string url = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + "/api/v1.1/domains/" + _action.DomainId + "/users";
+                string url = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + "/api/v1.1/domains/" + _action.DomainId + "/users";
              
                 //Send users one at a time so that we know which fails and why
                 foreach (DomainUsersPostRequest.DomainUser user in userList)
@@ -510,7 +510,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private void CallApi_DisableUsers(Dictionary<string, DomainUsersGetResult> usersToDisable)
             {
-                string url = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + "/api/v1.1/domains/" + _action.DomainId + "/disableusers";
+                string url = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + "/api/v1.1/domains/" + _action.DomainId + "/disableusers";
 
                 string requestJson = JsonConvert.SerializeObject(new DomainUsersDeleteRequest
                 {

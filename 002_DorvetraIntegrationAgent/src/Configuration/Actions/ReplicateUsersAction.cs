@@ -225,7 +225,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                         // The API path replaces the path and query of ApiUrl, leaving only the
                         // scheme and host.
-                        apiConnection.Request(this._config.ApiUrl.Replace(new Uri(this._config.ApiUrl).PathAndQuery, "") + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=sync", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", dtStr, this._action.GetType(), apiConnection.Ticket);
+                        apiConnection.Request(new Uri(this._config.ApiUrl).GetLeftPart(UriPartial.Authority) + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=sync", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", dtStr, this._action.GetType(), apiConnection.Ticket);
                     }
 
                     dt.Dispose();
@@ -233,7 +233,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     // After all batches, the full comma-separated list of origin keys is posted
                     // once in disable mode.
-                    apiConnection.Request(this._config.ApiUrl.Replace(new Uri(this._config.ApiUrl).PathAndQuery, "") + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=disable", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", duplicateOriginKeys.ToString(), this._action.GetType(), apiConnection.Ticket);
+                    apiConnection.Request(new Uri(this._config.ApiUrl).GetLeftPart(UriPartial.Authority) + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=disable", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", duplicateOriginKeys.ToString(), this._action.GetType(), apiConnection.Ticket);
 
                     return new ActionResult()
                     {

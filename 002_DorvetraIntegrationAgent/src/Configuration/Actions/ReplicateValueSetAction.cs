@@ -270,7 +270,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private void Api_DeleteValues(IApiConnection apiConnection, TypeInstancesPostRequest deleteValues)
             {
                 string newValuesJson = JsonConvert.SerializeObject(deleteValues);
-                string apiUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/valuesets";
+                string apiUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/valuesets";
                 
                 apiConnection.Request(apiUrl, "application/json", "DELETE", newValuesJson, _action.GetType(), apiConnection.Ticket);
             }
@@ -310,7 +310,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private void Api_AddUpdateValues(IApiConnection apiConnection, TypeInstancesPostRequest newValues)
             {
                 string newValuesJson = JsonConvert.SerializeObject(newValues);
-                string apiUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/valuesets";
+                string apiUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/valuesets";
                 apiConnection.Request(apiUrl, "application/json", "POST", newValuesJson, _action.GetType(), apiConnection.Ticket);
             }
 

@@ -229,7 +229,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     attachmentFields = GetAttachmentFields(attachmentFilePaths, _action.Attachments);
                                 }
                                 
-                                string response = connection.MultipartFormRequest($"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.0/apps/{_action.ApplicationId}?message={VariableHelper.ProcessParameter(_action.MessageName, _config.Variables, _taskData.ActionResults)}", 
+                                string response = connection.MultipartFormRequest($"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.0/apps/{_action.ApplicationId}?message={VariableHelper.ProcessParameter(_action.MessageName, _config.Variables, _taskData.ActionResults)}", 
                                     newParams, _action.GetType(), _action.ParamFilters, _action.IncludeAttachments, attachmentFields, connection.Ticket);
                                 returnMessage.AppendLine(response);
 
@@ -308,7 +308,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private IActionResult SendMessageToApplication(string applicationId, string messageName, Dictionary<string, string> parameters, IApiConnection apiConnection, 
                 string attachments)
             {
-                string apiUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.0/apps/{applicationId}?message={messageName}";
+                string apiUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.0/apps/{applicationId}?message={messageName}";
 
                 string response = apiConnection.MultipartFormRequest(apiUrl, parameters, _action.GetType(), _action.ParamFilters, _action.IncludeAttachments,
                     GetAttachmentFields(attachments, _action.Attachments),
