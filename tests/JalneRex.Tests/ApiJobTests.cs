@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -192,6 +193,21 @@ namespace JalneRex.Tests
                 Assert.Contains("Alfa", instance);
                 Assert.Contains("a.txt", instance);
                 Assert.False(Directory.Exists(run.PathOf("out")));
+            }
+        }
+
+        [Fact]
+        public void SendMessageTakesAVariableApplicationIdAtARootApiUrl()
+        {
+            using (var api = new LiveApiServer())
+            using (var run = new AgentRun(null))
+            {
+                File.WriteAllText(run.PathOf("rows.xml"), "<rows><row><app>A3</app></row></rows>");
+                run.WriteConfig(Config(api, "<datasource id=\"rows\" adapter=\"xml\"><uri>rows.xml</uri></datasource>",
+                    "<query id=\"rows\" datasource=\"rows\">//row</query><sendmessage queryid=\"rows\" applicationid=\"$rows.app$\" message=\"new\"><param name=\"n\">1</param>\n</sendmessage>" +
+                    "<sendmessage applicationid=\"$rows.app$\" message=\"new\"><param name=\"n\">2</param>\n</sendmessage>").Replace(api.Url, api.Root + "/"));
+                run.RunToExit();
+                Assert.Equal(2, JObject.Parse(api.Call("GET", "/api/apps/A3/instances"))["Data"].Count());
             }
         }
 

@@ -229,7 +229,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     attachmentFields = GetAttachmentFields(attachmentFilePaths, _action.Attachments);
                                 }
                                 
-                                string response = connection.MultipartFormRequest($"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.0/apps/{_action.ApplicationId}?message={VariableHelper.ProcessParameter(_action.MessageName, _config.Variables, _taskData.ActionResults)}", 
+                                string response = connection.MultipartFormRequest($"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.0/apps/{VariableHelper.ProcessParameter(_action.ApplicationId, _config.Variables, _taskData.ActionResults)}?message={VariableHelper.ProcessParameter(_action.MessageName, _config.Variables, _taskData.ActionResults)}", 
                                     newParams, _action.GetType(), _action.ParamFilters, _action.IncludeAttachments, attachmentFields, connection.Ticket);
                                 returnMessage.AppendLine(response);
 
