@@ -104,7 +104,7 @@ namespace JalneRex.Tests
         public void GroupTreeIsAddedParentsFirstAndDeletedLeavesFirst()
         {
             using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("top", "cn=mid"), Group("mid", "cn=leaf"), Group("leaf", "alice"),
-                Group("p", "cn=q"), Group("q", "cn=p")))
+                Group("p", "cn=q"), Group("q", "cn=p"), Group("r", "cn=s"), Group("s", "cn=t"), Group("t", "cn=s")))
             using (var api = new LiveApiServer())
             {
                 var root = SeedGroup(api, "manual", "Directory");
@@ -118,8 +118,10 @@ namespace JalneRex.Tests
                     Assert.Equal(root["Id"], groups["top"]["ParentId"]);
                     Assert.Equal(groups["top"]["Id"], groups["mid"]["ParentId"]);
                     Assert.Equal(groups["mid"]["Id"], groups["leaf"]["ParentId"]);
+                    // A cycle below a root is cut where it comes back to a group already placed.
+                    Assert.Equal(groups["s"]["Id"], groups["t"]["ParentId"]);
                     // Groups that are only members of each other have no root and are not synced.
-                    Assert.Equal("Directory,leaf,mid,top", string.Join(",", groups.Keys.OrderBy(k => k)));
+                    Assert.Equal("Directory,leaf,mid,r,s,t,top", string.Join(",", groups.Keys.OrderBy(k => k)));
                     Assert.DoesNotContain("ERROR", run.Log);
                     var log = run.Log;
                     Assert.True(log.IndexOf("DELETE of group: {\"Name\": \"c\"") < log.IndexOf("DELETE of group: {\"Name\": \"b\"") &&

@@ -534,12 +534,15 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
                         var group = groups[memberDn];
 
+                        // Remove the group from our collection before its children are read, so a
+                        // membership cycle ends where it comes back to it
+                        groups.Remove(memberDn);
+
                         // Add child groups to the group
                         var children = GetDirectoryGroupChildren(group.Members, groups);
                         group.Children.AddRange(children);
 
-                        // Remove the group from our collection and add it to the return list
-                        groups.Remove(memberDn);
+                        // Add it to the return list
                         returnList.Add(group);
                     }
                 }
