@@ -138,8 +138,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     // Remove groups from users if Remove is true
                     var removeChanges = new UserChanges();
-                    // Removal uses the same resolved users and groups as the add step, so a user
-                    // who could not be looked up also counts as no longer listed.
+                    // Removal uses the same resolved users and groups as the add step; a user
+                    // whose lookup failed has already failed the run.
                     if (_action.Remove)
                     {
                         removeChanges = RemoveGroupsFromUsers(apiConnection, validUsers, validGroups);
@@ -233,7 +233,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         return result.Data.First();
                     }
                 }
-                catch
+                // With Remove on, a failed lookup fails the run, or the user would lose its groups as unlisted.
+                catch when (!_action.Remove)
                 {
                 }
 
