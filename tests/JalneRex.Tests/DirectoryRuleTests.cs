@@ -104,7 +104,7 @@ namespace JalneRex.Tests
         public void GroupTreeIsAddedParentsFirstAndDeletedLeavesFirst()
         {
             using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("top", "cn=mid"), Group("mid", "cn=leaf"), Group("leaf", "alice"),
-                Group("p", "cn=q"), Group("q", "cn=p")))
+                Group("p", "cn=q"), Group("q", "cn=p"), Group("r", "cn=s"), Group("s", "cn=t"), Group("t", "cn=s")))
             using (var api = new LiveApiServer())
             {
                 var root = SeedGroup(api, "manual", "Directory");
@@ -118,8 +118,10 @@ namespace JalneRex.Tests
                     Assert.Equal(root["Id"], groups["top"]["ParentId"]);
                     Assert.Equal(groups["top"]["Id"], groups["mid"]["ParentId"]);
                     Assert.Equal(groups["mid"]["Id"], groups["leaf"]["ParentId"]);
+                    // A cycle below a root is cut where it comes back to a group already placed.
+                    Assert.Equal(groups["s"]["Id"], groups["t"]["ParentId"]);
                     // Groups that are only members of each other have no root and are not synced.
-                    Assert.Equal("Directory,leaf,mid,top", string.Join(",", groups.Keys.OrderBy(k => k)));
+                    Assert.Equal("Directory,leaf,mid,r,s,t,top", string.Join(",", groups.Keys.OrderBy(k => k)));
                     Assert.DoesNotContain("ERROR", run.Log);
                     var log = run.Log;
                     Assert.True(log.IndexOf("DELETE of group: {\"Name\": \"c\"") < log.IndexOf("DELETE of group: {\"Name\": \"b\"") &&
@@ -166,6 +168,33 @@ namespace JalneRex.Tests
                     Assert.Contains("User: bob, status: added", run.Log);
                     Assert.True((bool)User(api, "dave")["Disabled"]);
                     Assert.Equal("sales", GroupNames(User(api, "alice")));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheJobsReachTheApiAtARootApiUrl()
+        {
+            using (var ldap = new SlapdServer(Person("alice", "Alice", "Smith"), Group("sales", "alice")))
+            using (var api = new LiveApiServer())
+            {
+                SeedUsers(api, "ldap", "alice:Alice:Old", "dave:Dave:Dunn");
+                var root = SeedGroup(api, "manual", "Directory");
+                var readers = SeedGroup(api, "manual", "readers");
+                using (var run = Run(api, ldap, People + Groups + UserSync + " disablethreshold=\"100\">" + UserFields + "</directoryusersync>" +
+                    "<directorygroupsync id=\"groupsync\" queryid=\"groups\" domainid=\"D1\" origin=\"ldap\" syncfoldersecurityid=\"" + root["SecurityId"] + "\">" + GroupFields + "</directorygroupsync>" +
+                    "<query id=\"all\" datasource=\"dir\" fields=\"uid,givenName,sn,mail,name,objectClass,member,objectGUID,distinguishedName\">" +
+                    "(|(objectClass=inetOrgPerson)(objectClass=groupOfNames))</query><directoryusergroupsync id=\"sync\" queryid=\"all\" domainid=\"D1\" origin=\"ldap\">" +
+                    UserFields + "<field name=\"dn\">uid=$uid$,ou=people," + Base + "</field>\n</directoryusergroupsync>" +
+                    "<addgroupsforuser id=\"add\" queryid=\"people\" domainid=\"D1\" origin=\"ldap\" originkeycolumn=\"uid\"><group>" + readers["SecurityId"] + "</group>\n</addgroupsforuser>" +
+                    "<replicatevalueset id=\"rep\" queryid=\"people\" domainid=\"D1\" typenamespace=\"people\"><field name=\"KeyValue\">$uid$</field>\n" +
+                    "<field name=\"Value\">$sn$</field>\n<field name=\"Description\">$mail$</field>\n</replicatevalueset>", apiUrl: api.Root))
+                {
+                    Assert.Equal("Smith", (string)User(api, "alice")["LastName"]);
+                    Assert.True((bool)User(api, "dave")["Disabled"], run.Log);
+                    Assert.Equal(root["Id"], GroupsNamed(api)["sales"]["ParentId"]);
+                    Assert.Equal("readers,sales", GroupNames(User(api, "alice")));
+                    Assert.Equal("alice", (string)JArray.Parse(api.Call("GET", "/api/types/people/typeinstances")).Single()["Key"]);
                 }
             }
         }

@@ -134,8 +134,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     // Remove groups from users if Remove is true
                     var removeChanges = new UserChanges();
-                    // Removal uses the same resolved users and groups as the add step, so a user
-                    // who could not be looked up also counts as no longer listed.
+                    // Removal uses the same resolved users and groups as the add step; a user
+                    // whose lookup failed has already failed the run.
                     if (_action.Remove)
                     {
                         removeChanges = RemoveGroupsFromUsers(apiConnection, validUsers, validGroups);
@@ -221,7 +221,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 try
                 {
-                    var getUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users?originkey={Uri.EscapeDataString(originKey)}&origin={Uri.EscapeDataString(_action.Origin)}";
+                    var getUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users?originkey={Uri.EscapeDataString(originKey)}&origin={Uri.EscapeDataString(_action.Origin)}";
                     var result = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(apiConnection.Request(getUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                     if (result != null && result.TotalCount > 0)
                     {
@@ -229,7 +229,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         return result.Data.First();
                     }
                 }
-                catch
+                // With Remove on, a failed lookup fails the run, or the user would lose its groups as unlisted.
+                catch when (!_action.Remove)
                 {
                 }
 
@@ -246,7 +247,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     var processed = VariableHelper.ProcessVariables(_taskData.ActionResults, group);
                     if (!string.IsNullOrEmpty(processed))
                     {
-                        var getUrl = _config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "") + $"/api/v1.1/domains/{_action.DomainId}/groups?securityid={Uri.EscapeDataString(processed)}";
+                        var getUrl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority) + $"/api/v1.1/domains/{_action.DomainId}/groups?securityid={Uri.EscapeDataString(processed)}";
                         var result = JsonConvert.DeserializeObject<ApiResult<DomainGroupsGetResult>>(apiConnection.Request(getUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                         if (result != null && result.TotalCount > 0)
                         {
@@ -279,7 +280,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         {
                             // One POST per user and group pair; with 3 users and 2 groups that is
                             // 6 requests.
-                            var addGroupUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users/{user.UserId}/groups";
+                            var addGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{user.UserId}/groups";
                             var jsonBody = JsonConvert.SerializeObject(new { groupId = group.SecurityId });
 
                             var response = apiConnection.Request(addGroupUrl, "application/json", "POST", jsonBody, _action.GetType(), apiConnection.Ticket);
@@ -317,7 +318,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     try
                     {
-                        var getGroupUsersUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/groups/{group.Id}/users";
+                        var getGroupUsersUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/groups/{group.Id}/users";
                         var result = JsonConvert.DeserializeObject<ApiResult<DomainUsersGetResult>>(apiConnection.Request(getGroupUsersUrl, "text/xml", "GET", "", _action.GetType(), apiConnection.Ticket));
                         if (result != null && result.TotalCount > 0)
                         {
@@ -331,7 +332,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     // If user is not in the list then remove group
                                     if (!users.Any(u => u.UserId == groupUser.UserId))
                                     {
-                                        var addGroupUrl = $"{_config.ApiUrl.Replace(new Uri(_config.ApiUrl).PathAndQuery, "")}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
+                                        var addGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
                                         apiConnection.Request(addGroupUrl, "application/json", "DELETE", "", _action.GetType(), apiConnection.Ticket);
                                         // Both counters rise per removal, so one user removed from
                                         // two groups counts as two users.
