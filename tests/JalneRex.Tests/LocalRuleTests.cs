@@ -253,6 +253,15 @@ namespace JalneRex.Tests
             var (format, output) = action.GenerateTempFile(null, "out.xlsm", _folder);
             Assert.Equal(SaveFormat.Xlsm, format);
             Assert.Equal(Path.Combine(_folder, "out.xlsm"), output);
+
+            var names = Table("names", "template,filename", ",");
+            var template = Path.Combine(_folder, "template.xlsx");
+            using (new FileStream(template, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
+                foreach (var name in new[] { "$names.template$", template })
+                {
+                    var result = RunTask($"<createexcel id=\"r\" queryid=\"orders\" template=\"{name}\" filename=\"$names.filename$\" outputfolder=\"{_folder}\">x</createexcel>", table, names);
+                    Assert.Contains("No licence can be validated", result.ResultText);
+                }
         }
     }
 }

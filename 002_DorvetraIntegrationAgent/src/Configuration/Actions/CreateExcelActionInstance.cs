@@ -201,7 +201,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     // The template is opened by path only when one is set. Its extension has
                     // already been checked to be a supported Excel type.
-                    using (var templateStream = template != null ? new FileStream(template, FileMode.Open) : null)
+                    using (var templateStream = !string.IsNullOrEmpty(template) ? new FileStream(template, FileMode.Open, FileAccess.Read) : null)
                     {
                         SaveWorkbook(saveFormat, outputStream, templateStream);
                     }
@@ -213,7 +213,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             return SetResult(new ActionResult()
             {
                 Success = true,
-                ResultText = template != null
+                ResultText = !string.IsNullOrEmpty(template)
                     ? $"Created Excel Report from template!\n\tQueryId: {queryId}\n\tTemplate: {template}\n\tOutput: {resultFile}"
                     : $"Created Excel Report!\n\tQueryId: {queryId}\n\tOutput: {resultFile}",
                 Data = CreateFileNameDataTable(resultFile)
@@ -238,9 +238,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 return saveFormatFromFile;
             }
 
-            // This checks for null only, so an empty filename would go to GetExtension and throw
-            // as an unsupported extension.
-            if (filename != null)
+            if (!string.IsNullOrEmpty(filename))
             {
                 return GetSaveFormatFromFile(filename);
             }
