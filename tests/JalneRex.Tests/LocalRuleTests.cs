@@ -108,6 +108,7 @@ namespace JalneRex.Tests
 
             result = RunTask($"<filter id=\"f\" queryid=\"orders\" cacheid=\"{_cacheId}\"><equals field=\"number\">${_cacheId}.nothere$</equals></filter>", orders);
             Assert.Contains("\"nothere\" that doesn't exist in cache", result.ResultText);
+            Assert.True(RunTask("<filter queryid=\"orders\"><equals field=\"customer\">'Beta'</equals></filter>", orders).Success);
         }
 
         [Fact]
@@ -174,6 +175,7 @@ namespace JalneRex.Tests
             Assert.Equal(new[] { "1001,,01", "1002,KEPT,01" }, Rows(result, "n3"));
             Assert.False(result.Success);
             Assert.Contains("Format must contain \"[n]\"", result.ResultText);
+            Assert.True(RunTask("<numberserie queryid=\"orders\" serie=\"s\" format=\"[n]\" newcolname=\"invoice\">x</numberserie>", orders).Success);
         }
 
         private DataTable QueryExcel(Dictionary<string, string> settings, string query = "", List<string> fields = null)

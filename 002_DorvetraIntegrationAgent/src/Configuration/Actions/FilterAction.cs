@@ -142,7 +142,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     #region Output debugging.
                     // Actions whose id starts with test_ or debug_ also write their result to the
                     // application folder as XML.
-                    if (_action.Id.ToLower().StartsWith("test_") || _action.Id.ToLower().StartsWith("debug_"))
+                    if (_action.Id != null && (_action.Id.ToLower().StartsWith("test_") || _action.Id.ToLower().StartsWith("debug_")))
                     {
                         resultSet.WriteXml(Path.Combine(_config.ApplicationPath, _action.Id.ToLower() + ".xml"));
                     }

@@ -167,8 +167,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
 
             private void WriteDebug(DataTable resultData) {
                 // Ids that start with "test_" or "debug_" also write the result table as XML under
-                // the application path; a null Id throws here.
-                if (_action.Id.ToLower().StartsWith("test_") || _action.Id.ToLower().StartsWith("debug_")) {
+                // the application path.
+                if (_action.Id != null && (_action.Id.ToLower().StartsWith("test_") || _action.Id.ToLower().StartsWith("debug_"))) {
                     resultData.WriteXml(Path.Combine(_config.ApplicationPath, _action.Id.ToLower() + ".xml"));
                 }
             }
