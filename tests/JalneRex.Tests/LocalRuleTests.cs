@@ -178,6 +178,19 @@ namespace JalneRex.Tests
             Assert.True(RunTask("<numberserie queryid=\"orders\" serie=\"s\" format=\"[n]\" newcolname=\"invoice\">x</numberserie>", orders).Success);
         }
 
+        [Fact]
+        public void AttachmentQueryAndParsePlocklistaPassOverARowOrFileThatIsNotThere()
+        {
+            File.WriteAllText(Path.Combine(_folder, "root.pdf"), "");
+            var orders = Table("orders", "number,folder", "1001,", "1002,none");
+            var result = RunTask($"<attachmentquery id=\"a\" queryid=\"orders\" folderfield=\"folder\" attachmentpath=\"{_folder}\">x</attachmentquery>", orders);
+            Assert.Equal(new[] { "1001,,", "1002,none," }, Rows(result, "a"));
+
+            result = RunTask($"<parseplocklista id=\"p\" file=\"{Path.Combine(_folder, "missing.xml")}\" movetopath=\"{_folder}\"></parseplocklista>");
+            Assert.True(result.Success, result.ResultText);
+            Assert.Empty(Rows(result, "p"));
+        }
+
         private DataTable QueryExcel(Dictionary<string, string> settings, string query = "", List<string> fields = null)
         {
             var source = new DataSource { Id = "x", Adapter = "excel", Settings = settings };

@@ -255,13 +255,13 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Pella
             }
 
             /// <summary>
-            /// Does nothing when destPath is empty. An existing file with the same name gets a
-            /// timestamp suffix, for example "a_2024-01-31 12.00.00.000.xml". If that name is also
-            /// taken, a GUID is appended as well.
+            /// Does nothing when destPath is empty or the file does not exist. An existing file with
+            /// the same name gets a timestamp suffix, for example "a_2024-01-31 12.00.00.000.xml". If
+            /// that name is also taken, a GUID is appended as well.
             /// </summary>
             private void MoveFile(string filePath, string destPath)
             {
-                if (!string.IsNullOrEmpty(destPath))
+                if (!string.IsNullOrEmpty(destPath) && File.Exists(filePath))
                 {
                     if (!Directory.Exists(destPath))
                     {
