@@ -108,6 +108,7 @@ namespace JalneRex.Tests
 
             result = RunTask($"<filter id=\"f\" queryid=\"orders\" cacheid=\"{_cacheId}\"><equals field=\"number\">${_cacheId}.nothere$</equals></filter>", orders);
             Assert.Contains("\"nothere\" that doesn't exist in cache", result.ResultText);
+
             Assert.True(RunTask("<filter queryid=\"orders\"><equals field=\"customer\">'Beta'</equals></filter>", orders).Success);
         }
 
@@ -175,6 +176,7 @@ namespace JalneRex.Tests
             Assert.Equal(new[] { "1001,,01", "1002,KEPT,01" }, Rows(result, "n3"));
             Assert.False(result.Success);
             Assert.Contains("Format must contain \"[n]\"", result.ResultText);
+
             Assert.True(RunTask("<numberserie queryid=\"orders\" serie=\"s\" format=\"[n]\" newcolname=\"invoice\">x</numberserie>", orders).Success);
         }
 
@@ -189,6 +191,19 @@ namespace JalneRex.Tests
             result = RunTask($"<parseplocklista id=\"p\" file=\"{Path.Combine(_folder, "missing.xml")}\" movetopath=\"{_folder}\"></parseplocklista>");
             Assert.True(result.Success, result.ResultText);
             Assert.Empty(Rows(result, "p"));
+        }
+
+        [Fact]
+        public void XmlAdapterLeavesCellsEmptyForAttributesAndElementsARowLacks()
+        {
+            File.WriteAllText(Path.Combine(_folder, "orders.xml"), "<orders><order id=\"1\" ref=\"a\"><number>1</number><note><b>x</b></note></order>" +
+                "<order id=\"2\"><number>2</number></order></orders>");
+            var source = new DataSource { Id = "x", Adapter = "xml", Settings = new Dictionary<string, string> { { "uri", Path.Combine(_folder, "orders.xml") } } };
+
+            var table = source.Query(_settings, "//order", null);
+            Assert.Equal(new[] { "1,a,1", "2,,2" }, table.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)));
+            table = source.Query(_settings, "//order", new List<string> { "@ref", "//note" });
+            Assert.Equal(new[] { "a,<b>x</b>", "," }, table.Rows.Cast<DataRow>().Select(r => string.Join(",", r.ItemArray)));
         }
 
         private DataTable QueryExcel(Dictionary<string, string> settings, string query = "", List<string> fields = null)

@@ -223,21 +223,23 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                 // Attributes
                 foreach (var attributeColumn in attributesAsColumns)
                 {
+                    // A row that lacks an attribute used as a column leaves the cell DBNull.
                     if (_trim)
                     {
-                        // A row that lacks an attribute used as a column throws
-                        // NullReferenceException and stops the whole query.
-                        newRow[attributeColumn] = row.Attribute(attributeColumn).Value.Trim();
+                        newRow[attributeColumn] = row.Attribute(attributeColumn)?.Value.Trim();
                     }
                     else
                     {
-                        newRow[attributeColumn] = row.Attribute(attributeColumn).Value;
+                        newRow[attributeColumn] = row.Attribute(attributeColumn)?.Value;
                     }
 
                 }
                 // Columns
                 foreach (var columnsColumn in columsAsColumns)
                 {
+                    // A row that lacks the element leaves the cell DBNull.
+                    if (row.Element(columnsColumn) == null)
+                        continue;
                     var reader = row.Element(columnsColumn).CreateReader();
                     reader.MoveToContent(); // Position to root element
 
