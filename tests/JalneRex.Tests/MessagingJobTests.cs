@@ -99,6 +99,22 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void MsmqTriggerKeepsMessagesQueuedBeforeItStartsAndAfterABadOne()
+        {
+            using (var run = new AgentRun(AgentRun.Config(
+                "<triggers><trigger id=\"backlog\" type=\"msmq\"><queue-name>backlog</queue-name><queue-host>" + _rabbit.QueueHost + "</queue-host></trigger></triggers>\n" +
+                "<tasks><task trigger=\"backlog\"><log>status $backlog.tweetid$: $backlog.text$</log></task></tasks>")))
+            {
+                _rabbit.Send("backlog", "{\"id\":21,\"text\":\"waiting\",\"user\":{\"screen_name\":\"ann\",\"name\":\"Ann A\"}}");
+                run.Start();
+                Assert.True(run.WaitForLog("status 21: waiting"), run.Log);
+                _rabbit.Send("backlog", "{\"id\":22,\"text\":\"no user\"}");
+                _rabbit.Send("backlog", "{\"id\":23,\"text\":\"after\",\"user\":{\"screen_name\":\"bo\",\"name\":\"Bo B\"}}");
+                Assert.True(run.WaitForLog("status 23: after"), run.Log);
+            }
+        }
+
+        [Fact]
         public void TwitterTriggerStreamsMatchingStatusesIntoItsQueue()
         {
             using (var twitter = ServerProcess.Stub("TwitterApi", "ckey csecret tok toksecret"))

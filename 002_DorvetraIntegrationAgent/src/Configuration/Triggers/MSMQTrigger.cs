@@ -61,10 +61,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 
         public bool Start()
         {
+            // Active before the first receive, so a message already waiting in the queue fires.
+            this._isActive = true;
+
             // Only one receive is pending at a time; the handler starts the next one.
             this._mq.BeginReceive(MessageQueue.InfiniteTimeout, null, QueueMessageReceived);
-
-            this._isActive = true;
             return this._isActive;
         }
         
@@ -82,8 +83,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 
 
         /// <summary>
-        /// A failed EndReceive or a message that fails to parse or fire returns without
-        /// BeginReceive, so no further messages are received.
+        /// A failed EndReceive returns without BeginReceive, so no further messages are received; a
+        /// message that fails to parse or fire is logged and the next one is received.
         /// </summary>
         private void QueueMessageReceived(IAsyncResult asyncResult)
         {
@@ -119,7 +120,6 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
             catch (Exception ex)
             {
                 _config.Log(ex.Message);
-                return;
             }
             
             this._mq.BeginReceive(MessageQueue.InfiniteTimeout, null, QueueMessageReceived);
