@@ -63,6 +63,24 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void SignalHubDownAtStartIsConnectedOnceItIsUp()
+        {
+            int port = Servers.FreePort();
+            using (var run = new AgentRun(AgentRun.Config("<apikey>k1</apikey><signalhuburl>http://127.0.0.1:" + port + "/</signalhuburl>\n" +
+                "<triggers><trigger id=\"news\" type=\"signal\"></trigger></triggers>\n<tasks><task trigger=\"news\"><log>news</log></task></tasks>")))
+            {
+                run.Start();
+                Assert.True(run.WaitForLog("Running..."), run.Log);
+                // The keep-alive looks after 60 s and retries 60 s later.
+                using (var hub = ServerProcess.Stub("SignalHub", "", port))
+                {
+                    Assert.True(run.WaitForLog("Signal hub connection reconnected", 150), run.Log);
+                    Assert.Contains("SubscribeToQueues(\"k1\"", hub.Output);
+                }
+            }
+        }
+
+        [Fact]
         public void FailedSignalTaskIsDelayedAndRetried()
         {
             using (var hub = ServerProcess.Stub("SignalHub"))

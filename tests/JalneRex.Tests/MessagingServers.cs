@@ -20,15 +20,17 @@ namespace JalneRex.Tests
     /// </summary>
     public class ServerProcess : IDisposable
     {
-        public int Port { get; } = Servers.FreePort();
+        public int Port { get; private set; } = Servers.FreePort();
         protected Process Process;
         private readonly StringBuilder _output = new StringBuilder();
 
         protected ServerProcess() { }
 
-        public static ServerProcess Stub(string name, string arguments = "")
+        public static ServerProcess Stub(string name, string arguments = "", int port = 0)
         {
             var server = new ServerProcess();
+            if (port != 0)
+                server.Port = port;
             server.StartStub(name, arguments);
             return server;
         }

@@ -225,8 +225,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
         /// <summary>
         /// Runs on a Disconnected event. It loops on the calling thread, retrying every
-        /// RETRY_SECONDS, until Start succeeds. _isInRecovery stops both this handler and KeepAlive
-        /// from starting a second loop.
+        /// RETRY_SECONDS, until Start succeeds or Stop is called. _isInRecovery stops both this
+        /// handler and KeepAlive from starting a second loop.
         /// </summary>
         private void _hubConnection_StateChanged(Microsoft.AspNet.SignalR.Client.StateChange obj)
         {
@@ -246,6 +246,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
                 {
                     if (_configSettings.Debug) { _configSettings.Log(string.Format("[{0}] Signal hub connection is trying to recover in StateChanged...", DateTime.Now)); }
                     Thread.Sleep(RETRY_SECONDS * 1000);
+                    // A Stop during the wait ends the loop, so a later Start can recover again.
+                    if (this.IsStopped) { _isInRecovery = false; break; }
                     SetupConnection();
                     this.Start();
                 }
@@ -253,7 +255,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
         }
 
         /// <summary>
-        /// Sets _isStopped first so the Disconnected event raised by Stop does not start recovery.
+        /// Sets _isStopped first so the Disconnected event raised by Stop does not start recovery,
+        /// and a recovery loop waiting to retry ends instead.
         /// </summary>
         public void Stop()
         {
@@ -342,8 +345,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
         /// <summary>
         /// Wakes every KEEPALIVE_SECONDS and pings with the subscribed queue names. A false reply,
-        /// a fault or an exception marks the link failed and starts the retry loop. A ping timeout
-        /// is only logged.
+        /// a fault or an exception marks the link failed and starts the retry loop, as does a Start
+        /// that failed. A ping timeout is only logged.
         /// </summary>
         private void KeepAlive()
         {
@@ -351,7 +354,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
             {
                 Thread.Sleep(KEEPALIVE_SECONDS * 1000);
 
-                if (this.IsActive)
+                if (this.IsActive || _isFailed)
                 {
                     if (!_isFailed)
                     {
