@@ -349,7 +349,7 @@ namespace JalneRex.Tests
             var config = AgentRun.Config(
                 "<datasources><datasource id=\"notes\" adapter=\"ExamplePlugin.LinesAdapter,ExamplePlugin\"><filepath>notes.txt</filepath></datasource></datasources>\n" +
                 "<triggers><trigger id=\"count\" type=\"ExamplePlugin.CountTrigger,ExamplePlugin\"><times>2</times><interval_ms>200</interval_ms></trigger></triggers>\n" +
-                "<tasks><task trigger=\"count\"><action id=\"machine\" type=\"ExamplePlugin.MachineAction,ExamplePlugin\">x</action>" +
+                "<tasks><task trigger=\"count\"><action id=\"machine\" type=\"ExamplePlugin.MachineAction, ExamplePlugin\">x</action>" +
                 "<query id=\"lines\" datasource=\"notes\">alpha</query>" +
                 "<log>count $count.Count$ on $machine.MachineName$: line $lines.Number$ $lines.Line$</log></task></tasks>");
             using (var run = new AgentRun(config))

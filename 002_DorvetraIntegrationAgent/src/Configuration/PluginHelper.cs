@@ -17,10 +17,9 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
 			if (typeName.Contains(","))
 			{
-				// The name is lowercased, so the type lookup ignores case. Spaces after the comma
-				// are not trimmed.
-				var info = typeName.ToLower().Split(',');
-				var assembly = info[1].EndsWith(".dll") ? info[1] : string.Format("{0}.dll", info[1]);
+				// The type lookup ignores case; the assembly keeps its case, as file names may not.
+				var info = typeName.Split(',').Select(p => p.Trim()).ToArray();
+				var assembly = info[1].EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? info[1] : string.Format("{0}.dll", info[1]);
 				var type = info[0];
 				var path = Path.Combine("plugins", assembly);
 				action = Activator.CreateInstance(Assembly.LoadFrom(path).GetType(type, false, true)) as T;
