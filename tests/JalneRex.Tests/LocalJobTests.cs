@@ -202,6 +202,16 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void ForeachReportsAFailingActionWithoutId()
+        {
+            using (var run = Agent("", OrderQuery + "<foreach id=\"each\" queryid=\"orders\" as=\"order\"><error>refused</error></foreach>"))
+            {
+                run.RunToExit();
+                Assert.Contains("The foreach action on query \"orders\" failed on item \"0\" because of the action \"\" which gave the result \"refused\"", run.Log);
+            }
+        }
+
+        [Fact]
         public void RandomRunsItsActionsByItsProbability()
         {
             using (var run = Agent("",

@@ -142,6 +142,19 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void FailureOfAnActionWithoutIdIsReported()
+        {
+            var config = AgentRun.Config(OnceTask("<log>working</log><error>disk full</error>" +
+                "<on event=\"error\"><log>error handler saw $failedActionText$</log></on>"));
+            using (var run = new AgentRun(config))
+            {
+                run.RunToExit();
+                Assert.Matches("Task \"job\" FAILED: \\s*disk full", run.Log);
+                Assert.Contains("error handler saw disk full", run.Log);
+            }
+        }
+
+        [Fact]
         public void DelayAndSleepPauseTheTask()
         {
             var config = AgentRun.Config(OnceTask(

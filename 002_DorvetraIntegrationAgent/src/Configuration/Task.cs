@@ -156,9 +156,10 @@ namespace Dorvetra.IntegrationAgent.Configuration
                         IActionResult result = action.GetInstance(_config, _result.Data).Run();
                         result.Action = action;
 
-                        // Add action to result
-                        if (!string.IsNullOrEmpty(action.Id))
-                            _result.Data.ActionResults[action.Id] = result;
+                        // Add action to result; a failed action without an id is recorded under a
+                        // generated one, as for an exception, so that its text is reported.
+                        if (!string.IsNullOrEmpty(action.Id) || !result.Success)
+                            _result.Data.ActionResults[action.Id ?? $"generated_action_id_{Guid.NewGuid():N}"] = result;
 
                         // Check for failure
                         if (!result.Success)

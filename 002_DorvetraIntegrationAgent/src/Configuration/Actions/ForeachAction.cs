@@ -59,6 +59,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 bool result = true;
                 int failItem = -1;
                 string failAction = null;
+                IActionResult failResult = null;
 
                 if (!string.IsNullOrEmpty(_action.QueryId))
                 {
@@ -87,7 +88,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                 var actionResult = action.GetInstance(_config, _taskData).Run();
 
                                 // Child steps without an id still run, but their results are not
-                                // recorded for later steps or for the failure message.
+                                // recorded for later steps.
                                 if (!string.IsNullOrEmpty(action.Id))
                                 {
                                     _result.ActionResults[action.Id] = actionResult;
@@ -101,6 +102,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     result = false;
                                     failItem = i;
                                     failAction = action.Id;
+                                    failResult = actionResult;
                                     break;
                                 }
                                 else if (actionResult.SleepMilliseconds != null)
@@ -137,9 +139,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
                 else
                 {
-                    // Looking up the failed step's result assumes it had an id; a failing step
-                    // without one makes this lookup throw.
-                    _result.ResultText = string.Format("The foreach action on query \"{0}\" failed on item \"{1}\" because of the action \"{2}\" which gave the result \"{3}\".", _action.QueryId, failItem, failAction, _result.ActionResults[failAction].ResultText);
+                    _result.ResultText = string.Format("The foreach action on query \"{0}\" failed on item \"{1}\" because of the action \"{2}\" which gave the result \"{3}\".", _action.QueryId, failItem, failAction, failResult.ResultText);
                 }
                 _result.Success = result;
 
