@@ -23,7 +23,8 @@ namespace Dorvetra.IntegrationAgent {
         }
 
         public static WebResponse GETResponse(string url, out HttpStatusCode statusCode, string parameters = null, IDictionary<string, string> headers = null) {
-            WebRequest request = WebRequest.Create(url);
+            // a GET carries no body, so any parameters go on the query string
+            WebRequest request = WebRequest.Create(parameters != null ? url + (url.Contains("?") ? "&" : "?") + parameters : url);
             request.ContentType = "application/x-www-form-urlencoded";
             request.Method = "GET";
 
@@ -31,25 +32,6 @@ namespace Dorvetra.IntegrationAgent {
             if (headers != null) {
                 foreach (var h in headers) {
                     request.Headers.Add(h.Key, h.Value);
-                }
-            }
-
-            // push POST parameters, if any...
-            if (parameters != null) {
-                // Writes the parameters as an ASCII request body even though the method is GET. A
-                // write WebException is swallowed.
-                var postData = Encoding.ASCII.GetBytes(parameters);
-                System.IO.Stream requestStream = null;
-                try {
-                    requestStream = request.GetRequestStream();
-                    requestStream.Write(postData, 0, postData.Length);
-                }
-                catch (System.Net.WebException) {
-                }
-                finally {
-                    if (requestStream != null) {
-                        requestStream.Close();
-                    }
                 }
             }
 
