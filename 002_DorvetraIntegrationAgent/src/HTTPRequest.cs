@@ -86,8 +86,10 @@ namespace Dorvetra.IntegrationAgent {
                 if (response == null)
                     return null;
 
-                var streamReader = new StreamReader(response.GetResponseStream());
-                return streamReader.ReadToEnd().Trim();
+                // Closing the reader closes the response, so its connection is free for the next call.
+                using (var streamReader = new StreamReader(response.GetResponseStream())) {
+                    return streamReader.ReadToEnd().Trim();
+                }
             }
             catch (WebException e) {
                 statusCode = HttpStatusCode.InternalServerError;
