@@ -63,6 +63,24 @@ namespace JalneRex.Tests
         }
 
         [Fact]
+        public void SignalHubDownAtStartIsConnectedOnceItIsUp()
+        {
+            int port = Servers.FreePort();
+            using (var run = new AgentRun(AgentRun.Config("<apikey>k1</apikey><signalhuburl>http://127.0.0.1:" + port + "/</signalhuburl>\n" +
+                "<triggers><trigger id=\"news\" type=\"signal\"></trigger></triggers>\n<tasks><task trigger=\"news\"><log>news</log></task></tasks>")))
+            {
+                run.Start();
+                Assert.True(run.WaitForLog("Running..."), run.Log);
+                // The keep-alive looks after 60 s and retries 60 s later.
+                using (var hub = ServerProcess.Stub("SignalHub", "", port))
+                {
+                    Assert.True(run.WaitForLog("Signal hub connection reconnected", 150), run.Log);
+                    Assert.Contains("SubscribeToQueues(\"k1\"", hub.Output);
+                }
+            }
+        }
+
+        [Fact]
         public void FailedSignalTaskIsDelayedAndRetried()
         {
             using (var hub = ServerProcess.Stub("SignalHub"))
@@ -95,6 +113,22 @@ namespace JalneRex.Tests
                 _rabbit.Send("inbox", "{\"id\":12,\"text\":\"second\",\"user\":{\"screen_name\":\"bo\",\"name\":\"Bo B\"}}");
                 Assert.True(run.WaitForLog("status 12 by bo (Bo B): second"), run.Log);
                 Assert.Contains("status 11 by ann (Ann A): first", run.Log);
+            }
+        }
+
+        [Fact]
+        public void MsmqTriggerKeepsMessagesQueuedBeforeItStartsAndAfterABadOne()
+        {
+            using (var run = new AgentRun(AgentRun.Config(
+                "<triggers><trigger id=\"backlog\" type=\"msmq\"><queue-name>backlog</queue-name><queue-host>" + _rabbit.QueueHost + "</queue-host></trigger></triggers>\n" +
+                "<tasks><task trigger=\"backlog\"><log>status $backlog.tweetid$: $backlog.text$</log></task></tasks>")))
+            {
+                _rabbit.Send("backlog", "{\"id\":21,\"text\":\"waiting\",\"user\":{\"screen_name\":\"ann\",\"name\":\"Ann A\"}}");
+                run.Start();
+                Assert.True(run.WaitForLog("status 21: waiting"), run.Log);
+                _rabbit.Send("backlog", "{\"id\":22,\"text\":\"no user\"}");
+                _rabbit.Send("backlog", "{\"id\":23,\"text\":\"after\",\"user\":{\"screen_name\":\"bo\",\"name\":\"Bo B\"}}");
+                Assert.True(run.WaitForLog("status 23: after"), run.Log);
             }
         }
 
