@@ -89,6 +89,11 @@ namespace JalneRex.Tests
         [Fact]
         public void ConfigWrittenOnOneLineLoadsEveryElement()
         {
+            var agent = Read<AgentConfig>("<agent><config id=\"a\"><triggers><trigger id=\"x\" type=\"once\"></trigger></triggers></config>" +
+                "<config id=\"b\"><triggers><trigger id=\"y\" type=\"once\"></trigger></triggers></config></agent>");
+            Assert.Equal("x", agent.Configs["a"].Triggers.Keys.Single());
+            Assert.Equal("y", agent.Configs["b"].Triggers.Keys.Single());
+
             var config = Read<Config>("<config id=\"c\"><apiurl>http://127.0.0.1/</apiurl><apikey>k</apikey>" +
                 "<variables><variable name=\"a\">1</variable><variable name=\"b\">2</variable></variables>" +
                 "<datasources><datasource id=\"d\" adapter=\"xml\"><uri>a.xml</uri><xslt>b.xslt</xslt></datasource><datasource id=\"e\" adapter=\"xml\"><uri>e.xml</uri></datasource></datasources>" +
