@@ -75,7 +75,8 @@ namespace Dorvetra.IntegrationAgent.Configuration
                 }
 
                 // The action reads from a reader of its own element only; closing that reader
-                // leaves this one on the element's end tag, which the Skip below moves past.
+                // leaves this one on the element's end tag (or on a self-closing element), which
+                // the Skip below moves past.
                 var serializer = new XmlSerializer(actionType);
                 IAction action;
                 using (var actionReader = reader.ReadSubtree())
