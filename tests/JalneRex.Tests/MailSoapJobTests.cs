@@ -104,32 +104,19 @@ namespace JalneRex.Tests
         [Fact]
         public void CallWsRepeatsForAndMultiNodesAndFillsTheNodesAfterThem()
         {
-            // Repeated nodes go to the end of their parent; a for stops at its first empty clone.
+            // Repeated nodes go to the end of their parent, with their variables filled; a for stops at
+            // its first empty clone.
             using (var soap = new SoapServer())
             using (var run = new AgentRun(null))
             {
                 run.WriteConfig(AgentRun.Config(Variables("item1", "a", "item2", "b", "item3", "c", "item4", "d", "tail", "z", "list", "x; y") +
                     OnceTask(CallWs(run, soap,
                         "<dorvetra_for from=\"2\" to=\"3\"><text>$variables.item#n$</text></dorvetra_for><text>$variables.tail$</text>" +
-                        "<dorvetra_multi values=\"$variables.list$\" separator=\";\"><text>#v</text></dorvetra_multi>" +
+                        "<dorvetra_multi values=\"$variables.list$\" separator=\";\"><text>$variables.tail$-#v</text></dorvetra_multi>" +
                         "<dorvetra_for from=\"1\" to=\"9\"><text>$variables.item#n$</text></dorvetra_for>",
                         "<outputparam name=\"sent\">//c:UpperResult</outputparam>") + "<log>sent: $ws.sent$</log>")));
                 run.RunToExit();
-                Assert.Contains("sent: Z,B,C,X,Y,A,B,C,D\n", run.Log);
-            }
-        }
-
-        [Fact]
-        public void CallWsFillsTheVariablesOfTheMultiClones()
-        {
-            using (var soap = new SoapServer())
-            using (var run = new AgentRun(null))
-            {
-                run.WriteConfig(AgentRun.Config(Variables("tail", "z", "list", "x; y") + OnceTask(CallWs(run, soap,
-                    "<dorvetra_multi values=\"$variables.list$\" separator=\";\"><text>$variables.tail$-#v</text></dorvetra_multi>",
-                    "<outputparam name=\"sent\">//c:UpperResult</outputparam>") + "<log>sent: $ws.sent$</log>")));
-                run.RunToExit();
-                Assert.Contains("sent: Z-X,Z-Y\n", run.Log);
+                Assert.Contains("sent: Z,B,C,Z-X,Z-Y,A,B,C,D\n", run.Log);
             }
         }
 
