@@ -102,13 +102,24 @@ service anvil {{
 
     public static class Servers
     {
+        private static readonly System.Collections.Generic.HashSet<int> Given = new System.Collections.Generic.HashSet<int>();
+
+        /// <summary>
+        /// A free loopback port that no other server of this run was given: two tests starting servers
+        /// at once could otherwise be handed the same port before either listens, and talk to each other's.
+        /// </summary>
         public static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                lock (Given)
+                    if (Given.Add(port))
+                        return port;
+            }
         }
 
         public static void WaitForPort(int port, Func<string> log)
