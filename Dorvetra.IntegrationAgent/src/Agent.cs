@@ -164,7 +164,7 @@ namespace Dorvetra.IntegrationAgent {
                 if (config.Triggers.Values.Any(t => t.Type.ToLower() == "manual" && t.Enabled)) {
                     
                     // stores a trigger per key
-                    var ko = new Dictionary<ConsoleKey, ITriggerInstance>();
+                    var triggersByKey = new Dictionary<ConsoleKey, ITriggerInstance>();
 
                     // provide command keys for running manual triggers
                     Console.WriteLine("The following triggers can be triggered manually:");
@@ -176,35 +176,35 @@ namespace Dorvetra.IntegrationAgent {
                             i++;
 
                             if (i == 1) {
-                                ko.Add(ConsoleKey.F1, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F1, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F1, t.Id);
                             }
                             else if (i == 2) {
-                                ko.Add(ConsoleKey.F2, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F2, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F2, t.Id);
                             }
                             else if (i == 3) {
-                                ko.Add(ConsoleKey.F3, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F3, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F3, t.Id);
                             }
                             else if (i == 4) {
-                                ko.Add(ConsoleKey.F4, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F4, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F4, t.Id);
                             }
                             else if (i == 5) {
-                                ko.Add(ConsoleKey.F5, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F5, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F5, t.Id);
                             }
                             else if (i == 6) {
-                                ko.Add(ConsoleKey.F6, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F6, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F6, t.Id);
                             }
                             else if (i == 7) {
-                                ko.Add(ConsoleKey.F7, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F7, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F7, t.Id);
                             }
                             else if (i == 8) {
-                                ko.Add(ConsoleKey.F8, _triggerInstances[t.Id]);
+                                triggersByKey.Add(ConsoleKey.F8, _triggerInstances[t.Id]);
                                 WriteConsoleKeyCommand(ConsoleKey.F8, t.Id);
                             }
                             else {
@@ -221,8 +221,8 @@ namespace Dorvetra.IntegrationAgent {
                     // mapping are ignored.
                     while (true) {
                         var k = Console.ReadKey(true);
-                        if (ko.ContainsKey(k.Key)) {
-                            ko[k.Key].Fire(null);
+                        if (triggersByKey.ContainsKey(k.Key)) {
+                            triggersByKey[k.Key].Fire(null);
                         }
                     }
                 }
@@ -259,10 +259,10 @@ namespace Dorvetra.IntegrationAgent {
 
         private void WriteConsoleKeyCommand(ConsoleKey key, string commandText) {
             // Restores the previous color so only the key label is shown in cyan.
-            var ocol = Console.ForegroundColor;
+            var previousColor = Console.ForegroundColor;
             Console.ForegroundColor = ConsoleColor.Cyan;
             Console.Write(string.Format("[{0}]", key.ToString()));
-            Console.ForegroundColor = ocol;
+            Console.ForegroundColor = previousColor;
             Console.WriteLine(string.Format(" {0}", commandText));
         }
 

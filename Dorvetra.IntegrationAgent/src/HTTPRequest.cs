@@ -17,8 +17,8 @@ namespace Dorvetra.IntegrationAgent {
                 return null;
             }
 
-            using (var data = new StreamReader(response.GetResponseStream())) {
-                return data.ReadToEnd().Trim();
+            using (var streamReader = new StreamReader(response.GetResponseStream())) {
+                return streamReader.ReadToEnd().Trim();
             }
         }
 

@@ -67,7 +67,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 			}
 
 			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), "cache", cacheId + ".sqlite");
-			string connection = "Data Source=" + fileName + ";Pooling=false;";
+			string connectionString = "Data Source=" + fileName + ";Pooling=false;";
 			string columns = string.Empty;
 			string values = string.Empty;
 			var parameters = new List<SqliteParameter>();
@@ -86,7 +86,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 			// (datetime('now'), @p0, @p1).
 			string sql = string.Format("insert into {0} (cacheDate{1}) values (datetime('now'){2})", QuoteIdentifier(cacheId), columns, values);
 
-			using (SqliteConnection conn = new SqliteConnection(connection))
+			using (SqliteConnection conn = new SqliteConnection(connectionString))
 			{
 				conn.Open();
 				using (SqliteCommand command = new SqliteCommand(sql, conn))
@@ -110,7 +110,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 			}
 
 			string fileName = Path.Combine(DirectoryHelper.GetCurrentDirectory(), "cache", cacheId + ".sqlite");
-			string connection = "Data Source=" + fileName + ";Pooling=false;";
+			string connectionString = "Data Source=" + fileName + ";Pooling=false;";
 			string whereArguments = string.Empty;
 			var parameters = new List<SqliteParameter>();
 			int counter = 0;
@@ -133,7 +133,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 			string sql = string.Format("select * from {0} WHERE {1}", QuoteIdentifier(cacheId), whereArguments);
 
 			bool result = false;
-			using (SqliteConnection conn = new SqliteConnection(connection))
+			using (SqliteConnection conn = new SqliteConnection(connectionString))
 			{
 				conn.Open();
 				using (SqliteCommand command = new SqliteCommand(sql, conn))

@@ -45,8 +45,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 		{
 			if (_apiConnection == null)
 			{
-				UserAgentGenerator userAgentGenerator = new UserAgentGenerator();
-				_apiConnection = new ApiConnection.ApiConnection(userAgentGenerator) { ApiDelay = ApiDelay };
+				_apiConnection = new ApiConnection.ApiConnection(new UserAgentGenerator()) { ApiDelay = ApiDelay };
 				_apiConnection.Initialize(ApiUrl, ApiKey, ApiUsername, ApiPassword, Id, ApiArgs, true);
 			}
 			else if (ensureConnection)
@@ -75,17 +74,17 @@ namespace Dorvetra.IntegrationAgent.Configuration
 		{
 			// The literal separators keep the timestamp independent of the culture set from the
 			// config, e.g. [2000-01-02 03:04:05].
-			string format = string.Format("[{0:yyyy'-'MM'-'dd' 'HH':'mm':'ss}] {1}", DateTime.Now, text);
+			string logText = string.Format("[{0:yyyy'-'MM'-'dd' 'HH':'mm':'ss}] {1}", DateTime.Now, text);
 			if (this.ConsoleMode)
 			{
-				Console.WriteLine(format);
+				Console.WriteLine(logText);
 			}
 
 			try
 			{
 				using (var logWriter = new StreamWriter(this.ApplicationPath + @"\log.txt", true))
 				{
-					logWriter.WriteLine(format);
+					logWriter.WriteLine(logText);
 					logWriter.Flush();
 				}
 			}

@@ -13,7 +13,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 		/// </summary>
 		public static T GetInstance<T>(string typeName) where T : class
 		{
-			T action = null;
+			T instance = null;
 
 			if (typeName.Contains(","))
 			{
@@ -22,16 +22,16 @@ namespace Dorvetra.IntegrationAgent.Configuration
 				var assembly = info[1].EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? info[1] : string.Format("{0}.dll", info[1]);
 				var type = info[0];
 				var path = Path.Combine("plugins", assembly);
-				action = Activator.CreateInstance(Assembly.LoadFrom(path).GetType(type, false, true)) as T;
+				instance = Activator.CreateInstance(Assembly.LoadFrom(path).GetType(type, false, true)) as T;
 			}
 
 			// A name without a comma always throws here, as does a type that does not implement T.
-			if (action == null)
+			if (instance == null)
 			{
 				throw new ApplicationException(string.Format("The plugin \"{0}\" does not implement the \"{1}\" interface.", typeName, typeof(T).Name));
 			}
 
-			return action;
+			return instance;
 		}
 	}
 }

@@ -228,15 +228,15 @@ namespace Dorvetra.IntegrationAgent.Configuration
         /// RETRY_SECONDS, until Start succeeds or Stop is called. _isInRecovery stops both this
         /// handler and KeepAlive from starting a second loop.
         /// </summary>
-        private void _hubConnection_StateChanged(Microsoft.AspNet.SignalR.Client.StateChange obj)
+        private void _hubConnection_StateChanged(Microsoft.AspNet.SignalR.Client.StateChange stateChange)
         {
             // After Stop, disconnect events are ignored so that shutting down does not start
             // recovery.
             if (this.IsStopped)
                 return;
 
-            if (_configSettings.Debug && !_isInRecovery) { _configSettings.Log(string.Format("Signal hub connection changed state from \"{0}\" to \"{1}\"", obj.OldState, obj.NewState)); };
-            if (obj.NewState == Microsoft.AspNet.SignalR.Client.ConnectionState.Disconnected && !_isInRecovery)
+            if (_configSettings.Debug && !_isInRecovery) { _configSettings.Log(string.Format("Signal hub connection changed state from \"{0}\" to \"{1}\"", stateChange.OldState, stateChange.NewState)); };
+            if (stateChange.NewState == Microsoft.AspNet.SignalR.Client.ConnectionState.Disconnected && !_isInRecovery)
             {
                 _isFailed = true;
                 _isInRecovery = true;

@@ -31,8 +31,7 @@ namespace Dorvetra.IntegrationAgent.Configuration
 
         public ITaskInstance GetInstance(IConfigSettings configSettings)
         {
-            var instance = new TaskInstance(configSettings, this);
-            return instance;
+            return new TaskInstance(configSettings, this);
         }
 
         /// <summary>
