@@ -240,16 +240,16 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // directory group. Example: 30 missing out of 120 origin groups gives 25.
                         // When nothing is missing the division is skipped, so a zero group count
                         // never reaches it.
-                        var deleteThreshold = numberOfMissingLdapGroup == 0 ? 0 : ((float)numberOfMissingLdapGroup / (float)activeOriginGroupsCount) * 100;
+                        var deletePercentage = numberOfMissingLdapGroup == 0 ? 0 : ((float)numberOfMissingLdapGroup / (float)activeOriginGroupsCount) * 100;
                         // The cast truncates, so 50.9% passes a threshold of 50. A threshold of
                         // 101 can never be exceeded, which leaves deletes always allowed. A
                         // threshold of 0 blocks any delete at all.
-                        if ((int)deleteThreshold > _action.DeleteThreshold)
+                        if ((int)deletePercentage > _action.DeleteThreshold)
                         {
                             // The cancel holds for this run only; DeleteGroups reads it to skip
                             // deleting.
                             _delete = false;
-                            allResponses.Append($"WARNING! Delete of groups cancelled. Threshold of group delete {_action.DeleteThreshold}%, intended delete level {(int)deleteThreshold}%{Environment.NewLine}");
+                            allResponses.Append($"WARNING! Delete of groups cancelled. Threshold of group delete {_action.DeleteThreshold}%, intended delete level {(int)deletePercentage}%{Environment.NewLine}");
                         }
                     }
                     if (groupTree.Count() > 0)
@@ -285,7 +285,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 var skip = 0;
                 var take = GROUPS_TAKE;
-                var iteraion = 1;
+                var iteration = 1;
                 var spaceGroupList = new List<SpaceGroup>();
                 while (true)
                 {
@@ -308,8 +308,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     }
                     // Example with take 1000: skip goes 1000, 2000, 3000 on iterations 1, 2, 3.
                     // The loop stops on the first empty or null page.
-                    skip = take * iteraion;
-                    iteraion++;
+                    skip = take * iteration;
+                    iteration++;
                 }
                 return spaceGroupList;
             }

@@ -143,7 +143,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     Dictionary<string, DomainUsersGetResult> spaceUsers = GetSpaceUsers();
 
                     //Get space permissions
-                    DomainUsersPostRequest.SpacePermissions defaultPermissions = GetDefaultPermissins();
+                    DomainUsersPostRequest.SpacePermissions defaultPermissions = GetDefaultPermissions();
 
                     //Sync users
                     SyncUsers(spaceUsers, directoryUsers, defaultPermissions);
@@ -207,11 +207,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 string returnValue = expression;
 
                 //if expression has data binding, replace with data value. Expressions with data binding have exactly 2 $ characters
-               int occurances = expression.Count(c => c == '$');
+               int occurrences = expression.Count(c => c == '$');
                 // Only an expression with exactly two '$' is bound to a column. Text before and
                 // after the markers is kept: "x$mail$y" with mail "a" gives "xay". Any other count
                 // returns the expression as a literal.
-                if (occurances == 2)
+                if (occurrences == 2)
                 {
                     var colName = expression.Substring(expression.IndexOf("$") + 1, expression.LastIndexOf("$") - (expression.IndexOf("$") + 1));
                     // row[colName] throws if the query result has no column with that name. DBNull
@@ -288,7 +288,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 return returnValue;
             }
 
-            private DomainUsersPostRequest.SpacePermissions GetDefaultPermissins()
+            private DomainUsersPostRequest.SpacePermissions GetDefaultPermissions()
             {
                 DomainUsersPostRequest.SpacePermissions returnValue = new DomainUsersPostRequest.SpacePermissions();
 
@@ -481,11 +481,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     return;
                 }
 
-                var pervoiusUsersCount = spaceUsers.Count(u => u.Value.Origin == _action.Origin && !u.Value.Disabled);
+                var activeUsersCount = spaceUsers.Count(u => u.Value.Origin == _action.Origin && !u.Value.Disabled);
                 // Integer truncation after float division: 3 of 7 active users gives 42.857 and
                 // reports 42. The count covers only this origin's users that are not disabled, so
                 // the base is the set that could be disabled.
-                var percentageOfUsersToDisable = (int) (((float) usersToDisable.Count / (float) pervoiusUsersCount) * 100);
+                var percentageOfUsersToDisable = (int) (((float) usersToDisable.Count / (float) activeUsersCount) * 100);
 
                 // The comparison is >=, so a threshold of 50 cancels a disable of exactly 50%.
                 // ReadXml caps the threshold at 101, which lets even a 100% disable through, and a

@@ -281,9 +281,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 			private static string GetAllColumnValues(DataRow row)
 			{
 				var values = new List<string>();
-				foreach (var itemArray in row.ItemArray)
+				foreach (var item in row.ItemArray)
 				{
-					values.Add(itemArray.ToString());
+					values.Add(item.ToString());
 				}
 				// Values are joined with "-", so ["a","b"] and ["a-b"] give the same text and the
 				// same hash.

@@ -124,7 +124,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 // QueryId.
                 if (this._taskData.ActionResults.ContainsKey(this._action.QueryId))
                 {
-                    StringBuilder duplicateOriginKeys = new StringBuilder();
+                    StringBuilder originKeys = new StringBuilder();
 
                     DataTable dt = new DataTable();
                     dt.TableName = "User";
@@ -210,11 +210,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                             // form one list across all batches.
                             if (rowIndex > 0)
                             {
-                                duplicateOriginKeys.Append(",");
+                                originKeys.Append(",");
                             }
                             // The fields must define an "OriginKey" column holding a string, or
                             // this cast throws.
-                            duplicateOriginKeys.Append((string)newRow["OriginKey"]);
+                            originKeys.Append((string)newRow["OriginKey"]);
                         }
 
                         string dtStr = null;
@@ -236,7 +236,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     // After all batches, the full comma-separated list of origin keys is posted
                     // once in disable mode.
-                    apiConnection.Request(new Uri(this._config.ApiUrl).GetLeftPart(UriPartial.Authority) + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=disable", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", duplicateOriginKeys.ToString(), this._action.GetType(), apiConnection.Ticket);
+                    apiConnection.Request(new Uri(this._config.ApiUrl).GetLeftPart(UriPartial.Authority) + string.Format("/API/ReplicateUsers.aspx?domainobjectid={0}&origin={1}&mode=disable", this._action.DomainObjectId, this._action.Origin), "text/xml", "POST", originKeys.ToString(), this._action.GetType(), apiConnection.Ticket);
 
                     return new ActionResult()
                     {

@@ -29,7 +29,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         /// With 20 or fewer local values and no delete, every value is posted without first
         /// fetching the remote list.
         /// </summary>
-        private const int ALLWAYS_POST_LIMIT = 20;
+        private const int ALWAYS_POST_LIMIT = 20;
 
         public string Id { get; set; }
         public int Order { get; set; }
@@ -84,7 +84,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     // The remote list is fetched only when it is needed to compute deletions or to
                     // skip unchanged values.
-                    if (_action.Delete || localValueSet.Count > ALLWAYS_POST_LIMIT)
+                    if (_action.Delete || localValueSet.Count > ALWAYS_POST_LIMIT)
                     {
                         // Get API value set
                         apiValueSet = GetApiValueSet(api);
@@ -101,7 +101,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
 
                     List<TypeInstance> updateValueSet = null;
-                    if (_action.Delete || localValueSet.Count > ALLWAYS_POST_LIMIT)
+                    if (_action.Delete || localValueSet.Count > ALWAYS_POST_LIMIT)
                     {
                         // Only values that are new or differ in name or description are posted;
                         // e.g. 50 local values with 45 unchanged post 5.
@@ -269,10 +269,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private void Api_DeleteValues(IApiConnection apiConnection, TypeInstancesPostRequest deleteValues)
             {
-                string newValuesJson = JsonConvert.SerializeObject(deleteValues);
+                string deleteValuesJson = JsonConvert.SerializeObject(deleteValues);
                 string apiUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/valuesets";
                 
-                apiConnection.Request(apiUrl, "application/json", "DELETE", newValuesJson, _action.GetType(), apiConnection.Ticket);
+                apiConnection.Request(apiUrl, "application/json", "DELETE", deleteValuesJson, _action.GetType(), apiConnection.Ticket);
             }
 
             private void AddUpdateValues(IApiConnection apiConnection, List<TypeInstance> instances)
