@@ -14,10 +14,10 @@ namespace Dorvetra.IntegrationAgent.Helpers
         /// Replaces every row of this instance: rows whose InstanceId matches are deleted first,
         /// then the whole DataTable is bulk-loaded.
         /// </summary>
-        public static void SaveDataToTable(IConfigSettings config, IDataSource dataSource, string tableName, DataTable table, InstanceQuery formFieldQuery)
+        public static void SaveDataToTable(IConfigSettings config, IDataSource dataSource, string tableName, DataTable table, InstanceQuery instanceQuery)
         {
             dataSource.Query(config, "DELETE FROM [" + tableName.Replace("]", "]]") + "] WHERE InstanceId = @InstanceId", null,
-                new SqlParameter("@InstanceId", formFieldQuery.InstanceId));
+                new SqlParameter("@InstanceId", instanceQuery.InstanceId));
             FillTable(config, dataSource, table, tableName);
         }
 
@@ -29,33 +29,33 @@ namespace Dorvetra.IntegrationAgent.Helpers
             // The "where 1=0" query returns no rows, only the target table's columns, so the copy
             // takes the destination's shape. Closing brackets are doubled so the name stays inside
             // one bracketed identifier.
-            var creator = datasource.Query(config, "select * from [" + tableName.Replace("]", "]]") + "] where 1=0", null);
+            var targetTable = datasource.Query(config, "select * from [" + tableName.Replace("]", "]]") + "] where 1=0", null);
 
             foreach (DataRow dr in dt.Rows)
             {
-                DataRow newRow = creator.NewRow();
-                foreach (DataColumn col in creator.Columns)
+                DataRow newRow = targetTable.NewRow();
+                foreach (DataColumn col in targetTable.Columns)
                 {
                     // Source columns with no match in the target are dropped; target columns with
                     // no source keep their default.
                     if (dt.Columns.Contains(col.ColumnName))
                         newRow[col.ColumnName] = dr[col.ColumnName];
                 }
-                creator.Rows.Add(newRow);
+                targetTable.Rows.Add(newRow);
             }
 
-            using (SqlConnection sourceConnection = new SqlConnection(datasource.Settings["connectionstring"]))
+            using (SqlConnection destinationConnection = new SqlConnection(datasource.Settings["connectionstring"]))
             {
-                SqlBulkCopy bulk = new SqlBulkCopy(sourceConnection,
+                SqlBulkCopy bulk = new SqlBulkCopy(destinationConnection,
                     SqlBulkCopyOptions.TableLock |
                     SqlBulkCopyOptions.FireTriggers |
                     SqlBulkCopyOptions.UseInternalTransaction,
                     null);
                 bulk.DestinationTableName = tableName;
                 bulk.BatchSize = 10000;
-                sourceConnection.Open();
-                bulk.WriteToServer(creator);
-                sourceConnection.Close();
+                destinationConnection.Open();
+                bulk.WriteToServer(targetTable);
+                destinationConnection.Close();
             }
         }
     }

@@ -17,7 +17,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
         /// then the whole DataTable is appended, so the table must carry an InstanceId column for
         /// later calls to find these rows again.
         /// </summary>
-        public static void SaveDataToTable(IDataSource dataSource, string tableName, DataTable table, InstanceQuery formFieldQuery)
+        public static void SaveDataToTable(IDataSource dataSource, string tableName, DataTable table, InstanceQuery instanceQuery)
         {
             // The table name is pasted into the SQL text inside brackets, so it must pass this
             // check before any string is built.
@@ -27,7 +27,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
 
             var parameters = new SqliteParameter[1];
             parameters[0] = new SqliteParameter("@InstanceId",
-                formFieldQuery.InstanceId);
+                instanceQuery.InstanceId);
 
             Query(dataSource, query, parameters);
             // Always appends, because the delete above has already cleared this instance's rows;
@@ -152,8 +152,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
 
             // Pooling is off, so every query opens and closes the file itself and no handle stays
             // open between calls.
-            SqliteConnection conn = new SqliteConnection("Data Source=" + dataSourceDatabase + ";Pooling=false;");
-            return conn;
+            return new SqliteConnection("Data Source=" + dataSourceDatabase + ";Pooling=false;");
         }
 
         /// <summary>
@@ -163,8 +162,7 @@ namespace Dorvetra.IntegrationAgent.Helpers
         public static void CreateTableIfNotExists(IDataSource datasource, DataTable dt, string tableName)
         {
             RegexHelper.ThrowOnInvalidDatasourceTableName(tableName);
-            string sqlDrop;
-            List<string> columnsInsert = new List<string>();
+            string createQuery;
             List<string> columnsDeclaration = new List<string>();
             foreach (var column in dt.Columns)
             {
@@ -172,13 +170,12 @@ namespace Dorvetra.IntegrationAgent.Helpers
                 // underscore; "a[1]" is stored as column "a_1_". FillTable uses the same mapping
                 // so inserted names match.
                 var columnName = column.ToString().Replace("[", "_").Replace("]", "_");
-                columnsInsert.Add("[" + columnName + "]");
                 // Every column is declared as text whatever its DataTable type.
                 columnsDeclaration.Add("[" + columnName + "] text"); //build a comma delimited field declaration
             }
 
-            sqlDrop = "create table if not exists " + tableName + " (" + string.Join(", ", columnsDeclaration.ToArray()) + ");";
-            Query(GetDataSourceDatabase(datasource), sqlDrop, GetFolderPath(datasource));
+            createQuery = "create table if not exists " + tableName + " (" + string.Join(", ", columnsDeclaration.ToArray()) + ");";
+            Query(GetDataSourceDatabase(datasource), createQuery, GetFolderPath(datasource));
         }
 
         /// <summary>

@@ -142,11 +142,11 @@ namespace Dorvetra.IntegrationAgent.Helpers
                 {
                     // Add the current row value for each column, giving it a variable name
                     // of ActionName.ColumnName
-                    var firstItem = "$" + key + "." + column.ColumnName + "$";
-                    if (!variables.ContainsKey(firstItem))
+                    var currentRowItem = "$" + key + "." + column.ColumnName + "$";
+                    if (!variables.ContainsKey(currentRowItem))
                     {
                         var result = actionResults[key].Data.Rows[currentRow][column.ColumnName];
-                        variables.Add(firstItem, GetCellDataString(result));
+                        variables.Add(currentRowItem, GetCellDataString(result));
                     }
                 }
             }
@@ -368,13 +368,13 @@ namespace Dorvetra.IntegrationAgent.Helpers
             variableLookups = variableLookups ?? new Dictionary<string, string>();
 
             // find the first action with a failed status, if any exist
-            var lastFailed = actionResults?.FirstOrDefault(x => x.Value.Success == false);
+            var firstFailed = actionResults?.FirstOrDefault(x => x.Value.Success == false);
 
             // Add throws if the caller's dictionary already holds one of these keys, and the
             // caller's dictionary is modified in place.
-            variableLookups.Add("$failedActionId$", lastFailed?.Value?.Action?.Id ?? "");
-            variableLookups.Add("$failedActionType$", lastFailed?.Value?.Action?.GetType().Name ?? "");
-            variableLookups.Add("$failedActionText$", lastFailed?.Value?.ResultText ?? "");
+            variableLookups.Add("$failedActionId$", firstFailed?.Value?.Action?.Id ?? "");
+            variableLookups.Add("$failedActionType$", firstFailed?.Value?.Action?.GetType().Name ?? "");
+            variableLookups.Add("$failedActionText$", firstFailed?.Value?.ResultText ?? "");
 
             variableLookups.Add("$version$", Assembly.GetExecutingAssembly()?.GetName()?.Version?.ToString());
 
@@ -393,12 +393,11 @@ namespace Dorvetra.IntegrationAgent.Helpers
         {
             // scan for and replace any canned information, $Failed*$; other matches, such as the
             // "$/$" between two field variables, stay as written
-            string replaceSysVariables = SysVariablePattern.Replace(data, regexMatch =>
+            return SysVariablePattern.Replace(data, regexMatch =>
             {
                 keyValues.TryGetValue(regexMatch.Value, out var retValue);
                 return retValue ?? regexMatch.Value;
             });
-            return replaceSysVariables;
         }
     }
 }

@@ -51,7 +51,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
 
             // Resumes from the stored position. On a first run the meta table is absent and this
             // yields 0.
-            requestBody.LastPosition = GetLastPosition(datasource.Adapter.ToLower(), datasource, tableName); ;
+            requestBody.LastPosition = GetLastPosition(datasource.Adapter.ToLower(), datasource, tableName);
 
             DataTable result = null;
             bool isAllReturned = false;
@@ -150,9 +150,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             string endpoint = _baseurl + ENDPOINT_URL;
             string data = JsonConvert.SerializeObject(requestBody);
             string jsonResponse = _connection.Request(endpoint, "application/json", "POST", data, null, null);
-            var joData = JsonConvert.DeserializeObject<FormFieldChangesResult>(jsonResponse);               
-
-            return joData;
+            return JsonConvert.DeserializeObject<FormFieldChangesResult>(jsonResponse);
         }
 
         private void SaveDataToSQLite(IDataSource datasource, string tableName, DataTable table)

@@ -28,8 +28,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             _connection = connection;
             
             // Fetch from Bali DOX
-            var jsonData = JsonConvert.DeserializeObject<InstanceQuery>(q.Query.ToString());
-            DataTable table = GetFormFieldData(jsonData);
+            var instanceQuery = JsonConvert.DeserializeObject<InstanceQuery>(q.Query.ToString());
+            DataTable table = GetFormFieldData(instanceQuery);
 
             //save to datasource
             if (q.Datasource != null)
@@ -44,17 +44,17 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
 		            if(dataSource.Adapter.ToLower() == "sqlite")
 		            {
 		                CreateFormDataTableIfNotExists_sqlite(dataSource, q.Datasource.ObjectName);
-			            SQLiteHelper.SaveDataToTable(dataSource, q.Datasource.ObjectName, table, jsonData);
+			            SQLiteHelper.SaveDataToTable(dataSource, q.Datasource.ObjectName, table, instanceQuery);
 		            }
 		            else if (dataSource.Adapter.ToLower() == "mssql")
 		            {
 			            CreateFormDataTableIfNotExists_mssql(dataSource, q.Datasource.ObjectName);
-			            SQLHelper.SaveDataToTable(_config, dataSource, q.Datasource.ObjectName, table, jsonData);
+			            SQLHelper.SaveDataToTable(_config, dataSource, q.Datasource.ObjectName, table, instanceQuery);
 		            }
 	            }
             }
             // Attachments are downloaded whether or not the data was saved.
-            if(jsonData.DownloadFiles)
+            if(instanceQuery.DownloadFiles)
             {
                 DownloadFiles(table);
             }
@@ -122,7 +122,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
         {
             int start = 0;
             const int max = 200;
-            List<FormFieldResult> forms = new List<FormFieldResult>();
+            List<FormFieldResult> allFields = new List<FormFieldResult>();
             List<FormFieldResult> results;
             int count = 0;
             do
@@ -130,11 +130,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
                 // Pages are requested at start 0, 200, 400, ... and the loop ends only on the
                 // first empty page, so one extra request is always made after the last full page.
                 results = GetFormFields(id, start + (count++ * max), max);
-                forms.AddRange(results);
+                allFields.AddRange(results);
             }
             while (results.Count != 0);
             
-            return GetFilteredFields(forms, fieldFilters);
+            return GetFilteredFields(allFields, fieldFilters);
         }
 
         private List<FormFieldResult> GetFormFields(string id, int start, int max)
@@ -233,13 +233,13 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
                     if(val.Length >= 37)
                     {
                         //extract filename that bali adds behind a guid
-                        var fileStoreId = val.Substring(0, val.Length - 37);
+                        var fileName = val.Substring(0, val.Length - 37);
                         // The stored value is the original file name followed by one separator
                         // character and a 36-character guid, so 37 characters are cut to get the
                         // name. Example: "report.pdf_" plus a guid gives "report.pdf" and the
                         // extension ".pdf".
-                        var dotIndex = fileStoreId.LastIndexOf('.');
-                        var ext = dotIndex >= 0 ? fileStoreId.Substring(dotIndex) : "";
+                        var dotIndex = fileName.LastIndexOf('.');
+                        var ext = dotIndex >= 0 ? fileName.Substring(dotIndex) : "";
 
                         //guid that was appended to the original filename
                         var objectId = val.Substring(val.Length - 36, 36);

@@ -22,10 +22,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             _baseurl = baseurl;
             _connection = connection;
             var query = JsonConvert.DeserializeObject<InstanceQuery>(q.Query.ToString());
-            DataTable abc = GetInstanceData(query);
+            DataTable table = GetInstanceData(query);
             // Storing happens only when the source key is configured and the result has columns;
             // an adapter other than sqlite or mssql is ignored and the table is still returned.
-            if (q.Datasource != null && _config.DataSources.ContainsKey(q.Datasource.Source) && abc.Columns.Count > 0)
+            if (q.Datasource != null && _config.DataSources.ContainsKey(q.Datasource.Source) && table.Columns.Count > 0)
             {
                 IDataSource datasource = _config.DataSources[q.Datasource.Source];
                 if (datasource.Adapter.ToLower() == "sqlite")
@@ -33,15 +33,15 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
                     // The table must exist before the save runs; the create statement is a no-op
                     // when it already does.
                     CreateInstanceTableIfNotExists_sqlite(datasource, q.Datasource.ObjectName);
-                    SQLiteHelper.SaveDataToTable(datasource, q.Datasource.ObjectName, abc, query);
+                    SQLiteHelper.SaveDataToTable(datasource, q.Datasource.ObjectName, table, query);
                 }
                 else if (datasource.Adapter.ToLower() == "mssql")
                 {
                     CreateInstanceTableIfNotExists_mssql(datasource, q.Datasource.ObjectName);
-                    SQLHelper.SaveDataToTable(_config, datasource, q.Datasource.ObjectName, abc, query);
+                    SQLHelper.SaveDataToTable(_config, datasource, q.Datasource.ObjectName, table, query);
                 }
             }
-            return abc;
+            return table;
         }
         private DataTable GetInstanceData(InstanceQuery instanceQuery)
         {
@@ -50,18 +50,17 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             List<InstanceResult> lstInstanceResult = new List<InstanceResult>();
             InstanceResult instanceResult = GetInstanceObject(instanceQuery.InstanceId);
             lstInstanceResult.Add(instanceResult);
-            DataTable fromResult = lstInstanceResult.ToDataTable();
-            fromResult.TableName = TABLE_INSTANCE_DATA;
-            return fromResult;
+            DataTable table = lstInstanceResult.ToDataTable();
+            table.TableName = TABLE_INSTANCE_DATA;
+            return table;
         }
         private InstanceResult GetInstanceObject(string instanceId)
         {
-            string url = $"/api/v1.0/instances/{instanceId}";
+            string apiPath = $"/api/v1.0/instances/{instanceId}";
             // The base URL is joined as is, so it must not end with a slash or the path gets a
             // double one.
-            string urlTemp = _baseurl + url;
-            var result = JsonConvert.DeserializeObject<InstanceResult>(_connection.Request(urlTemp));
-            return result;
+            string requestUrl = _baseurl + apiPath;
+            return JsonConvert.DeserializeObject<InstanceResult>(_connection.Request(requestUrl));
         }
         #region Save data to datasource
         //Save to sqlite
@@ -70,7 +69,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             // Closing brackets are doubled so the name stays one bracketed SQL identifier; a null
             // name stays null and gives empty brackets.
             string safeTableName = tableName?.Replace("]", "]]");
-            string columns = $@"
+            string query = $@"
 create table if not exists [{safeTableName}] (
     [InstanceId] text,
     [ParentInstanceId] text,
@@ -83,7 +82,7 @@ create table if not exists [{safeTableName}] (
     [CompletedDate] text,
     primary key([InstanceId])
 )";
-            SQLiteHelper.Query(dataSource, columns);
+            SQLiteHelper.Query(dataSource, query);
         }
 
         //Save to mssql
@@ -95,7 +94,7 @@ create table if not exists [{safeTableName}] (
             string tableNameLiteral = tableName?.Replace("'", "''");
             // The existence check looks only in the dbo schema, so a same-named table in another
             // schema does not stop creation here.
-            string columns = $@"
+            string query = $@"
 if not exists (select null from information_schema.tables where table_schema = 'dbo' and table_name='{tableNameLiteral}')
 begin
 	CREATE TABLE [{safeTableName}] (
@@ -111,7 +110,7 @@ begin
 	    PRIMARY KEY([InstanceId])
     )
 end";
-            datasource.Query(_config, columns);
+            datasource.Query(_config, query);
         }
         #endregion
     }

@@ -24,8 +24,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             _baseurl = baseurl;
             _connection = connection;
 
-            var json = JsonConvert.DeserializeObject<InstanceQuery>(q.Query.ToString());
-            DataTable dt = GetWorkitemData(json);
+            var instanceQuery = JsonConvert.DeserializeObject<InstanceQuery>(q.Query.ToString());
+            DataTable dt = GetWorkitemData(instanceQuery);
             // Storing is skipped when no data source is given, the source name is unknown, or the
             // list produced no columns; the table is still returned.
             if (q.Datasource != null && _config.DataSources.ContainsKey(q.Datasource.Source) && dt.Columns.Count > 0)
@@ -36,12 +36,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
                 if (ds.Adapter.ToLower() == "sqlite")
                 {
                     CreateWorkitemTableIfNotExists_sqlite(ds, q.Datasource.ObjectName);
-                    SQLiteHelper.SaveDataToTable(ds, q.Datasource.ObjectName, dt, json);
+                    SQLiteHelper.SaveDataToTable(ds, q.Datasource.ObjectName, dt, instanceQuery);
                 }
                 else if (ds.Adapter.ToLower() == "mssql")
                 {
                     CreateWorkitemTableIfNotExists_mssql(ds, q.Datasource.ObjectName);
-                    SQLHelper.SaveDataToTable(_config, ds, q.Datasource.ObjectName, dt, json);
+                    SQLHelper.SaveDataToTable(_config, ds, q.Datasource.ObjectName, dt, instanceQuery);
                 }
             }
             return dt;
@@ -64,8 +64,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Services
             var requrl = _baseurl + apipath;
             // The response is an envelope; only its Data member holds the task array, re-parsed
             // into typed results.
-            dynamic obj = JsonConvert.DeserializeObject(_connection.Request(requrl));
-            return JsonConvert.DeserializeObject<List<WorkitemResult>>(obj.Data.ToString());
+            dynamic envelope = JsonConvert.DeserializeObject(_connection.Request(requrl));
+            return JsonConvert.DeserializeObject<List<WorkitemResult>>(envelope.Data.ToString());
         }
         void CreateWorkitemTableIfNotExists_sqlite(IDataSource dataSource, string tableName)
         {

@@ -69,14 +69,14 @@ namespace Dorvetra.IntegrationAgent.Helpers.Twitter
                 {
                     // Private queue on queue-host. It is created on first use when missing, and that needs
                     // the account to have rights to create queues.
-                    string _path = String.Format(@"{0}\private$\{1}", _queueHost, _queueName);
-                    if (System.Messaging.MessageQueue.Exists(_path))
+                    string queuePath = String.Format(@"{0}\private$\{1}", _queueHost, _queueName);
+                    if (System.Messaging.MessageQueue.Exists(queuePath))
                     {
-                        queue = new System.Messaging.MessageQueue(_path);
+                        queue = new System.Messaging.MessageQueue(queuePath);
                     }
                     else
                     {
-                        queue = System.Messaging.MessageQueue.Create(_path);
+                        queue = System.Messaging.MessageQueue.Create(queuePath);
                     }
                 }
 
