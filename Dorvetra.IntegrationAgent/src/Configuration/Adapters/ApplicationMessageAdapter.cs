@@ -167,9 +167,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         /// Each message is a JSON table and only its first row is read; the columns it lacks stay
         /// null.
         /// </summary>
-        private void AddInnerData(ref DataTable createdTable, DataTable innerRetrievedTable)
+        private void AddInnerData(ref DataTable createdTable, DataTable retrievedDataTable)
         {
-            foreach(DataRow row in innerRetrievedTable.Rows)
+            foreach(DataRow row in retrievedDataTable.Rows)
             {
                 DataRow newRow = createdTable.NewRow();
 

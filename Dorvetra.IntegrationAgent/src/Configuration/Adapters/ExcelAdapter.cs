@@ -95,23 +95,23 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
 
             // "Sheet|path" names a sheet and a file; the file then replaces both the configured
             // file and the folder. Without a "|" the whole query is the sheet name.
-            string[] splitted = query.Split("|".ToCharArray());
-            query = splitted[0];
+            string[] queryParts = query.Split("|".ToCharArray());
+            query = queryParts[0];
 
-            if (splitted.Length == 2)
+            if (queryParts.Length == 2)
             {
-                filepath = splitted[1];
+                filepath = queryParts[1];
                 folderpath = string.Empty;
             }
 
             if (!string.IsNullOrEmpty(filepath))
             {
-                DataTable file = GetFromExcel(filepath, query);
-                if (file != null)
+                DataTable fileTable = GetFromExcel(filepath, query);
+                if (fileTable != null)
                 {
-                    file = TrimFields(file, fields);
-                    ValidatePrimaryKeyFields(file);
-                    resultTable = AppendDataTables(resultTable, file);
+                    fileTable = TrimFields(fileTable, fields);
+                    ValidatePrimaryKeyFields(fileTable);
+                    resultTable = AppendDataTables(resultTable, fileTable);
                     files.Add(new FileInfo(filepath));
                 }
             }
@@ -123,12 +123,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                 var excelFilesInfo = directoryInfo.GetFiles("*.*").Where(a => a.Extension.ToLower().StartsWith(".xls") || a.Extension.ToLower() == ".csv").ToList();
                 foreach (var excelFileInfo in excelFilesInfo)
                 {
-                    DataTable file = GetFromExcel(excelFileInfo.FullName, query);
-                    if (file != null)
+                    DataTable fileTable = GetFromExcel(excelFileInfo.FullName, query);
+                    if (fileTable != null)
                     {
-                        file = TrimFields(file, fields);
-                        ValidatePrimaryKeyFields(file);
-                        resultTable = AppendDataTables(resultTable, file);
+                        fileTable = TrimFields(fileTable, fields);
+                        ValidatePrimaryKeyFields(fileTable);
+                        resultTable = AppendDataTables(resultTable, fileTable);
                         files.Add(excelFileInfo);
                     }
                 }

@@ -26,11 +26,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             _commandtimeout = 0;    // Default 0 sec (no time-out) command           
             if (settings.TryGetValue("commandtimeout", out string timeout))
             {
-                if (int.TryParse(timeout, out int num))
+                if (int.TryParse(timeout, out int seconds))
                 {
-                    if (num >= 1 && num <= 300)
+                    if (seconds >= 1 && seconds <= 300)
                     {
-                        _commandtimeout = num;
+                        _commandtimeout = seconds;
                         return;
                     }
                     else

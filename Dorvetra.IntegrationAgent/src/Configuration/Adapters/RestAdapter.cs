@@ -160,12 +160,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         private string GetResponse(string queryExpression, int start, int batchSize, string parameters)
         {
             var startParameter = "start";
-            var takeParamter = "max";
+            var takeParameter = "max";
 
             if (UseSkipTakeAsPage(queryExpression))
             {
                 startParameter = "skip";
-                takeParamter = "take";
+                takeParameter = "take";
             }
 
             // Start and take are appended after any query string already in the sub URL; extra
@@ -174,11 +174,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             parameters = (parameters.Length > 0 && !parameters.StartsWith("&") ? "&" : "") + parameters;
 
             // Ensure start and take is last in querystring
-            var queryString = $"{queryExpression}{queryChar}{startParameter}={start}&{takeParamter}={batchSize}{parameters}";
+            var queryString = $"{queryExpression}{queryChar}{startParameter}={start}&{takeParameter}={batchSize}{parameters}";
 
-            var response = _connection.Request(_url + queryString, "application/x-www-form-urlencoded", _method, "");
-
-            return response;
+            return _connection.Request(_url + queryString, "application/x-www-form-urlencoded", _method, "");
         }
 
         private bool UseSkipTakeAsPage(string queryExpression)
@@ -246,7 +244,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             request.Method = "GET";
             request.Headers.Add("Ticket", _connection.Ticket);
 
-            return (request.GetResponse() as System.Net.HttpWebResponse).GetResponseStream();
+            return request.GetResponse().GetResponseStream();
         }
 
         #endregion

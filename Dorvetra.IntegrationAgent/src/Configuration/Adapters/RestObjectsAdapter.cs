@@ -28,8 +28,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             // The API path must start with a slash, so "objects" becomes "/objects".
             if (!query.StartsWith("/"))
                 query = "/" + query;
-            string jSonResult = connection.RequestAPI(query, "GET", null, null, "application/x-www-form-urlencoded");
-            var objectEntities = JsonConvert.DeserializeObject<JsonResultEntity<ObjectEntity>>(jSonResult);
+            string jsonResult = connection.RequestAPI(query, "GET", null, null, "application/x-www-form-urlencoded");
+            var objectEntities = JsonConvert.DeserializeObject<JsonResultEntity<ObjectEntity>>(jsonResult);
 
             var innerDT = new DataTable();
 

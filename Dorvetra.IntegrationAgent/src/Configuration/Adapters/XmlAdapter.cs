@@ -131,10 +131,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             }
             else
             {
-                var applicationpath = _config.ApplicationPath;
                 // The transform output goes to a temporary file in the application path, deleted
                 // after loading; if loading throws, the file stays.
-                var tempXsltFilename = Path.Combine(applicationpath, Guid.NewGuid() + ".xml");
+                var tempXsltFilename = Path.Combine(_config.ApplicationPath, Guid.NewGuid() + ".xml");
                 
                 using (XmlWriter writer = System.Xml.XmlWriter.Create(tempXsltFilename))
                 {
@@ -162,7 +161,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             var rows = doc.XPathSelectElements(query, nsmgr);
 
             var attributesAsColumns = new List<string>();
-            var columsAsColumns = new List<string>();
+            var columnsAsColumns = new List<string>();
             var valuesAsColumns = new List<string>();
 
             if (fields != null)
@@ -184,7 +183,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                         // Get as xml columns
                         var fieldname = field.TrimStart("/".ToCharArray());
                         newTable.Columns.Add(fieldname);
-                        columsAsColumns.Add(fieldname);
+                        columnsAsColumns.Add(fieldname);
                     }
                     else
                     {
@@ -235,7 +234,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
 
                 }
                 // Columns
-                foreach (var columnsColumn in columsAsColumns)
+                foreach (var columnsColumn in columnsAsColumns)
                 {
                     // A row that lacks the element leaves the cell DBNull.
                     if (row.Element(columnsColumn) == null)

@@ -17,7 +17,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
         /// <summary>
         /// Default window, in milliseconds, in which repeat events for the same file are dropped.
         /// </summary>
-        const int MAX_MILISECONDS = 20000;
+        const int MAX_MILLISECONDS = 20000;
 
         private FileSystemWatcher _Watcher;
         private string _configId;
@@ -41,7 +41,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
 
             this._folderPath = settings.ContainsKey("folder") ? settings["folder"] : "";
             // A non-numeric delay_ms makes int.Parse throw during initialization.
-            this._delay_ms = settings.ContainsKey("delay_ms") ? int.Parse(settings["delay_ms"]) : MAX_MILISECONDS;
+            this._delay_ms = settings.ContainsKey("delay_ms") ? int.Parse(settings["delay_ms"]) : MAX_MILLISECONDS;
             this._ignoreDelete = settings.ContainsKey("ignore_delete") ? (settings["ignore_delete"].ToLower() == "true") : false;
             // Events are raised from the moment of construction, but Fire does nothing until Start
             // sets the trigger active.

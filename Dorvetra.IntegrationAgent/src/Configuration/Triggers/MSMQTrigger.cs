@@ -98,7 +98,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
                 return;
             }
 
-            TwitterStatusModel result = new global::Dorvetra.IntegrationAgent.Helpers.Twitter.TwitterStatusModel();
+            TwitterStatusModel result = new TwitterStatusModel();
 
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(result.GetType());
 

@@ -34,12 +34,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
             if (settings.ContainsKey("duetime"))
             {
                 var timeOfDay = TimeSpan.Parse(settings["duetime"]);
-                var freshDate = DateTime.Now;
-                var freshDay = freshDate.Date;
+                var now = DateTime.Now;
+                var today = now.Date;
                 // A time already past today moves to tomorrow: at 18:00 with duetime 06:00, the
                 // first fire is 12 hours later.
-                var date = ((freshDay + timeOfDay < freshDate) ? freshDay.AddDays(1) + timeOfDay : freshDay + timeOfDay);
-                _dueTime = date - freshDate;
+                var date = ((today + timeOfDay < now) ? today.AddDays(1) + timeOfDay : today + timeOfDay);
+                _dueTime = date - now;
             }
             this._timerCallback = new TimerCallback(Callback);
             this._isActive = false;
@@ -66,8 +66,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Triggers
         public void Pause()
         {
             _paused = DateTime.Now;
-            // Both -1 values stop the timer without disposing it, so Continue can restart it.
-            _timer.Change(-1, -1);
+            // Both Infinite values stop the timer without disposing it, so Continue can restart it.
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
             _isActive = false;
         }
         
