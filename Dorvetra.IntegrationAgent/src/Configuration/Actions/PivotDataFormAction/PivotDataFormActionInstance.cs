@@ -133,9 +133,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.PivotDataFormAction
             return dataToTransform.Select(_settings.SegmentationColumnIdentifier + " = " + "'" + segmentId?.Replace("'", "''") + "'");
         }
 
-        private void PopulateTargetRowWithValues(DataRow[] rowsInSegement, DataRow segmentedRow)
+        private void PopulateTargetRowWithValues(DataRow[] rowsInSegment, DataRow segmentedRow)
         {
-            foreach (DataRow rowInSegment in rowsInSegement)
+            foreach (DataRow rowInSegment in rowsInSegment)
             {
                 // Values are stored as text; the target columns are created without a type, so
                 // they default to string.

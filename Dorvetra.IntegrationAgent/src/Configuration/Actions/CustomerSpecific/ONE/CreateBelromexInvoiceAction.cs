@@ -394,7 +394,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE
                     // stands.
                     var data = $"{fieldId}={HttpUtility.UrlEncode(fieldValue)}";
 
-                    var fieldResult = api.RequestAPI(fieldUrl, "POST", data, _action.GetType(), "application/x-www-form-urlencoded");
+                    api.RequestAPI(fieldUrl, "POST", data, _action.GetType(), "application/x-www-form-urlencoded");
                     return true;
                 }
                 Log($"WARNING. Could not update form field '{_action.FormDataId}.{fieldId}' to value '{fieldValue}' for instance '{instanceId}'. Number of instance objects: {instanceObjs.TotalCount}");
@@ -402,8 +402,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.ONE
                 {
                     foreach (var o in instanceObjs.Data)
                     {
-                        var str = $"   Id: {o.Id}, ObjectClass: {o.ObjectClass}, DataId: {o.DataId}";
-                        Log(str);
+                        Log($"   Id: {o.Id}, ObjectClass: {o.ObjectClass}, DataId: {o.DataId}");
                     }
                 }
                 return false;

@@ -157,20 +157,20 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Welsa
 			/// </summary>
 			private (string personalNumber, string dataId) GetInitialRequiredData(System.Collections.Generic.Dictionary<string, string> data)
 			{
-				var personamNumberAvtal = data.Where(kvp => kvp.Key == "personnummerAvtal").FirstOrDefault().Value;
+				var personalNumberAvtal = data.Where(kvp => kvp.Key == "personnummerAvtal").FirstOrDefault().Value;
 				var personalNumberAttest = data.Where(kvp => kvp.Key == "personnummerAttest").FirstOrDefault().Value;
 
 				var personalNumber = "";
 				var dataId = "";
 
-				if (string.IsNullOrEmpty(personamNumberAvtal))
+				if (string.IsNullOrEmpty(personalNumberAvtal))
 				{
 					personalNumber = personalNumberAttest;
 					dataId = "attest";
 				}
 				else
 				{
-					personalNumber = personamNumberAvtal;
+					personalNumber = personalNumberAvtal;
 					dataId = "signeradeDokument";
 				}
 
@@ -217,11 +217,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Welsa
 			private string SetDirectories(string personalNumber)
 			{
 				Directory.CreateDirectory(_action.ContainingDirectory);
-				var persistantDirectory = _action.ContainingDirectory;
 
 				var guid = Guid.NewGuid().ToString();
 				var folderName = $"{personalNumber}@{guid}";
-				_containingZipPath = Path.Combine(persistantDirectory, folderName);
+				_containingZipPath = Path.Combine(_action.ContainingDirectory, folderName);
 				Directory.CreateDirectory(_containingZipPath);
 				Directory.CreateDirectory(_action.StorageDirectory);
 

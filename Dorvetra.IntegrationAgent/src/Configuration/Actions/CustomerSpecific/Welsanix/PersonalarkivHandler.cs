@@ -168,8 +168,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Welsa
 	        {
 		        // Only checks that the name has a dot: IndexOf gives -1 without one, so Substring
 		        // throws. baseFileName is not used.
-		        var lastIndexOfPoint = actualFileName.IndexOf('.');
-		        var baseFileName = actualFileName.Substring(0, lastIndexOfPoint);
+		        var indexOfPoint = actualFileName.IndexOf('.');
+		        var baseFileName = actualFileName.Substring(0, indexOfPoint);
 	        }
 	        catch (Exception e)
 	        {
@@ -184,8 +184,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions.CustomerSpecific.Welsa
 	        // parentheses keeps desiredFileName unchanged.
 	        if (resultingFileName.Contains("(") && resultingFileName.Contains(")"))
 	        {
-		        var indexOfLeftParantheses = resultingFileName.IndexOf("(");
-		        desiredFileName = resultingFileName.Substring(indexOfLeftParantheses);
+		        var indexOfLeftParenthesis = resultingFileName.IndexOf("(");
+		        desiredFileName = resultingFileName.Substring(indexOfLeftParenthesis);
 	        }
 
 	        return new Fil {Filnamn = desiredFileName, Lank = desiredFileName};
