@@ -341,8 +341,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
                         methods.Add(m.Name, new List<string>());
                     }
-                    ParameterInfo[] p = m.GetParameters();
-                    foreach (ParameterInfo info in p)
+                    foreach (ParameterInfo info in m.GetParameters())
                     {
                         methods[m.Name].Add(info.Name);
                     }
@@ -370,13 +369,13 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 // The generated client is constructed with a binding and an endpoint, so it calls
                 // webServiceUri directly and ignores any address given in the WSDL.
-                object obj = webServiceAssembly.CreateInstance(serviceName, false, BindingFlags.CreateInstance | BindingFlags.Default, null, new object[] { binding, new EndpointAddress(webServiceUri.ToString()) }, null, null);
-                Type type = obj.GetType();
+                object client = webServiceAssembly.CreateInstance(serviceName, false, BindingFlags.CreateInstance | BindingFlags.Default, null, new object[] { binding, new EndpointAddress(webServiceUri.ToString()) }, null, null);
+                Type type = client.GetType();
                 if (credentials != null)
                 {
                     // Client credentials are set by reflection because the client type exists only
                     // at run time; they must be set before the first call opens the channel.
-                    ClientCredentials cred = (ClientCredentials)type.GetProperty("ClientCredentials").GetValue(obj, null);
+                    ClientCredentials cred = (ClientCredentials)type.GetProperty("ClientCredentials").GetValue(client, null);
                     WindowsClientCredential winCred = (WindowsClientCredential)cred.GetType().GetProperty("Windows").GetValue(cred, null);
                     winCred.GetType().GetProperty("AllowNtlm").SetValue(winCred, true, null);
                     winCred.GetType().GetProperty("ClientCredential").SetValue(winCred, credentials, null);
@@ -384,7 +383,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
                 // Exceptions thrown by the service method arrive wrapped in
                 // TargetInvocationException.
-                return type.InvokeMember(methodName, BindingFlags.InvokeMethod, null, obj, args);
+                return type.InvokeMember(methodName, BindingFlags.InvokeMethod, null, client, args);
             }
 
 
@@ -412,9 +411,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 // This is where you have to import schemas referenced with xs:import; one the
                 // importer already holds is not added twice.
 
-                foreach (object obj in sd.Types.Schemas)
+                foreach (XmlSchema schema in sd.Types.Schemas)
                 {
-                    foreach (XmlSchemaObject xmlSchemaObject in ((XmlSchema)obj).Includes)
+                    foreach (XmlSchemaObject xmlSchemaObject in schema.Includes)
                     {
                         if (xmlSchemaObject is XmlSchemaImport && !importer.XmlSchemas.Contains(((XmlSchemaImport)xmlSchemaObject).Namespace))
                         {
@@ -450,8 +449,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             private Assembly CompileAssembly(ServiceContractGenerator serviceContractGenerator)
             {
                 CodeNamespace nspace = new CodeNamespace();
-                CodeCompileUnit unit1 = new CodeCompileUnit();
-                unit1.Namespaces.Add(nspace);
+                CodeCompileUnit compileUnit = new CodeCompileUnit();
+                compileUnit.Namespaces.Add(nspace);
 
                 // Compiles against the listed framework assemblies; the /lib path lets the
                 // compiler find them under Program Files reference assemblies.

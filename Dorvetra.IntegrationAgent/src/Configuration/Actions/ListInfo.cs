@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Dorvetra.IntegrationAgent.Configuration.Actions {
     /// <summary>
-    /// A list type and its columns; none of the shown actions use it.
+    /// A list's type and columns, as the lists API returns them; read by GetBaliListAction.
     /// </summary>
     public class ListInfo {
         public string Type { get; set; }

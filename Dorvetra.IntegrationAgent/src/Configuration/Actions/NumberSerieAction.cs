@@ -110,7 +110,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
                 // The counter is stored before formatting, so a bad Format still uses a number
                 // even though the run fails.
                 IncreaseNumber();
-                return GetFormatedNumber(number);
+                return GetFormattedNumber(number);
             }
 
             private int GetNumber() {
@@ -141,7 +141,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
                 Query("update NumberSerie set number = number + 1");
             }
 
-            private string GetFormatedNumber(int num) {
+            private string GetFormattedNumber(int num) {
                 // "[n]" places the number as is; "[n:5]" pads it to five digits, e.g. "INV-[n:5]"
                 // with 42 gives "INV-00042".
                 var startIndexOfN = _action.Format.IndexOf("[n");

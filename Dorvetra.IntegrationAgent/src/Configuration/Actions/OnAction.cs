@@ -179,10 +179,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                     if (actionType != null)
                     {
-                        XmlSerializer xmlAction = new XmlSerializer(actionType);
+                        XmlSerializer actionSerializer = new XmlSerializer(actionType);
                         object read;
                         using (var actionReader = reader.ReadSubtree())
-                            read = xmlAction.Deserialize(actionReader);
+                            read = actionSerializer.Deserialize(actionReader);
                         if (read is IAction action)
                         {
                             action.Order = actionOrder++;

@@ -76,12 +76,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     {
                         // The reply queue name is only set as a property here; this action does
                         // not declare or consume that queue.
-                        var reply_queue = routingKey + ":REPLY";
-                        properties.ReplyTo = reply_queue;
+                        properties.ReplyTo = routingKey + ":REPLY";
                         // The correlation id is not kept or returned, so a reply cannot be matched
                         // by this action.
-                        var correlationId = Guid.NewGuid().ToString();
-                        properties.CorrelationId = correlationId;
+                        properties.CorrelationId = Guid.NewGuid().ToString();
                     }
                     byte[] body = Encoding.UTF8.GetBytes(paramsJson);
 

@@ -114,7 +114,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                         if (action != null)
                         {
-                            ((IOrderedConfigItem)action).Order = order++;
+                            action.Order = order++;
                             Actions.Add(action);
                         }
                     }
@@ -169,23 +169,23 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             public IActionResult Run()
             {
-                bool occured;
+                bool occurred;
 
                 // Next(100) yields 0 to 99, so Probability 30 runs on 30 of the 100 values. A new
                 // Random per run is seeded from the clock, so runs created in quick succession can
                 // draw the same value.
                 if (new Random().Next(100) < _action.Probability)
                 {
-                    occured = true;
+                    occurred = true;
                 }
                 else
                 {
-                    occured = false;
+                    occurred = false;
                 }
 
                 // Not occurring counts as success so the surrounding task continues. Result
                 // remains unset in that case.
-                if (!occured)
+                if (!occurred)
                 {
                     string resultText;
 
