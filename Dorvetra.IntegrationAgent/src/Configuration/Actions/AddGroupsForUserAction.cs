@@ -253,8 +253,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         {
                             // Only the first group with a matching security id is used; names with
                             // no match are dropped without error.
-                            var newGroup = result.Data.First();
-                            validGroups.Add(newGroup);
+                            validGroups.Add(result.Data.First());
                         }
                     }
                 }
@@ -332,8 +331,8 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                     // If user is not in the list then remove group
                                     if (!users.Any(u => u.UserId == groupUser.UserId))
                                     {
-                                        var addGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
-                                        apiConnection.Request(addGroupUrl, "application/json", "DELETE", "", _action.GetType(), apiConnection.Ticket);
+                                        var removeGroupUrl = $"{new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority)}/api/v1.1/domains/{_action.DomainId}/users/{groupUser.UserId}/groups/{group.Id}";
+                                        apiConnection.Request(removeGroupUrl, "application/json", "DELETE", "", _action.GetType(), apiConnection.Ticket);
                                         // Both counters rise per removal, so one user removed from
                                         // two groups counts as two users.
                                         changes.Groups++;

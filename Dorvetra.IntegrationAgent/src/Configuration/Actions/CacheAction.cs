@@ -54,9 +54,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         /// <returns>Instance of IActionInstance</returns>
         public IActionInstance GetInstance(IConfigSettings configSettings, ITaskData taskData)
         {
-            IActionInstance instance = new ActionInstance(configSettings, taskData, this);
-
-            return instance;
+            return new ActionInstance(configSettings, taskData, this);
         }
 
         /// <summary>

@@ -298,8 +298,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 				{
 					foreach (XmlNode childNode in node.ChildNodes)
 					{
-						var currentHasValue = FillTemplate(childNode, n);
-						hasValue |= currentHasValue;
+						hasValue |= FillTemplate(childNode, n);
 					}
 				}
 				else
@@ -449,11 +448,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 					}
 					else if (paramOut.Multiple == Multiple.First)
 					{  
-						var node = doc.SelectNodes(xpathExpression, namespaceManager);
+						var nodes = doc.SelectNodes(xpathExpression, namespaceManager);
 						// First: when nothing matches, the key is left out of the results.
-						if (node.Count > 0)
+						if (nodes.Count > 0)
 						{
-							results.Add(paramOut.Param, node[0].InnerText);
+							results.Add(paramOut.Param, nodes[0].InnerText);
 						}
 					}
 					else if (paramOut.Multiple == Multiple.Split)

@@ -193,7 +193,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             }
 
             var outputFolder = _action.OutputFolder;
-            (SaveFormat saveFormat, string resultFile) = GenerateTempFile(template, filename, outputFolder); ;
+            (SaveFormat saveFormat, string resultFile) = GenerateTempFile(template, filename, outputFolder);
 
             {
                 // FileMode.Create overwrites an existing output file.
@@ -286,7 +286,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
         /// <returns></returns>
         private DataTable CreateFileNameDataTable(string outputFilename)
         {
-            DataTable _dataTable = new DataTable()
+            DataTable dataTable = new DataTable()
             {
                 Columns =
                 {
@@ -294,12 +294,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
             };
 
-            var tempDataRow = _dataTable.NewRow();
-            _dataTable.Rows.Add(tempDataRow);
+            dataTable.Rows.Add(dataTable.NewRow());
 
-            _dataTable.Rows[0]["excelReport"] = outputFilename;
+            dataTable.Rows[0]["excelReport"] = outputFilename;
 
-            return _dataTable;
+            return dataTable;
         }
 
         private SaveFormat GetSaveFormatFromFile(string filename)

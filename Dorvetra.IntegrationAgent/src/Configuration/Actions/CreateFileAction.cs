@@ -198,11 +198,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             {
                 if (string.IsNullOrEmpty(_action.QueryId))
                 {
-                    return new ActionResult { Success = false, ResultText = string.Format("The CreateFile action requires a queryid", _action.QueryId), Data = null };
+                    return new ActionResult { Success = false, ResultText = "The CreateFile action requires a queryid", Data = null };
                 }
                 if (string.IsNullOrEmpty(_action.FileName))
                 {
-                    return new ActionResult { Success = false, ResultText = string.Format("The CreateFile action requires a filename", _action.QueryId), Data = null };
+                    return new ActionResult { Success = false, ResultText = "The CreateFile action requires a filename", Data = null };
                 }
                 string filePath;
                 // A relative FileName with no DirectoryPath is placed under the application path,
@@ -250,7 +250,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 // Result is set only on success; after an early failure return, the Result
                 // property stays null.
-                _result = new ActionResult { Success = true, ResultText = String.Format("File created successfully.", _action.QueryId), Data = null };
+                _result = new ActionResult { Success = true, ResultText = "File created successfully.", Data = null };
 
                 return _result;
             }

@@ -50,7 +50,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         _result = new ActionResult
                         {
                             Success = false,
-                            ResultText = String.Format("The dumpcache action requires a valid cacheid", _action.CacheId),
+                            ResultText = "The dumpcache action requires a valid cacheid",
                             Data = null
                         };
                     }
@@ -61,7 +61,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     return new ActionResult
                     {
                         Success = false,
-                        ResultText = String.Format("The dumpcache action requires a valid cacheid", _action.CacheId),
+                        ResultText = "The dumpcache action requires a valid cacheid",
                         Data = null
                     };
                 }

@@ -97,25 +97,25 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 if (!string.IsNullOrWhiteSpace(_action.QueryId))
                 {
                     var queryData = _taskData.ActionResults[_action.QueryId].Data;
-                    var datasouce = _config.DataSources[_action.DataSource];
+                    var dataSource = _config.DataSources[_action.DataSource];
                     // An empty query result skips the database entirely, and Success is still
                     // true.
                     if (queryData.Columns.Count > 0 && queryData.Rows.Count > 0)
                     {
-                        if (datasouce.Adapter.ToLower() == "mssql")
+                        if (dataSource.Adapter.ToLower() == "mssql")
                         {
                             FillMssqlTable(queryData);
                         }
                         else
                         {
-                            throw new NotImplementedException(_action.QueryId + " - Unknown data adapter: " + datasouce.Adapter);
+                            throw new NotImplementedException(_action.QueryId + " - Unknown data adapter: " + dataSource.Adapter);
                         }
                     }
 
                     Result = new ActionResult()
                     {
                         Success = true,
-                        ResultText = "Dumped query \"" + _action.QueryId + "\" successfully in format \"" + datasouce.Adapter + "\".",
+                        ResultText = "Dumped query \"" + _action.QueryId + "\" successfully in format \"" + dataSource.Adapter + "\".",
                         Data = null
                     };
 
@@ -187,7 +187,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 var columnNamesFormatted = string.Join(", ", columnNames.Select(c => $"[{c}]"));
 
 
-                var paramStringList = string.Join(", ", columnNames.Select((id, index) => $"@p{index}"));
+                var paramStringList = string.Join(", ", columnNames.Select((column, index) => $"@p{index}"));
                 var commandString = $"INSERT INTO [{EscapeIdentifier(tableName)}] ({columnNamesFormatted}) VALUES ({paramStringList})";
 
 
@@ -211,7 +211,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
             private static SqlCommand SqlCommandFromString(DataTable dataTable, SqlConnection connection, string commandString)
             {
-                var insertCommand = new SqlCommand(commandString)
+                var command = new SqlCommand(commandString)
                 {
                     UpdatedRowSource = UpdateRowSource.None,
                     Connection = connection
@@ -221,10 +221,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     // Parameter indexes follow column order, which has to match the @p indexes
                     // produced by the insert and update builders.
-                    insertCommand.Parameters.Add($"@p{pCounter++}", _sqlDbTypeMapping[column.DataType], -1, column.ColumnName);
+                    command.Parameters.Add($"@p{pCounter++}", _sqlDbTypeMapping[column.DataType], -1, column.ColumnName);
                 }
 
-                return insertCommand;
+                return command;
             }
 
             private static void UpdateOrAddRowsToDbData(DataTable dataTable, DataTable targetTable)
@@ -233,7 +233,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 foreach (DataRow formInstance in dataTable.Rows)
                 {
-                    var dbForm = GetDbRowsForThisInstance(targetTable, formInstance);
+                    var dbForm = GetDbRowForThisInstance(targetTable, formInstance);
 
                     if (dbForm != null)
                     {
@@ -262,7 +262,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
             }
 
-            private static DataRow GetDbRowsForThisInstance(DataTable targetTable, DataRow currentRow)
+            private static DataRow GetDbRowForThisInstance(DataTable targetTable, DataRow currentRow)
             {
                 // Ids are lowercased to match how GetAllInstanceIdsStringFromDataRows builds the
                 // IN list. Single quotes are doubled for the filter expression.
@@ -275,8 +275,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     throw new DataException("InstanceId " + instanceId + " exists more than once in database");
                 }
 
-                var dbForm = dbForms.SingleOrDefault();
-                return dbForm;
+                return dbForms.SingleOrDefault();
             }
 
             private static string CreateQueryGetRelatedInstances(DataTable dataTable, string tableName)
@@ -343,9 +342,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 
                 var columns = new List<string>();
 
-                foreach (DataColumn t in dataTable.Columns)
+                foreach (DataColumn column in dataTable.Columns)
                 {
-                    columns.Add(t.ColumnName);
+                    columns.Add(column.ColumnName);
                 }
                 return columns;
             }

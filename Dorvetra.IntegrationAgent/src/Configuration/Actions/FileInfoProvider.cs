@@ -9,8 +9,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
 	{
 		public bool ValidFilePath(string filePath)
 		{
-			FileInfo fileInfo = new FileInfo(filePath);
-			return fileInfo.Exists;
+			return new FileInfo(filePath).Exists;
 		}
 	}
 

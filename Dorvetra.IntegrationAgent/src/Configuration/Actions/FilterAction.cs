@@ -79,9 +79,9 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         {
                             // Takes the text between the first and last '$'; for "$prices.Code$"
                             // with CacheId "prices" this gives "prices.Code", and then "Code".
-                            var tmp = value.IndexOf("$") + 1;
-                            var tmp2 = value.LastIndexOf("$");
-                            var cache_col = value.Substring(tmp, tmp2 - tmp);
+                            var start = value.IndexOf("$") + 1;
+                            var end = value.LastIndexOf("$");
+                            var cache_col = value.Substring(start, end - start);
 
                             if (!cache_col.StartsWith(string.Format("{0}.", _action.CacheId)))
                             {
@@ -116,13 +116,13 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                         // and the Substring removes the trailing " AND ", which is 5 characters.
                         var queryString = string.Join("", operators.Select(x => string.Format("({0} = {1}) AND ", x.Key, x.Value)).ToArray());
                         queryString = queryString.Substring(0, queryString.Length - 5);
-                        DataRow[] removed = query.Select(queryString);
+                        DataRow[] matchingRows = query.Select(queryString);
 
                         // Clone copies only the schema, so the matching rows are imported into a
                         // new table and the source result stays unchanged.
                         var filtered = query.Clone();
 
-                        foreach (DataRow r in removed)
+                        foreach (DataRow r in matchingRows)
                         {
                             filtered.ImportRow(r);
                         }

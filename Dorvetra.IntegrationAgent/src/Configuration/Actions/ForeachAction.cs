@@ -56,7 +56,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 _result = new ActionResult();
                 _result.ActionResults = new Dictionary<string, IActionResult>();
 
-                bool result = true;
+                bool success = true;
                 int failItem = -1;
                 string failAction = null;
                 IActionResult failResult = null;
@@ -99,7 +99,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                                 // remaining rows are not processed.
                                 if (!actionResult.Success)
                                 {
-                                    result = false;
+                                    success = false;
                                     failItem = i;
                                     failAction = action.Id;
                                     failResult = actionResult;
@@ -114,7 +114,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                             }
 
 
-                            if (!result)
+                            if (!success)
                             {
                                 break;
                             }
@@ -127,11 +127,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 }
                 else
                 {
-                    return new ActionResult() { Success = false, ResultText = string.Format("The foreach action requires a valid queryid", _action.QueryId), Data = null };
+                    return new ActionResult() { Success = false, ResultText = "The foreach action requires a valid queryid", Data = null };
                 }
 
 
-                if (result)
+                if (success)
                 {
                     // The count reported is the number of configured child steps, including
                     // disabled ones, not the number of rows processed.
@@ -141,7 +141,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                 {
                     _result.ResultText = string.Format("The foreach action on query \"{0}\" failed on item \"{1}\" because of the action \"{2}\" which gave the result \"{3}\".", _action.QueryId, failItem, failAction, failResult.ResultText);
                 }
-                _result.Success = result;
+                _result.Success = success;
 
                 return _result;
             }

@@ -121,12 +121,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions {
                 var fileContent = GetFileTemplate();
                 // Replacements run in configuration order on the whole text, so a value that
                 // itself contains a later key will also be replaced by that later step.
-                foreach (var value in _action.ValueReplacements) {
-                    var result = VariableHelper.ProcessVariables(_taskData.ActionResults, value.Value);
-                    result = ApplyMethodOnValue(result, value.Method);
+                foreach (var replacement in _action.ValueReplacements) {
+                    var result = VariableHelper.ProcessVariables(_taskData.ActionResults, replacement.Value);
+                    result = ApplyMethodOnValue(result, replacement.Method);
                     // Replace throws when Key is null or empty, which ends the run as a failed
                     // result.
-                    fileContent = fileContent.Replace(value.Key, result);
+                    fileContent = fileContent.Replace(replacement.Key, result);
                 }
                 return fileContent;
             }
