@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Dorvetra.IntegrationAgent.Configuration.Models.Bali1;
 using Dorvetra.IntegrationAgent.Configuration.Services;
 using Dorvetra.IntegrationAgent.Extensibility;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,7 +27,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
         /// </summary>
         public DataTable Query(string queryExpression, List<string> fields, object[] dbParameters)
         {
-            var query = JsonConvert.DeserializeObject<Configuration.Models.Bali1.Bali1Query>(queryExpression);
+            var query = JsonConvert.DeserializeObject<Bali1Query>(queryExpression);
             var connection = _config.GetAPIConnection(true);
             // The services add paths such as /api/v1.0/instances to the API address's scheme and authority.
             var baseurl = new Uri(_config.ApiUrl).GetLeftPart(UriPartial.Authority);
