@@ -53,8 +53,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             if(_connection != null)
                 return;
 
-            var userAgentGenerator = new ApiConnection.UserAgentGenerator();
-            _connection = new ApiConnection.ApiConnection(userAgentGenerator);
+            _connection = new ApiConnection.ApiConnection(new ApiConnection.UserAgentGenerator());
             _connection.Initialize(_url, _apikey, _username, _password, config.Id, "", true);
         }
 

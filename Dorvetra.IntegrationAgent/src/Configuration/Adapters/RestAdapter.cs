@@ -37,8 +37,7 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
             _apikey = settings.ContainsKey("apikey") ? settings["apikey"] : config.ApiKey;
             _method = settings.ContainsKey("method") ? settings["method"] : "GET";
 
-            UserAgentGenerator userAgentGenerator = new UserAgentGenerator();
-            _connection = new ApiConnection.ApiConnection(userAgentGenerator);
+            _connection = new ApiConnection.ApiConnection(new UserAgentGenerator());
             _connection.Initialize(_url, _apikey, _username, _password, config.Id, "", true);
         }
 
