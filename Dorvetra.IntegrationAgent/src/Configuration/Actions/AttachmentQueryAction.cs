@@ -180,11 +180,12 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
                     }
 
                     // Get files for attachments column
-                    var attachmentFolder = Path.Combine(attachmentPath, newDestinationRow[folderField].ToString());
+                    var folderName = newDestinationRow[folderField].ToString();
+                    var attachmentFolder = Path.Combine(attachmentPath, folderName);
 
                     // Rows without a folder name or whose folder does not exist keep attachments
                     // as DBNull; an existing empty folder gives an empty string.
-                    if (!string.IsNullOrEmpty(newDestinationRow[folderField].ToString()) && Directory.Exists(attachmentFolder))
+                    if (!string.IsNullOrEmpty(folderName) && Directory.Exists(attachmentFolder))
                     {
                         var attachments = string.Empty;
                         foreach (var file in Directory.GetFiles(attachmentFolder))

@@ -360,10 +360,11 @@ namespace Dorvetra.IntegrationAgent.Configuration.Actions
             /// </summary>
             public object InvokeMethod(string serviceName, string methodName, params object[] args)
             {
-                System.ServiceModel.Channels.Binding binding = new BasicHttpBinding(webServiceUri.Scheme == System.Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
+                bool https = webServiceUri.Scheme == System.Uri.UriSchemeHttps;
+                System.ServiceModel.Channels.Binding binding = new BasicHttpBinding(https ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
                 if (credentials != null)
                 {
-                    ((BasicHttpBinding)binding).Security.Mode = webServiceUri.Scheme == System.Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly;
+                    ((BasicHttpBinding)binding).Security.Mode = https ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.TransportCredentialOnly;
                     ((BasicHttpBinding)binding).Security.Transport.ClientCredentialType = HttpClientCredentialType.Ntlm;
                 }
 

@@ -237,9 +237,10 @@ namespace Dorvetra.IntegrationAgent.Configuration.Adapters
                 foreach (var columnsColumn in columnsAsColumns)
                 {
                     // A row that lacks the element leaves the cell DBNull.
-                    if (row.Element(columnsColumn) == null)
+                    var element = row.Element(columnsColumn);
+                    if (element == null)
                         continue;
-                    var reader = row.Element(columnsColumn).CreateReader();
+                    var reader = element.CreateReader();
                     reader.MoveToContent(); // Position to root element
 
                     var content = reader.ReadInnerXml();
